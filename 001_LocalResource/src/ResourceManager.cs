@@ -1,0 +1,119 @@
+using System.Collections.Generic;
+using System.Resources;
+using System.Globalization;
+
+namespace LocalResource
+{
+    public class ResourceManager
+    {
+        public class LocalResourceItem
+        {
+            public CultureInfo Culture
+            {
+                get;
+                private set;
+            }
+
+            public string EnglishName
+            {
+                get
+                {
+                    return Culture.EnglishName;
+                }
+            }
+
+            public string DisplayName
+            {
+                get
+                {
+                    return Culture.DisplayName;
+                }
+            }
+
+            System.Drawing.Bitmap flg;
+            public System.Drawing.Bitmap FlagImage
+            {
+                get
+                {
+                    return flg;
+                }
+            }
+
+            public LocalResourceItem(CultureInfo culture)
+            {
+                Culture = culture;
+
+                Resource.Culture = culture;
+                Resource rm = new Resource();
+                flg = Resource.Flag;
+
+            }
+          
+        }
+        
+        private static readonly List<LocalResourceItem> items = new List<LocalResourceItem>();
+
+        public static readonly string Default = "en-US";
+    
+
+        static ResourceManager()
+        {
+            items.Add(new LocalResourceItem(CultureInfo.GetCultureInfo("ja-JP")));
+            items.Add(new LocalResourceItem(CultureInfo.GetCultureInfo("en-US")));
+        }
+
+
+        public static IList<LocalResourceItem> LocalResourcesItems
+        {
+            get
+            {
+                return items;
+            }
+        }
+
+        public static LocalResourceItem SelectedLocalResourceItem = null;
+
+
+        public Resource Instance()
+        {
+            return new Resource();
+        }
+
+
+        public static System.Windows.Data.ObjectDataProvider Provider
+        {
+            get;
+            set;
+        }
+
+        public delegate void CultureChangeHandler(CultureInfo culture);
+        public static CultureChangeHandler OnChangeCulture  = null;
+        
+        public static void ChangeCulture(CultureInfo culture)
+        {
+            foreach(LocalResourceItem item in items)
+            {
+                if (item.Culture == culture)
+                {
+                    SelectedLocalResourceItem = item;
+                    break;
+                }
+            }
+            Resource.Culture = SelectedLocalResourceItem.Culture;
+            
+            
+            if (Provider != null)
+            {
+                Provider.Refresh();
+            }
+
+            
+            if (OnChangeCulture!=null)
+            {
+                CultureChangeHandler localDataChanged = OnChangeCulture;
+                localDataChanged(Resource.Culture);
+            }
+        }
+
+    }
+}

@@ -1,0 +1,15 @@
+/*
+ * Builds a user control whose layout comes from its paired markup.
+ */
+using System.Windows.Controls;
+
+namespace Sycorax.Controls
+{
+    public partial class RoteteBarControl : UserControl
+    {
+        public RoteteBarControl()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Sycorax.DB
+{
+    public delegate void LoadingEventDelegate(LoadingStateArg args);
+}

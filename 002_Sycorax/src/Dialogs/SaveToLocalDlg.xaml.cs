@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using Sycorax.ViewModel;
+using Sycorax.DICOM;
+using Sycorax.DB;
+using System.Windows.Media.Animation;
+using Sycorax.DB.LocalDB;
+
+namespace Sycorax.Dialogs
+{
+    /// <summary>
+    /// SaveToLocalDlg.xaml の相互作用ロジック
+    /// </summary>
+    public partial class SaveToLocalDlg : Window
+    {
+        public SaveToLocalDlg(SaveSeriesViewModel vm)
+        {
+            InitializeComponent();
+            this.DataContext = vm;
+        }
+
+        private void btnEcho_Click(object sender, RoutedEventArgs e)
+        {
+            var vm = this.DataContext as SaveSeriesViewModel;
+            CEchoClient.Try(vm.SelectedServer, App.NetworkModel.AETitle);
+        }
+
+        private void btnSave_Click(object sender, RoutedEventArgs e)
+        {
+            var vm = this.DataContext as SaveSeriesViewModel;
+            var seriesItmes = vm.SelectedSeries;
+            List<SeriesViewModel> series = new List<SeriesViewModel>();
+            foreach (var item in seriesItmes)
+            {
+                series.Add(item.SeriesVm);
+            }
+            SaveSeries ss = new SaveSeries(series);
+            Window d = null;
+            if(series.Count() != 1)
+            {
+                var md = new MultiProgressViewModel(LocalResource.Resource.Series, LocalResource.Resource.File, ss);
+                d = new MultiProgressDlg(md);
+                d.ShowDialog();
+            }
+            else
+            {
+                var md = new ProgressViewModel(LocalResource.Resource.Saving, ss);
+                d = new ProgressDlg(md);
+                d.ShowDialog();
+            }
+            if (ss.HasError)
+            {
+                var e2 = new ErrorDlgViewModel(LocalResource.Resource.MSG_IMAGE_SAVE_ERROR, ss.ErrorStrings);
+                var d2 = new ErrorDialog(e2);
+                d2.ShowDialog();
+            }
+        }
+    }
+}

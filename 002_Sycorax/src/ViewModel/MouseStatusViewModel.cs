@@ -1,0 +1,145 @@
+using System;
+
+namespace Sycorax.ViewModel
+{
+	public class MouseStatusViewModel : ViewModelBase
+	{
+		#region MouseState Enum
+
+		public enum MouseState
+		{
+			None,
+			Paging,
+			Zoom,
+			Pan,
+			Windowing,
+			Measurement
+		}
+
+		public enum MeasurementType
+		{
+			Length,
+			Angle,
+			Circle,
+			Erase,
+			Text,
+			Arrow
+		}
+
+		#endregion
+
+		#region Class Member
+
+		private MouseState leftButtonStatus;
+		public MouseState LeftButtonStatus
+		{
+			get { return leftButtonStatus; }
+			set
+			{
+				if (leftButtonStatus != value)
+				{
+					leftButtonStatus = value;
+					this.RaisePropertyChanged("LeftButtonStatus");
+
+					if (RightButtonStatus == value)
+						RightButtonStatus = MouseState.None;
+				}
+			}
+		}
+
+		private MouseState rightButtonStatus;
+		public MouseState RightButtonStatus
+		{
+			get { return rightButtonStatus; }
+			set
+			{
+				if (rightButtonStatus != value)
+				{
+					rightButtonStatus = value;
+					this.RaisePropertyChanged("RightButtonStatus");
+
+					if (LeftButtonStatus == value)
+						LeftButtonStatus = MouseState.None;							
+				}
+			}
+		}
+
+		private MeasurementType measurementStatus;
+		public MeasurementType MeasurementStatus
+		{
+			get { return measurementStatus; }
+			set
+			{
+				if (measurementStatus != value)
+				{
+					measurementStatus = value;
+					this.RaisePropertyChanged("MeasurementStatus");
+				}
+			}
+		}
+
+		#endregion
+
+		#region Constructor
+
+		public MouseStatusViewModel()
+		{
+
+		}
+
+		#endregion
+
+		#region Public Method
+
+		public void Load()
+		{
+			this.LeftButtonStatus = this.GetMouseStatusValue("MouseLeftButton");
+			this.RightButtonStatus = this.GetMouseStatusValue("MouseRightButton");
+			this.MeasurementStatus = this.GetMeasurementTypeValue();
+		}
+
+		public void Save()
+		{
+			AppSettings.SetStringValue("App",
+														  "MouseLeftButton",
+														  this.LeftButtonStatus.ToString());
+			AppSettings.SetStringValue("App",
+														  "MouseRightButton",
+														  this.RightButtonStatus.ToString());
+			AppSettings.SetStringValue("App",
+													      "Measurement",
+														  this.MeasurementStatus.ToString());
+		}
+
+		#endregion
+		private MeasurementType GetMeasurementTypeValue()
+		{
+			try
+			{
+				string value = AppSettings.GetStringValue("App",
+															  "Measurement",
+															  MeasurementType.Length.ToString());
+				return (MeasurementType)Enum.Parse(typeof(MeasurementType), value, true);
+			}
+			catch (Exception)				
+			{
+				return MeasurementType.Length;
+			}
+		}
+
+		private MouseState GetMouseStatusValue(string key)
+		{
+			try
+			{
+				string value = AppSettings.GetStringValue("App",
+															  key,
+															  MouseState.None.ToString());
+				return (MouseState)Enum.Parse(typeof(MouseState), value, true);
+			}
+			catch (Exception)
+			{
+				return MouseState.None;
+			}					
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Themisto.Imaging.LUT
+{
+    public interface ILUT
+    {
+        int Convert(int value);
+    }
+}

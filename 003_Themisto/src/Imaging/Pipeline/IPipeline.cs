@@ -1,0 +1,7 @@
+namespace Themisto.Imaging.Pipeline
+{
+    public interface IPipeline
+    {
+        byte Convert(int value);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Themisto.Imaging.Pipeline
+{
+    public class NonePipeline : IPipeline
+    {
+        public byte Convert(int value)
+        {
+            return (byte)value;
+        }
+    }
+}
