@@ -126,6 +126,7 @@ namespace LocalResource
         public static string HidePrivateTag { get { return GetText("HidePrivateTag"); } }
         public static string HideZeroLenghtTag { get { return GetText("HideZeroLenghtTag"); } }
         public static string Image { get { return GetText("Image"); } }
+        public static string ImageDirectory { get { return GetText("ImageDirectory"); } }
         public static string Inverse { get { return GetText("Inverse"); } }
         public static string JumpList { get { return GetText("JumpList"); } }
         public static string Language { get { return GetText("Language"); } }
@@ -171,6 +172,7 @@ namespace LocalResource
         public static string Name { get { return GetText("Name"); } }
         public static string NetworkSetting { get { return GetText("NetworkSetting"); } }
         public static string No { get { return GetText("No"); } }
+        public static string Number { get { return GetText("Number"); } }
         public static string OK { get { return GetText("OK"); } }
         public static string Open { get { return GetText("Open"); } }
         public static string OpenDIR { get { return GetText("OpenDIR"); } }
@@ -190,6 +192,7 @@ namespace LocalResource
         public static string PatientName { get { return GetText("PatientName"); } }
         public static string PortNumber { get { return GetText("PortNumber"); } }
         public static string Prefix { get { return GetText("Prefix"); } }
+        public static string ProtocolName { get { return GetText("ProtocolName"); } }
         public static string Question { get { return GetText("Question"); } }
         public static string Remaining { get { return GetText("Remaining"); } }
         public static string Remove { get { return GetText("Remove"); } }
@@ -205,6 +208,7 @@ namespace LocalResource
         public static string Saving { get { return GetText("Saving"); } }
         public static string Search { get { return GetText("Search"); } }
         public static string Searching { get { return GetText("Searching"); } }
+        public static string SearchSeries { get { return GetText("SearchSeries"); } }
         public static string SearchLocalDB { get { return GetText("SearchLocalDB"); } }
         public static string SearchServer { get { return GetText("SearchServer"); } }
         public static string Select { get { return GetText("Select"); } }
@@ -218,6 +222,7 @@ namespace LocalResource
         public static string SeriesDescription { get { return GetText("SeriesDescription"); } }
         public static string SeriesNumber { get { return GetText("SeriesNumber"); } }
         public static string SeriesTabContext { get { return GetText("SeriesTabContext"); } }
+        public static string SOPInstanceUID { get { return GetText("SOPInstanceUID"); } }
         public static string Server { get { return GetText("Server"); } }
         public static string ServerError { get { return GetText("ServerError"); } }
         public static string ServerRunning { get { return GetText("ServerRunning"); } }
@@ -227,6 +232,7 @@ namespace LocalResource
         public static string ShowHeader { get { return GetText("ShowHeader"); } }
         public static string ShowOverlay { get { return GetText("ShowOverlay"); } }
         public static string ShowRuler { get { return GetText("ShowRuler"); } }
+        public static string Size { get { return GetText("Size"); } }
         public static string StartUpMessage { get { return GetText("StartUpMessage"); } }
         public static string StudyDate { get { return GetText("StudyDate"); } }
         public static string StudyDateFrom { get { return GetText("StudyDateFrom"); } }

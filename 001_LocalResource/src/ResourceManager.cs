@@ -91,14 +91,21 @@ namespace LocalResource
         
         public static void ChangeCulture(CultureInfo culture)
         {
+            LocalResourceItem selected = null;
             foreach(LocalResourceItem item in items)
             {
                 if (item.Culture == culture)
                 {
-                    SelectedLocalResourceItem = item;
+                    selected = item;
                     break;
                 }
             }
+            // A culture without resources of its own gets the default language.
+            if (selected == null)
+            {
+                selected = items.Find(item => item.Culture.Name == Default);
+            }
+            SelectedLocalResourceItem = selected;
             Resource.Culture = SelectedLocalResourceItem.Culture;
             
             

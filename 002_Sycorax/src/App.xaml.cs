@@ -20,8 +20,7 @@ using Sycorax.Common;
 using Sycorax.Model;
 using Sycorax.Dialogs;
 using Sycorax.DICOM;
-using Sycorax.Settings;
-using Sycorax.DB.LocalDB;
+using static Sycorax.DB.LocalDB;
 
 using Sycorax.ViewModel;
 
@@ -64,7 +63,7 @@ namespace Sycorax
                 if (_ErrorBitmap == null)
                 {
 
-                    Uri uri = new Uri("pack://application:,,,./Images/image_error.png", UriKind.RelativeOrAbsolute);
+                    Uri uri = new Uri("pack://application:,,,/Images/image_error.png", UriKind.RelativeOrAbsolute);
 
 
                     _ErrorBitmap = new BitmapImage(uri);
@@ -301,7 +300,7 @@ namespace Sycorax
             }
 
 
-            splash.Close(new TimeSpan(1000L));
+            splash.Close(TimeSpan.FromMilliseconds(1000));
             
             Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
 
@@ -419,7 +418,7 @@ namespace Sycorax
                 Logger.ErrorException("App LoadDictionary ", er);
 
                 //辞書ファイルのエラーの場合は、元に戻して読み込み
-                if (er.Error == ErrorCode.FileFormat)
+                if (er.Error == ErrorCode.InvalidFile)
                 {
                     
                     DcmDictionary.Load();
@@ -428,7 +427,7 @@ namespace Sycorax
                     return true;
                 }
 
-                if (er.Error == ErrorCode.FileOpen)
+                if (er.Error == ErrorCode.GeneralException)
                 {
                     Util.ErrorMessage(LocalResource.Resource.MSG_LOAD_DICTIONARY_ERROR);
                     return false;
@@ -454,7 +453,7 @@ namespace Sycorax
 
                     CultureInfo culture = CultureInfo.GetCultureInfo(language);
 
-                    if (culture == null)
+                    if (!ResourceManager.LocalResourcesItems.Any(item => item.Culture.Equals(culture)))
                     {
                         language = LocalResource.ResourceManager.Default;
                     }

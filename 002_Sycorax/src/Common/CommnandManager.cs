@@ -70,7 +70,7 @@ namespace Sycorax.Common {
                   _ErrorDlg.ShowDialog();
                 }
 
-                foreach (var data in mgr) {
+                foreach (Themisto.Data.DcmSeries data in mgr) {
                   App.MainVM.Add(data);
                 }
               }
@@ -113,7 +113,7 @@ namespace Sycorax.Common {
                 Sycorax.Dialogs.ErrorDialog _ErrorDlg = new Sycorax.Dialogs.ErrorDialog(_ErrorVM);
                 _ErrorDlg.ShowDialog();
               }
-              foreach (var data in mgr) {
+              foreach (Themisto.Data.DcmSeries data in mgr) {
                 App.MainVM.Add(data);
               }
             }
@@ -149,7 +149,7 @@ namespace Sycorax.Common {
               _ErrorDlg.ShowDialog();
             }
 
-            foreach (var data in mgr) {
+            foreach (Themisto.Data.DcmSeries data in mgr) {
               App.MainVM.Add(data);
             }
           });

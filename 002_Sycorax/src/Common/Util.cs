@@ -9,7 +9,7 @@ using System.Text;
 
 namespace Sycorax.Common
 {
-	public class Util
+	public static class Util
 	{
 		public static void ErrorMessage(string msg)
 		{
@@ -38,7 +38,7 @@ namespace Sycorax.Common
 
 		//----------------------------------------------------------------------
 		#region string
-		public static string Append(IEnumerable<string> values, string delimiter)
+		public static string Append(this IEnumerable<string> values, string delimiter)
 		{
 			if (delimiter == null) { delimiter = string.Empty; }
 

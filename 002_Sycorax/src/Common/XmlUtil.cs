@@ -25,7 +25,7 @@ namespace Sycorax.Common
 			return true;
 		}
 
-		public static double GetDoubleValue(XmlElement element, string tag, double defValue)
+		public static double GetDoubleValue(this XmlElement element, string tag, double defValue)
 		{
 			if (element == null) { return defValue; }
 
@@ -43,7 +43,7 @@ namespace Sycorax.Common
 			return ret;
 		}
 
-		public static int GetIntValue(XmlElement element, string tag, int defValue)
+		public static int GetIntValue(this XmlElement element, string tag, int defValue)
 		{
 			if (element == null) { return defValue; }
 
@@ -61,7 +61,7 @@ namespace Sycorax.Common
 			return ret;
 		}
 
-		public static string GetStringValue(XmlElement element, string tag, string defValue)
+		public static string GetStringValue(this XmlElement element, string tag, string defValue)
 		{
 			if (element == null) { return defValue; }
 
@@ -79,7 +79,7 @@ namespace Sycorax.Common
 			return ret;
 		}
 
-		public static bool GetBooleanValue(XmlElement element, string tag, bool defValue)
+		public static bool GetBooleanValue(this XmlElement element, string tag, bool defValue)
 		{
 			string str = GetStringValue(element, tag, null);
 			if (string.IsNullOrEmpty(str)) { return defValue; }
@@ -97,7 +97,7 @@ namespace Sycorax.Common
 
 
 
-		public static Point GetPointValue(XmlElement element, string tag, Point defValue)
+		public static Point GetPointValue(this XmlElement element, string tag, Point defValue)
 		{
 			string str = GetStringValue(element, tag, null);
 			if (string.IsNullOrEmpty(str)) { return defValue; }

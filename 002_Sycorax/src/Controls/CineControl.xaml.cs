@@ -1,7 +1,7 @@
 /*
  * A user control with a toggle button and a speed slider, exposing CineMode and CineSpeed as
  * dependency properties so a host can bind to them. The button flips CineMode, and the slider is
- * bound two-way to CineSpeed over a range of 0.1 to 10.
+ * bound two-way to CineSpeed over a range of 0 to 1, the range DcmImageControl's interval expects.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -33,11 +33,11 @@ namespace Sycorax.Controls
         }
 
         /// <summary>
-        /// CineSpeed defaults to 1.0; the slider writes values between 0.1 and 10 back into it
+        /// CineSpeed defaults to 0.5; the slider writes values between 0 and 1 back into it
         /// through its two-way binding.
         /// </summary>
         public static readonly DependencyProperty CineSpeedProperty =
-           DependencyProperty.Register("CineSpeed", typeof(double), typeof(CineControl), new PropertyMetadata(1.0, CineSpeedProperty_PropertyChanged));
+           DependencyProperty.Register("CineSpeed", typeof(double), typeof(CineControl), new PropertyMetadata(0.5, CineSpeedProperty_PropertyChanged));
 
         private static void CineSpeedProperty_PropertyChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {

@@ -111,6 +111,7 @@ namespace Sycorax.Controls
         {
             DcmImageControl ctrl = (DcmImageControl)o;
             ctrl.RefLinePostionX = (Double)e.NewValue;
+            ctrl.UpdateRefLine();
         }
         public double RefLinePostionX
         {
@@ -131,6 +132,7 @@ namespace Sycorax.Controls
         {
             DcmImageControl ctrl = (DcmImageControl)o;
             ctrl.RefLinePostionY = (Double)e.NewValue;
+            ctrl.UpdateRefLine();
         }
         public double RefLinePostionY
         {
@@ -225,7 +227,7 @@ namespace Sycorax.Controls
             if (CineMode)
             {
                 DateTime now = DateTime.Now;
-                if ((now - lastRender).Milliseconds > renderInterval)
+                if ((now - lastRender).TotalMilliseconds > renderInterval)
                 {
                     MoveFrame(1);
                     lastRender = now;
@@ -278,6 +280,17 @@ namespace Sycorax.Controls
                 CrossLineGrabCursor = Util.GetCursor("CROSS_LINE_MOVE");
             }
             renderingHandler = new EventHandler(CompositionTarget_Rendering);
+
+            // A host that keeps this control for another view model (a tab control does) sets it
+            // up again for the new one.
+            DataContextChanged += (s, e) =>
+            {
+                if (IsLoaded && vm != null && e.NewValue is ImageViewModelBase)
+                {
+                    UserControl_Unloaded(this, null);
+                    UserControl_Loaded(this, null);
+                }
+            };
         }
 
 
@@ -393,7 +406,7 @@ namespace Sycorax.Controls
             {
                 if (!IsMouseSetting() && vm.HasAnnotation == true)
                 {
-                    foreach (var a in vm.Annotations)
+                    foreach (IAnnotation a in vm.Annotations)
                     {
                         a.RemoveElement(this.DrawingCanvas);
                     }
@@ -402,7 +415,7 @@ namespace Sycorax.Controls
                     vm.Annotations.RemoveLast();
                 
                     // 再表示
-                    foreach (var a in vm.Annotations)
+                    foreach (IAnnotation a in vm.Annotations)
                     {
                         a.AddElement(this.DrawingCanvas, Viewer.ContentScale, vm.Transformation, true);
                     }
@@ -572,6 +585,23 @@ namespace Sycorax.Controls
             this.Cursor = Cursors.Arrow;
         }
                 
+        /// <summary>
+        /// リファレンスラインを RefLinePostionX/Y の位置に置く
+        /// </summary>
+        private void UpdateRefLine()
+        {
+            double w = this.ReflineCanvas.Width;
+            double h = this.ReflineCanvas.Height;
+            if (double.IsNaN(w) || double.IsNaN(h))
+                return;
+            this.RefLineX.X1 = 0;
+            this.RefLineX.X2 = w;
+            this.RefLineX.Y1 = this.RefLineX.Y2 = RefLinePostionY * h;
+            this.RefLineY.Y1 = 0;
+            this.RefLineY.Y2 = h;
+            this.RefLineY.X1 = this.RefLineY.X2 = RefLinePostionX * w;
+        }
+
         private RefLineType GetHitLineType(MouseEventArgs e)
         {
             if (RefLineVisibility != Visibility.Visible)
@@ -770,6 +800,7 @@ namespace Sycorax.Controls
             DrawingCanvas.Height = this.vm.ImageInfo.DisplayHeight;
             ReflineCanvas.Width = this.vm.ImageInfo.DisplayWidth;
             ReflineCanvas.Height = this.vm.ImageInfo.DisplayHeight;
+            UpdateRefLine();
             
             // setup original size
             if (vm.Scale == -1)
@@ -781,12 +812,14 @@ namespace Sycorax.Controls
                 Viewer.ContentScale = vm.Scale;
                 this.Viewer.ContentOffsetX = vm.Offset.X;
                 this.Viewer.ContentOffsetY = vm.Offset.Y;
+                // the rulers take the scale even when it did not change
+                OnScaleChangeEvent(this.Viewer, EventArgs.Empty);
             }
             
             // setup annotation
             if (vm.HasAnnotation == true)
             {
-                foreach (var a in vm.Annotations)
+                foreach (IAnnotation a in vm.Annotations)
                 {
                     a.AddElement(this.DrawingCanvas, Viewer.ContentScale, vm.Transformation, true);
                 }
@@ -803,7 +836,7 @@ namespace Sycorax.Controls
 
         private void RotateFlip()
         {
-            foreach (var a in vm.Annotations)
+            foreach (IAnnotation a in vm.Annotations)
             {
                 a.Transform = vm.Transformation;
             }
@@ -828,7 +861,7 @@ namespace Sycorax.Controls
                     this.DrawingCanvas.Children.Clear();
                     if (vm.HasAnnotation == true)
                     {
-                        foreach (var a in vm.Annotations)
+                        foreach (IAnnotation a in vm.Annotations)
                         {
                             a.AddElement(this.DrawingCanvas, Viewer.ContentScale, vm.Transformation, vm.ShowAnnotation);
                         }
@@ -838,7 +871,7 @@ namespace Sycorax.Controls
                     this.DrawingCanvas.Children.Clear();
                     if (vm.HasAnnotation == true && vm.ShowAnnotation == true)
                     {
-                        foreach (var a in vm.Annotations)
+                        foreach (IAnnotation a in vm.Annotations)
                         {
                             a.AddElement(this.DrawingCanvas, Viewer.ContentScale, vm.Transformation, true);
                         }
@@ -892,7 +925,7 @@ namespace Sycorax.Controls
             {
                 if (vm.HasAnnotation == true)
                 {
-                    foreach (var a in vm.Annotations)
+                    foreach (IAnnotation a in vm.Annotations)
                     {
                         a.RemoveElement(this.DrawingCanvas);
                     }
@@ -983,6 +1016,11 @@ namespace Sycorax.Controls
         private void ContextMenu_CopyToClipbordClick(object sender, RoutedEventArgs e)
         {
             CopyToClipbord();
+        }
+
+        private void ContextMenu_DeleteAnnotationClick(object sender, RoutedEventArgs e)
+        {
+            vm.RemoveCurrentSliceAnnotations();
         }
         private void CopyToClipbordCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {

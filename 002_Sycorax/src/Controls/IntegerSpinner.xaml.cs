@@ -9,7 +9,7 @@ namespace Sycorax.Controls
     public partial class IntegerSpinner : UserControl
     {
         static int defaultMinimun = 0;
-        static readonly DependencyProperty MinimumValueProperty =
+        public static readonly DependencyProperty MinimumValueProperty =
             DependencyProperty.Register("MinimumValue", typeof(int), typeof(IntegerSpinner)
             , new FrameworkPropertyMetadata(
             defaultMinimun, new PropertyChangedCallback((o, e) =>
@@ -18,7 +18,7 @@ namespace Sycorax.Controls
             })));
 
         static int defaultMaximum = 10;
-        static readonly DependencyProperty MaximumValueProperty =
+        public static readonly DependencyProperty MaximumValueProperty =
         DependencyProperty.Register("MaximumValue", typeof(int), typeof(IntegerSpinner)
         , new FrameworkPropertyMetadata(
         defaultMaximum, new PropertyChangedCallback((o, e) =>
@@ -41,7 +41,7 @@ namespace Sycorax.Controls
         }
 
         static int defaultIntValue = 10;
-        static readonly DependencyProperty IntValueProperty =
+        public static readonly DependencyProperty IntValueProperty =
             DependencyProperty.Register("IntValue", typeof(int), typeof(IntegerSpinner)
             , new FrameworkPropertyMetadata(
             defaultIntValue, new PropertyChangedCallback((o, e) =>
@@ -63,7 +63,8 @@ namespace Sycorax.Controls
         public IntegerSpinner()
         {
             InitializeComponent();
-            this.DataContext = this;
+            // only the inner panel binds to this control, so a host can bind IntValue
+            this.Root.DataContext = this;
         }
         private void Up_Click(object sender, RoutedEventArgs e)
         {

@@ -70,16 +70,16 @@ namespace Sycorax.Controls
                 BitmapSource bmp = null;
                 if (state == DcmServer.ServerState.Stop)
                 {
-                    bmp = new BitmapImage(new Uri("pack://application:,,,../Images/ServerStop.png", UriKind.Absolute));
+                    bmp = new BitmapImage(new Uri("pack://application:,,,/Images/ServerStop.png", UriKind.Absolute));
                     
                 }
                 else if (state == DcmServer.ServerState.Running)
                 {
-                    bmp = new BitmapImage(new Uri("pack://application:,,,../Images/ServerOK.png", UriKind.Absolute));
+                    bmp = new BitmapImage(new Uri("pack://application:,,,/Images/ServerOK.png", UriKind.Absolute));
                 }
                 else 
                 {
-                    bmp = new BitmapImage(new Uri("pack://application:,,,../Images/ServerError.png", UriKind.Absolute));
+                    bmp = new BitmapImage(new Uri("pack://application:,,,/Images/ServerError.png", UriKind.Absolute));
                 }
                 if (bmp != null)
                 {

@@ -50,12 +50,12 @@ namespace Sycorax.Controls
                     if (App.MouseStatus.LeftButtonStatus == MouseStatusViewModel.MouseState.Measurement)
                     {
 
-                        uri = new Uri("pack://application:,,,../Images/MouseLeft.png");
+                        uri = new Uri("pack://application:,,,/Images/MouseLeft.png");
                    
                     }
                     else if (App.MouseStatus.RightButtonStatus == MouseStatusViewModel.MouseState.Measurement)
                     {
-                        uri = new Uri("pack://application:,,,../Images/MouseRight.png");
+                        uri = new Uri("pack://application:,,,/Images/MouseRight.png");
                     }
                     else
                     {
@@ -171,28 +171,28 @@ namespace Sycorax.Controls
             {
                 if (type == MouseStatusViewModel.MeasurementType.Length)
                 {
-                    typeUri = new Uri("pack://application:,,,../Images/Length.png");
+                    typeUri = new Uri("pack://application:,,,/Images/Length.png");
                 }
                 else if (type == MouseStatusViewModel.MeasurementType.Circle)
                 {
-                    typeUri = new Uri("pack://application:,,,../Images/Circle.png");
+                    typeUri = new Uri("pack://application:,,,/Images/Circle.png");
                     
                 }
                 else if (type == MouseStatusViewModel.MeasurementType.Angle)
                 {
-                    typeUri = new Uri("pack://application:,,,../Images/Angle.png");
+                    typeUri = new Uri("pack://application:,,,/Images/Angle.png");
                 }
                 else if (type == MouseStatusViewModel.MeasurementType.Erase)
                 {
-                    typeUri = new Uri("pack://application:,,,../Images/Erase.png");
+                    typeUri = new Uri("pack://application:,,,/Images/Erase.png");
                 }
                 else if (type == MouseStatusViewModel.MeasurementType.Arrow)
                 {
-                    typeUri = new Uri("pack://application:,,,../Images/Arrow.png");
+                    typeUri = new Uri("pack://application:,,,/Images/Arrow.png");
                 }
                 else if (type == MouseStatusViewModel.MeasurementType.Text)
                 {
-                    typeUri = new Uri("pack://application:,,,../Images/Text.png");
+                    typeUri = new Uri("pack://application:,,,/Images/Text.png");
                 }
 
                 MeasurementType = type;

@@ -57,9 +57,9 @@ namespace Sycorax.Controls
                 {
                     Uri path = null;
                     if (App.MouseStatus.LeftButtonStatus == this.Target)
-                    { path = new Uri("pack://application:,,,../Images/MouseLeft.png"); }
+                    { path = new Uri("pack://application:,,,/Images/MouseLeft.png"); }
                     else if (App.MouseStatus.RightButtonStatus == this.Target)
-                    { path = new Uri("pack://application:,,,../Images/MouseRight.png"); }
+                    { path = new Uri("pack://application:,,,/Images/MouseRight.png"); }
                     else
                     { return null; }
                     var im = new BitmapImage(path);
@@ -122,7 +122,7 @@ namespace Sycorax.Controls
             typeof(string),
             typeof(MouseStatusButton),
             new FrameworkPropertyMetadata(
-                "../Images/Viewing.png",
+                "pack://application:,,,/Images/Viewing.png",
                 FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
         public string Image
         {

@@ -57,7 +57,8 @@ namespace Sycorax.Controls
         public WLWWComboBox()
         {
             this.InitializeComponent();
-            this.DataContext = this;
+            // only the inner combo box binds to this control, so a host can bind SelectedSetting
+            this.cmb.DataContext = this;
         }
 
         /// <summary>

@@ -45,7 +45,8 @@ namespace Sycorax.Controls
         public ZoomComboBox()
         {
             InitializeComponent();
-            this.DataContext = this;
+            // only the inner combo box binds to this control, so a host can bind SelectedValue
+            this.cmb.DataContext = this;
             this.cmb.ItemsSource = ZoomItems;
         }
 

@@ -10,7 +10,7 @@ using Sycorax.Model;
 using LocalResource;
 using Themisto.IO;
 using Themisto.Data;
-using LocalDB;
+using static Sycorax.DB.LocalDB;
 
 namespace Sycorax.DB
 {

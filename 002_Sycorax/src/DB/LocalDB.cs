@@ -1366,10 +1366,10 @@ namespace Sycorax.DB
             public Dictionary<DcmFile.PlaneType, Dictionary<uint, LocalDB.AnnotationInfo>> GetAnnotation(int seriesID)
             {
                 var dictionary = new Dictionary<DcmFile.PlaneType, Dictionary<uint, LocalDB.AnnotationInfo>>();
-                dictionary[DcmFile.PlaneType.axial] = new Dictionary<uint, AnnotationInfo>();
-                dictionary[DcmFile.PlaneType.coronal] = new Dictionary<uint, AnnotationInfo>();
-                dictionary[DcmFile.PlaneType.sagittal] = new Dictionary<uint, AnnotationInfo>();
-                dictionary[DcmFile.PlaneType.null_plane] = new Dictionary<uint, AnnotationInfo>();
+                dictionary[DcmFile.PlaneType.Axial] = new Dictionary<uint, AnnotationInfo>();
+                dictionary[DcmFile.PlaneType.Coronal] = new Dictionary<uint, AnnotationInfo>();
+                dictionary[DcmFile.PlaneType.Sagittal] = new Dictionary<uint, AnnotationInfo>();
+                dictionary[DcmFile.PlaneType.None] = new Dictionary<uint, AnnotationInfo>();
 
                 var entries = LocalDB.GetAnnotation(Path, seriesID);
                 foreach (var ent in entries)

@@ -8,7 +8,7 @@ using Sycorax.ViewModel;
 using Sycorax.Threads;
 using Sycorax.Model;
 using Themisto.IO;
-using LocalDB;
+using static Sycorax.DB.LocalDB;
 
 namespace Sycorax.DB
 {
@@ -104,7 +104,9 @@ namespace Sycorax.DB
                             else
                                 Save(conn, seriesVM);
 
-                            transaction.Commit();
+                            // A series whose save was cancelled has no DBSeriesID: roll it back.
+                            if (seriesVM.DBSeriesID != -1)
+                                transaction.Commit();
                         }
                         conn.Close();
                     }
@@ -120,7 +122,8 @@ namespace Sycorax.DB
             }
 
             IsRunning = false;
-            this.Result = RunResult.Success;
+            if (this.Result != RunResult.Canceled)
+                this.Result = RunResult.Success;
         }
 
         /// <summary>
@@ -146,12 +149,12 @@ namespace Sycorax.DB
         {
             //保存する対象を選択
             var file = seriesVM.Series.FirstFrameFile;
-            SeriesInfo series = new SeriesInfo(file.GetStringValue(0x0010, 0x0010),
-                                        file.GetStringValue(0x0010, 0x0020),
-                                        file.GetDateTimeValue(0x0010, 0x0030),
+            SeriesInfo series = new SeriesInfo(file.GetStringValue(0x0010, 0x0010, null),
+                                        file.GetStringValue(0x0010, 0x0020, null),
+                                        file.GetDateTimeValue(0x0010, 0x0030, null),
                                         file.GetStringValue(0x0008, 0x0050, null),
                                         file.GetStringValue(0x0020, 0x0010, null),
-                                        file.GetDateTimeValue(0x0008, 0x0020),
+                                        file.GetDateTimeValue(0x0008, 0x0020, null),
                                         file.GetStringValue(0x0008, 0x1030, null),
                                         file.GetStringValue(0x0020, 0x0011, null),
                                         file.GetStringValue(0x0008, 0x103e, null),
@@ -163,7 +166,6 @@ namespace Sycorax.DB
             if (this.eve != null)
                 this.eve(this.state);
             int seriesID = App.LocalDB.AddNewSeries(conn, series);
-            seriesVM.DBSeriesID = seriesID;
 
             //データセットを保存 (^^;;
             foreach (DcmFile f in dcms)
@@ -174,8 +176,9 @@ namespace Sycorax.DB
                     this.eve(this.state);
 
                 if (this.Result == RunResult.Canceled)
-                    break;
+                    return;
             }
+            seriesVM.DBSeriesID = seriesID;
 
             //アノテーションを保存
             var ary = seriesVM.Annotations.GetAnnotationsList(seriesVM.DBSeriesID);

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 using Sycorax.Model;
-using Sycorax.DB.LocalDB;
+using static Sycorax.DB.LocalDB;
 using Sycorax.Threads;
 
 namespace Sycorax.DB

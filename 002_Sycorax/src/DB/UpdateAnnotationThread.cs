@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LocalDB;
+using static Sycorax.DB.LocalDB;
 using System.Data.SQLite;
 using System.Windows;
 using System.Threading;
@@ -133,7 +133,8 @@ namespace Sycorax.DB
                 }
             }
             IsRunning = false;
-            this.Result = RunResult.Success;
+            if (this.Result != RunResult.Canceled)
+                this.Result = RunResult.Success;
         }
     }
 }

@@ -1,8 +1,9 @@
 using System;
 using System.Threading;
-using Sycorax.Model.NetworkSettingManager;
+using static Sycorax.Model.NetworkSettingManager;
 using Sycorax.Common;
 using Sycorax.Threads;
+using Sycorax.ViewModel;
 
 namespace Sycorax.DICOM
 {

@@ -13,12 +13,9 @@ using Sycorax.Threads;
 using System;
 using Themisto.Network.SCU;
 using Themisto.Network.SCU.Criteria;
-using Themisto.Network.DIMSE;
 using Themisto.IO;
-using Themisto.Model;
 using Themisto.Network.PDU;
 using Themisto.Network.SCP;
-using Themisto.Network.PresentationData;
 using Themisto.Network;
 using System.Threading;
 
@@ -171,8 +168,8 @@ namespace Sycorax.DICOM
                 NetworkLogger.Logger.Info("CSeriesMoveClient Run Start");
                 // Files sent during the move arrive through OnReceiveDataset and are gathered in
                 // rcvList.
-                this.scu.Run();
-                this.Result = this.scu.Status == SCU.State.Success ? RunResult.Success : RunResult.Failed;
+                this.scu.Run(true);
+                this.Result = this.scu.Status == SCU.State.Success ? RunResult.Success : RunResult.Fail;
                 if (this.Result != RunResult.Success)
                 {
                     ErrorString = this.scu.ErrorString;

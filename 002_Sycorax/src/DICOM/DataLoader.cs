@@ -186,7 +186,7 @@ namespace Sycorax.DICOM
                     {
                         var dcmLoader = new DcmSeriesLoader(dataManager);
                         dcmLoader.Load_DICOMDIR(path, true);
-                        if (dcmLoader.Status == DcmSeriesLoader.State.Failed)
+                        if (dcmLoader.Status == DcmSeriesLoader.State.Error)
                             errors.Add(dcmLoader.ErrorString);
                     }
                     else
@@ -208,7 +208,7 @@ namespace Sycorax.DICOM
                 }
             }
             //ソート
-            foreach (var s in dataManager)
+            foreach (DcmSeries s in dataManager)
             {
                 s.Sort();
             }

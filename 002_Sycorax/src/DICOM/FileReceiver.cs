@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Sycorax.DICOM
 {
-    public class FileReceiver : Themisto.IO.IDcmReceiver
+    public class FileReceiver : IDcmReceiver
     {
         public FileReceiver()
         {

@@ -94,7 +94,8 @@ namespace Sycorax.DICOM
 
                 }
             }
-            this.Result = RunResult.Success;
+            if (this.Result != RunResult.Canceled)
+                this.Result = RunResult.Success;
             this.IsRunning = false;
         }
     }

@@ -57,7 +57,7 @@ namespace Sycorax.DICOM
                         DcmSeries series = new DcmSeries(file);
 
                         var i = 0;
-                        foreach (var slice in series)
+                        foreach (DcmSeries.DcmSlice slice in series)
                         {
                             var path = string.Format("{0}\\{1:d4}.{2}", dir, i++, "jpg");
                             ImagingUtil.Save(slice.Image, path);

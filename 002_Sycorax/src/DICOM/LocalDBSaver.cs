@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Sycorax.DICOM
 {
-    public class LocalDBSaver : Themisto.IO.IDcmReceiver
+    public class LocalDBSaver : IDcmReceiver
     {
         public LocalDBSaver()
         {
@@ -44,7 +44,7 @@ namespace Sycorax.DICOM
                     file.GetDateTimeValue(0x0010, 0x0030, null),
                     file.GetStringValue(0x0008, 0x0050, string.Empty),
                     file.GetStringValue(0x0020, 0x0010, string.Empty),
-                    file.GetDateTimeValue(0x0008, 0x0021, null),
+                    file.GetDateTimeValue(0x0008, 0x0020, null),
                     file.GetStringValue(0x0008, 0x1030, string.Empty),
                     file.GetStringValue(0x0020, 0x0011, string.Empty),
                     file.GetStringValue(0x0008, 0x103E, string.Empty),

@@ -66,7 +66,7 @@ namespace Sycorax.DICOM
                 Result = RunResult.Canceled;
                 // Only a client that is still executing is cancelled; Result is marked Canceled in
                 // any case.
-                if (scu != null && scu.Status == SCU.State.executing)
+                if (scu != null && scu.Status == SCU.State.Running)
                 {
                     scu.Cancel();
                 }
@@ -110,7 +110,7 @@ namespace Sycorax.DICOM
 
                     scu.Run(true);
                     // A cancelled series is not recorded as an error.
-                    if (scu.Status != SCU.State.succeed && scu.Status != SCU.State.canceled)
+                    if (scu.Status != SCU.State.Success && scu.Status != SCU.State.Cancel)
                     {
                         errors.Add(scu.ErrorString);
                     }
@@ -128,12 +128,14 @@ namespace Sycorax.DICOM
             }
             catch (DcmException e)
             {
-                // Any exception stops the remaining series; it is only logged and not passed on.
+                // Any exception stops the remaining series; it is logged and recorded as an error.
                 App.Logger.ErrorException("CStoreClient Exec ", e);
+                errors.Add(e.Message);
             }
             catch (System.Exception e)
             {
                 App.Logger.ErrorException("CStoreClient Exec ", e);
+                errors.Add(e.Message);
             }
             finally
             {

@@ -1,5 +1,5 @@
 /*
- * Annotation settings window that only loads its markup and has no logic of its own.
+ * Annotation settings window; its only logic is closing with true on OK.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -14,6 +14,12 @@ namespace Sycorax.Dialogs
         public AnnotationSettingDlg()
         {
             InitializeComponent();
+        }
+
+        private void OKButton_Click(object sender, RoutedEventArgs e)
+        {
+            // The caller applies the edited settings only when the dialog returns true.
+            this.DialogResult = true;
         }
     }
 }

@@ -25,5 +25,10 @@ namespace Sycorax.Dialogs
             this.Top = position.Y;
             Keyboard.Focus(txt);
         }
+
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
     }
 }

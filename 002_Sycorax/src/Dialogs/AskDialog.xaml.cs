@@ -13,5 +13,10 @@ namespace Sycorax.Dialogs
         {
             InitializeComponent();
         }
+
+        private void btnYes_Click(object sender, RoutedEventArgs e)
+        {
+            this.DialogResult = true;
+        }
     }
 }

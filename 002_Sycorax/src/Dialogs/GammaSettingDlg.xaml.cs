@@ -26,6 +26,12 @@ namespace Sycorax.Dialogs
             this.DataContext = vm;
         }
 
+        private void OKButton_Click(object sender, RoutedEventArgs e)
+        {
+            // The gamma is already applied; the caller restores the old one unless this is true.
+            this.DialogResult = true;
+        }
+
         /// <summary>
         ///     Gamma 補正設定用ビューモデル
         /// </summary>

@@ -11,7 +11,7 @@ using Sycorax.Common;
 using Sycorax.ViewModel;
 using Microsoft.Win32;
 using Themisto.Data;
-using Sycorax.Model.NetworkSettingManager;
+using static Sycorax.Model.NetworkSettingManager;
 
 namespace Sycorax.Dialogs
 {
@@ -64,7 +64,21 @@ namespace Sycorax.Dialogs
 
         private void ElementButton_Click(object sender, RoutedEventArgs e)
         {
+            // Picks the element shown as the series tab title; cancelling leaves it unchanged.
+            GeneralSettingViewModel vm = this.DataContext as GeneralSettingViewModel;
+            ElementSelectViewModel elementVm = new ElementSelectViewModel();
+            DcmElementSelectDlg dlg = new DcmElementSelectDlg(elementVm);
+            dlg.Owner = this;
+            if (dlg.ShowDialog() == true)
+            {
+                vm.OtherVm.TitleElement = new System.Tuple<ushort, ushort>(elementVm.SelectedTag.Group, elementVm.SelectedTag.Element);
+            }
+        }
 
+        private void OKButton_Click(object sender, RoutedEventArgs e)
+        {
+            // The caller applies the settings only when the dialog returns true.
+            this.DialogResult = true;
         }
     }
 }

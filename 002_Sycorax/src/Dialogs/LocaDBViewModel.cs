@@ -4,7 +4,9 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using Sycorax.ViewModel;
-using Sycorax.DB.LocalDB;
+using Sycorax.DB;
+using static Sycorax.DB.LocalDB;
+using Sycorax.Common;
 using Sycorax.Model;
 #endregion  /* using */
 
@@ -328,7 +330,7 @@ namespace Sycorax.Dialogs
                 if (value.Series != null)
                 {
                     bool bCheck = ((value.Series.Length > 1 ? false : true));
-                    foreach (var info in value)
+                    foreach (SeriesInfo info in value)
                     {
                         SeriesList.Add(new SeriesRowViewModel(info, bCheck, itemStatusChangeHandle));
                     }
@@ -528,9 +530,9 @@ namespace Sycorax.Dialogs
             public string StudyID { get { return (info.StudyID); } }
 
             /// <summary>
-            /// study instance uid
+            /// study instance uid (the local DB keeps none, so it is empty)
             /// </summary>
-            public string StudyInstanceUID { get { return (info.SeriesDescription); } }
+            public string StudyInstanceUID { get { return (string.Empty); } }
 
             /// <summary>
             /// series description

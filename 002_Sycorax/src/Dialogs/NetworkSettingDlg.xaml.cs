@@ -105,7 +105,7 @@ namespace Sycorax.Dialogs
             var selectedViewModel = vm.SelectedViewModelItem;
             // On true the returned ServerInfo replaces the row's one; assigning Setting announces
             // all four grid columns so the row redraws, and Cancel leaves the row unchanged.
-            PacsSettingViewModel g = new PacsSettingViewModel(vm.AETitle, selectedViewModel.Setting);
+            PacsSettingViewModel g = new PacsSettingViewModel(vm.AETitle, new NetworkSettingManager.ServerInfo(selectedViewModel.Setting));
             PacsSettingDlg pacsDlg = new PacsSettingDlg(g);
             if (pacsDlg.ShowDialog() == true)
             {
@@ -145,6 +145,21 @@ namespace Sycorax.Dialogs
             // Uses the local AE title as the calling title; the Echo button and menu item are
             // enabled through CanEcho, which needs a selection and a non-empty AE title.
             CEchoClient.Try(selectedViewModel.Setting, vm.AETitle);
+        }
+
+        /// <summary>
+        /// 「OK」ボタンクリック：設定を保存してダイアログを閉じる
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            if (!vm.SaveSettingCommand.CanExecute(null))
+            {
+                return;
+            }
+            vm.SaveSettingCommand.Execute();
+            this.DialogResult = true;
         }
         #endregion
 

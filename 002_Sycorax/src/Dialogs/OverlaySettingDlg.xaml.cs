@@ -438,7 +438,7 @@ namespace Sycorax.Dialogs
                 }
                 else
                 {
-                    return parameter;
+                    return int.Parse(parameter as string);
                 }
             }
         }
@@ -457,6 +457,18 @@ namespace Sycorax.Dialogs
         {
             InitializeComponent();
             DataContext = new OverlaySettigViewModel(modality, setting);
+        }
+
+        private void OKButton_Click(object sender, RoutedEventArgs e)
+        {
+            // An edit of the selected position that was not saved yet is kept, as Save would.
+            OverlaySettigViewModel vm = DataContext as OverlaySettigViewModel;
+            if (vm.IsItemModify)
+            {
+                vm.SaveModifyCommand.Execute();
+            }
+            // The caller takes the edited settings only when the dialog returns true.
+            DialogResult = true;
         }
     }
 }

@@ -8,7 +8,7 @@ using Sycorax.ViewModel;
 using Sycorax.DICOM;
 using Sycorax.DB;
 using System.Windows.Media.Animation;
-using Sycorax.DB.LocalDB;
+using static Sycorax.DB.LocalDB;
 
 namespace Sycorax.Dialogs
 {

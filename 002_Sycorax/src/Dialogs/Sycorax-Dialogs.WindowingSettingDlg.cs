@@ -1,5 +1,6 @@
 /*
- * Code-behind for a window that holds a single text box; the constructor only loads its XAML.
+ * Code-behind for the window that edits one preset's name, WL and WW; OK, enabled only while the
+ * three are valid, closes it with true.
  */
 using System.Windows;
 using Sycorax.ViewModel;
@@ -14,6 +15,11 @@ namespace Sycorax.Dialogs
         public WindowingSettingDlg()
         {
             InitializeComponent();
+        }
+
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
         }
     }
 }

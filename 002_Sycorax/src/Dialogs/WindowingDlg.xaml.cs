@@ -1,7 +1,8 @@
 /*
  * Code-behind for a dialog listing display presets from a WindowingSettingVeiwModel data context.
  * Add and Edit open WindowingSettingDlg on a separate item and commit only when it returns true,
- * while Remove asks for confirmation and then keeps a row selected.
+ * while Remove asks for confirmation and then keeps a row selected. OK closes with true, Cancel
+ * with false.
  */
 using System.Linq;
 using System.Windows;
@@ -55,6 +56,11 @@ namespace Sycorax.Dialogs
             {
                 viewModel.SelectedItem.Setting = targetSetting.Setting;
             }
+        }
+
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
         }
 
         private void btnRemove_Click(object sender, RoutedEventArgs e)

@@ -49,5 +49,13 @@ namespace Sycorax.Dialogs
             // while CanEcho is true.
             CEchoClient.Try(vm.Setting, vm.CallingAE);
         }
+
+        /// <summary>
+        /// OK ボタン：入力を確定してダイアログを閉じる
+        /// </summary>
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            this.DialogResult = true;
+        }
     }
 }

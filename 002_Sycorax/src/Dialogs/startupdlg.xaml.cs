@@ -27,5 +27,15 @@ namespace Sycorax.Dialogs
             ShowStartUp = true;
             this.DataContext = this;
         }
+
+        private void btnAccept_Click(object sender, RoutedEventArgs e)
+        {
+            this.DialogResult = true;
+        }
+
+        private void btnDecline_Click(object sender, RoutedEventArgs e)
+        {
+            this.DialogResult = false;
+        }
     }
 }

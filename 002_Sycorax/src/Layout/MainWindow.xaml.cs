@@ -8,8 +8,6 @@ namespace Sycorax.Layout
     using Sycorax.Model;
     using Sycorax.Threads;
     using Sycorax.ViewModel;
-    using Themisto.Dicom;
-    using AppCommands = Sycorax.Common.AppCommands;
     using Delim = Sycorax.Model.NetworkSettingManager;
     using MessageBox = System.Windows.MessageBox;
 

@@ -59,10 +59,9 @@ namespace Sycorax.Model {
                 }
             }
         /// <summary>
-        /// Stays null until FontColor is first assigned; the initial "White" value does not create
-        /// a brush by itself.
+        /// Made from the initial "White" value, and again whenever FontColor is assigned.
         /// </summary>
-        static Brush _FontBrush = null;
+        static Brush _FontBrush = Util.CreateSolidColorBrush( _FontColor );
         /// <summary>
         /// 設定情報 キーはModality
         /// </summary>

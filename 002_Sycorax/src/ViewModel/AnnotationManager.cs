@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Sycorax.DB.LocalDB;
+using static Sycorax.DB.LocalDB;
 
 namespace Sycorax.ViewModel
 {
@@ -104,7 +104,7 @@ namespace Sycorax.ViewModel
         public int  GetAnnotationCount()
         {
             int count = 0;
-            count += this.GetAnnotationCount(Themisto.IO.DcmFile.PlaneType.Unknown);
+            count += this.GetAnnotationCount(Themisto.IO.DcmFile.PlaneType.None);
             count += this.GetAnnotationCount(Themisto.IO.DcmFile.PlaneType.Axial);
             count += this.GetAnnotationCount(Themisto.IO.DcmFile.PlaneType.Coronal);
             count += this.GetAnnotationCount(Themisto.IO.DcmFile.PlaneType.Sagittal);
@@ -184,7 +184,7 @@ namespace Sycorax.ViewModel
 
         private void SetAnnotationDictionary()
         {
-            annotations[Themisto.IO.DcmFile.PlaneType.Unknown] = new Dictionary<uint, AnnotationList>();
+            annotations[Themisto.IO.DcmFile.PlaneType.None] = new Dictionary<uint, AnnotationList>();
             annotations[Themisto.IO.DcmFile.PlaneType.Axial] = new Dictionary<uint, AnnotationList>();
             annotations[Themisto.IO.DcmFile.PlaneType.Coronal] = new Dictionary<uint, AnnotationList>();
             annotations[Themisto.IO.DcmFile.PlaneType.Sagittal] = new Dictionary<uint, AnnotationList>();

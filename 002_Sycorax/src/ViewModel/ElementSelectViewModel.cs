@@ -74,7 +74,7 @@ namespace Sycorax.ViewModel
 			var dict = DcmDictionary.Instance();
 
 			if (SelectedGroupNumber == null) {
-				foreach (var tag in dict) {
+				foreach (DcmDictionary.Tag tag in dict) {
 					TagList.Add(new TagItem(tag));
 				}
 			}

@@ -12,7 +12,6 @@ using Themisto.Imaging.Palette;
 using Sycorax.Common;
 using Sycorax.Dialogs;
 using Sycorax.Model;
-using Sycorax.Tools;
 
 namespace Sycorax.ViewModel
 {
@@ -536,6 +535,11 @@ namespace Sycorax.ViewModel
 			{
 				this.Scale = -1;
 				RaisePropertyChanged(PropTransformation);
+			});
+
+			this.RemoveCurrentSliceAnnotationCommnad = new DelegateCommand(() =>
+			{
+				RemoveCurrentSliceAnnotations();
 			});
 		}
 

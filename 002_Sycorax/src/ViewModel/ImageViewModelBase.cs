@@ -197,7 +197,7 @@ namespace Sycorax.ViewModel
 
                 foreach (var series in App.MainVM.SelectedSeriesList)
                 {
-                    if (series.ViewType == ViewerType.SingleView)
+                    if (series.ViewType == SeriesViewModel.DcmViewType.Image)
                     {
                         if (!series.ImageViewModel.Sync) return false;
                     }

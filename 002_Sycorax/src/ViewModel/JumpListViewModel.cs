@@ -155,9 +155,13 @@ namespace Sycorax.ViewModel
                 set
                 {
                     _IsSelected = value;
-                    // Every assignment, true or false, reports this item to the parent as the
-                    // selected frame, before the item's own notification.
-                    this.parent.SelectedFrameChange(this);
+                    // Selecting reports this item to the parent as the selected frame, and
+                    // deselecting the parent's current item clears it, before the item's own
+                    // notification.
+                    if (value)
+                        this.parent.SelectedFrameChange(this);
+                    else if (this.parent.selectedFrame == this)
+                        this.parent.SelectedFrameChange(null);
 
                     RaisePropertyChanged("IsSelected");
                 }

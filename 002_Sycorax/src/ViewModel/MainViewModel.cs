@@ -166,13 +166,13 @@ namespace Sycorax.ViewModel
             // the final flags of every view rather than a half-updated set.
             foreach (var item in App.MainVM.SelectedSeriesList)
             {
-                if (item.ViewType == ViewType.SingleView)
+                if (item.ViewType == SeriesViewModel.DcmViewType.Image)
                     item.ImageViewModel.Sync = bSync;
             }
 
             foreach (var item in App.MainVM.SelectedSeriesList)
             {
-                if (item.ViewType == ViewType.SingleView)
+                if (item.ViewType == SeriesViewModel.DcmViewType.Image)
                     item.ImageViewModel.RaisePropertyChanged("IsSyncAllView");
             }
         }
@@ -183,7 +183,7 @@ namespace Sycorax.ViewModel
             // views recompute their shown sync state.
             foreach (var item in App.MainVM.SelectedSeriesList)
             {
-                if (item.ViewType == ViewType.SingleView)
+                if (item.ViewType == SeriesViewModel.DcmViewType.Image)
                     item.ImageViewModel.RaisePropertyChanged("IsSyncAllView");
             }
         }

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Sycorax.Common;
 using Sycorax.Controls;
-using Sycorax.ViewModel.AnnotationList;
+using static Sycorax.ViewModel.AnnotationList;
 
 namespace Sycorax.ViewModel
 {

@@ -94,9 +94,12 @@ namespace Sycorax.ViewModel
         public static DcmMouseEvent GetInstance(ImageViewModelBase vm, ButtonType buttonType, MouseStatusViewModel.MouseState state, MouseStatusViewModel.MeasurementType measureType, FrameworkElement content, ContentViewer viewer, Canvas canvas)
         {
             DcmMouseEvent ret = null;
-            if (state == MouseStatusViewModel.MouseState.None)
+            if (state == MouseStatusViewModel.MouseState.None ||
+                state == MouseStatusViewModel.MouseState.AnnotationDelete)
             {
-                ret = new MouseNone(buttonType);
+                // AnnotationDelete does nothing with the mouse itself: a right press opens the
+                // context menu that deletes annotations.
+                ret = new MouseNone(buttonType, state);
             }
             else if (state == MouseStatusViewModel.MouseState.Windowing)
             {
@@ -139,13 +142,16 @@ namespace Sycorax.ViewModel
 
     public class MouseNone : DcmMouseEvent
     {
-        public override MouseStatusViewModel.MouseState Status { get { return MouseStatusViewModel.MouseState.None; } }
+        private MouseStatusViewModel.MouseState status;
+
+        public override MouseStatusViewModel.MouseState Status { get { return status; } }
 
         public override System.Windows.Input.Cursor MouseCursor { get { return null; } }
 
-        public MouseNone(ButtonType type)
+        public MouseNone(ButtonType type, MouseStatusViewModel.MouseState status = MouseStatusViewModel.MouseState.None)
         {
             Type = type;
+            this.status = status;
         }
         public override void Reset()
         {

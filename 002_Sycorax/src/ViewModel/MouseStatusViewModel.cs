@@ -13,7 +13,8 @@ namespace Sycorax.ViewModel
 			Zoom,
 			Pan,
 			Windowing,
-			Measurement
+			Measurement,
+			AnnotationDelete
 		}
 
 		public enum MeasurementType

@@ -7,10 +7,9 @@ using System.Xml;
 using Sycorax.Common;
 using Sycorax.Dialogs;
 using Sycorax.Model;
-using Sycorax.Model.Annotations;
 using Themisto.Imaging;
 using Themisto.Imaging.Palette;
-using Themisto.IO.DcmFile;
+using static Themisto.IO.DcmFile;
 
 namespace Sycorax.ViewModel
 {
@@ -537,7 +536,7 @@ namespace Sycorax.ViewModel
             VmPropertyChangeHandler = new PropertyChangedEventHandler(vm_PropertyChanged);
 
             _ViewModelBaseMap[PlaneType.Axial] = new MprImageViewModel(new DcmMPRImage(PlaneType.Axial, _SeriesVm.Series), SeriesVm);
-            _ViewModelBaseMap[PlaneType.Saggital] = new MprImageViewModel(new DcmMPRImage(PlaneType.Saggital, _SeriesVm.Series), SeriesVm);
+            _ViewModelBaseMap[PlaneType.Sagittal] = new MprImageViewModel(new DcmMPRImage(PlaneType.Sagittal, _SeriesVm.Series), SeriesVm);
             _ViewModelBaseMap[PlaneType.Coronal] = new MprImageViewModel(new DcmMPRImage(PlaneType.Coronal, _SeriesVm.Series), SeriesVm);
 
             _CurrentViewModel = _ViewModelBaseMap[PlaneType.Axial];
@@ -987,7 +986,7 @@ namespace Sycorax.ViewModel
         {
             get
             {
-                return _ViewModelBaseMap[PlaneType.Saggital];
+                return _ViewModelBaseMap[PlaneType.Sagittal];
             }
         }
 

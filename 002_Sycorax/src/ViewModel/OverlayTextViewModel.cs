@@ -1,7 +1,6 @@
 namespace Sycorax.ViewModel
 {
     using System;
-    using Sycorax.Imaging;
     using Themisto.Data;
     using Themisto.Imaging;
     using ImagingUtil = Sycorax.Common.ImagingUtil;

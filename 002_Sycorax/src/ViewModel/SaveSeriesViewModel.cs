@@ -15,7 +15,7 @@ using System.Windows.Media.Imaging;
 using Themisto.Data;
 using Themisto.Network;
 using Sycorax.Common;
-using Sycorax.Model.NetworkSettingManager;
+using static Sycorax.Model.NetworkSettingManager;
 
 namespace Sycorax.ViewModel
 {
@@ -28,7 +28,7 @@ namespace Sycorax.ViewModel
                 // Builds a fresh array from App.NetworkModel on every read, so the list reflects
                 // the network settings at the moment a binding asks.
                 var servers = new List<ServerInfo>();
-                foreach (var item in App.NetworkModel)
+                foreach (ServerInfo item in App.NetworkModel)
                 {
                     servers.Add(item);
                 }

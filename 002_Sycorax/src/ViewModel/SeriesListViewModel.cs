@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Windows;
 
 
-using Themisto.Imaging.Overlays;
 
 
 namespace Sycorax.ViewModel

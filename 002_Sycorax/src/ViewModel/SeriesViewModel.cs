@@ -339,7 +339,7 @@ namespace Sycorax.ViewModel
 
             if (syncImage == null)
             {
-                var uri = new Uri("pack://application:,,,../Images/sync.png");
+                var uri = new Uri("pack://application:,,,/Images/sync.png");
                 syncImage = new BitmapImage(uri);
                 syncImage.Freeze();
             }

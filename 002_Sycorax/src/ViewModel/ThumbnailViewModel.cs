@@ -18,14 +18,11 @@ using Sycorax.Common;
 using Sycorax.DICOM;
 using Sycorax.Dialogs;
 using Sycorax.Model;
-using Sycorax.View;
 using System.Windows.Controls;
-using System.Windows.Interactivity;
 using System.Windows.Media.Imaging;
 
-using Themisto.Data.DcmSeries;
+using static Themisto.Data.DcmSeries;
 using Themisto.Imaging;
-using Themisto.Imaging.DcmImaging;
 using Themisto.Imaging.Palette;
 using Themisto.IO;
 using LocalResource;
@@ -391,7 +388,7 @@ namespace Sycorax.ViewModel
         /// </summary>
         public override void UpdateImageSetting()
         {
-            foreach (var slice in SeriesVm)
+            foreach (SliceViewModel slice in SeriesVm)
             {
                 slice.UpdateImageSetting();
             }

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using Themisto.IO;
 using Themisto.Imaging;
 
-using Sycorax.Plugin;
 
 namespace Sycorax.ViewModel
 {

@@ -22,7 +22,7 @@ namespace Themisto.Common
         public DcmDataFormatException(ErrorCode error, string message, System.Exception inner)
             : base(error, message)
         {
-
+            innnerException = inner;
         }
 
 

@@ -21,7 +21,7 @@ namespace Themisto.Common
         public DcmVRException(ErrorCode error, string message, System.Exception inner)
             : base(error, message)
         {
-
+            innnerException = inner;
         }
 
         public DcmVRException(Themisto.Data.VR src, Themisto.Data.VR dst)

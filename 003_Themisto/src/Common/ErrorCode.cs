@@ -31,6 +31,8 @@ namespace Themisto.Common
         UnsupportedUid = 0x1A,
         NoElementInDictionary = 0x1B,
         ValueNull = 0x1C,
-        LocalServerError = 0x1D
+        LocalServerError = 0x1D,
+        FileFormat = 0x1E,
+        FileOpen = 0x1F
     }
 }

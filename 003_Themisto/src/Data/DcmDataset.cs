@@ -21,7 +21,7 @@ namespace Themisto.Data
         }
     }
 
-    public class DcmDataset : IEnumerable
+    public class DcmDataset : IEnumerable<DataElement>
     {
         #region Properties
         public DcmTransferSyntax TransferSyntax { get; set; }
@@ -110,7 +110,12 @@ namespace Themisto.Data
             tags.Clear();
         }
 
-        public IEnumerator GetEnumerator()
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public IEnumerator<DataElement> GetEnumerator()
         {
             foreach (var group in this.tags)
             {

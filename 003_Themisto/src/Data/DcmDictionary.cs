@@ -8,7 +8,7 @@ using Themisto.Common;
 
 namespace Themisto.Data
 {
-    public partial class DcmDictionary : System.Collections.IEnumerable
+    public partial class DcmDictionary : IEnumerable<DcmDictionary.Tag>
     {
         #region MEMBER_VARIABLE
 
@@ -24,6 +24,21 @@ namespace Themisto.Data
         /// Group for Command
         /// </summary>
         public static readonly byte CmdGroup = 0x00;
+        /// <summary>
+        /// Command elements (group 0000)
+        /// </summary>
+        public static readonly ushort AffectedSOPClassUIDElement = 0x0002;
+        public static readonly ushort CommandFieldElement = 0x0100;
+        public static readonly ushort MessageIDElement = 0x0110;
+        public static readonly ushort MessageIDResElement = 0x0120;
+        public static readonly ushort PriorityElement = 0x0700;
+        public static readonly ushort DataTypeElement = 0x0800;
+        public static readonly ushort StatusElement = 0x0900;
+        public static readonly ushort AffectedSOPInstanceUIDElement = 0x1000;
+        /// <summary>
+        /// Name of the built-in dictionary resource
+        /// </summary>
+        private static readonly string DefaultDictionaryResource = "Themisto.Data.DefaultDictionary.txt";
 
         public static string[] DateFormats = { "yyyyMMdd", "yyyy.MM.dd", "yyyy/MM/dd", "yyyy", "yyyyMM", "yyyy.MM" };
         public static string[] DateTimeFormats = { "yyyyMMddHHmmss.ffffffzzzz", "yyyyMMddHHmmss.ffffff", "yyyyMMddHHmmss.fffff", "yyyyMMddHHmmss.ffff", "yyyyMMddHHmmss.fff", "yyyyMMddHHmmss.ff", "yyyyMMddHHmmss.f", "yyyyMMddHHmmss" };
@@ -171,6 +186,7 @@ namespace Themisto.Data
         #region STATIC_MEMBER_VARIANLE
 
         private static DcmDictionary instance = null;
+        private static readonly object instanceLock = new object();
         #endregion
         #region MEMBER_VARIABLE
 
@@ -188,9 +204,8 @@ namespace Themisto.Data
         /// // For foreach use
         /// </summary>
         /// <returns>enumerator</returns>
-        public System.Collections.IEnumerator GetEnumerator()
+        public IEnumerator<Tag> GetEnumerator()
         {
-            List<Tag> tags = new List<Tag>();
 
             foreach (var group in dictionay)
             {
@@ -199,6 +214,29 @@ namespace Themisto.Data
                     yield return number.Value;
                 }
             }
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        /// <summary>
+        /// Load the built-in dictionary into this instance
+        /// </summary>
+        public void LoadDefault()
+        {
+            var lines = new List<string>();
+            using (var stream = typeof(DcmDictionary).Assembly.GetManifestResourceStream(DefaultDictionaryResource))
+            using (var reader = new StreamReader(stream))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    lines.Add(line);
+                }
+            }
+            AddTags(lines.ToArray());
         }
 
         /// <summary>
@@ -376,7 +414,10 @@ namespace Themisto.Data
         /// <exception cref="Themisto.Common.DcmException">Dictionary file load error.</exception>
         public static void Load()
         {
-            Instance().LoadDefault();
+            lock (instanceLock)
+            {
+                Instance().LoadDefault();
+            }
         }
 
         /// <summary>
@@ -388,11 +429,14 @@ namespace Themisto.Data
         {
             try
             {
-                Instance().LoadDefault();
-
-                if (!string.IsNullOrEmpty(path))
+                lock (instanceLock)
                 {
-                    Instance().LoadFromFile(path);
+                    Instance().LoadDefault();
+
+                    if (!string.IsNullOrEmpty(path))
+                    {
+                        Instance().LoadFromFile(path);
+                    }
                 }
             }
             catch (DcmException e)
@@ -410,11 +454,14 @@ namespace Themisto.Data
         /// </summary>
         public static DcmDictionary Instance()
         {
-            if (instance == null)
+            lock (instanceLock)
             {
-                instance = new DcmDictionary();
+                if (instance == null)
+                {
+                    instance = new DcmDictionary();
+                }
+                return instance;
             }
-            return instance;
         }
 
         /// <summary>
@@ -503,10 +550,10 @@ namespace Themisto.Data
         /// <param name="path">Dictionary face</param>
         internal void LoadFromFile(string path)
         {
+            string line = null;
+            var tmp = new List<string>();
             try
             {
-                string line = null;
-                var tmp = new List<string>();
                 using (var reader = new StreamReader(path))
                 {
                     while ((line = reader.ReadLine()) != null)
@@ -514,11 +561,18 @@ namespace Themisto.Data
                         tmp.Add(line);
                     }
                 }
+            }
+            catch (Exception e)
+            {
+                throw new DcmException(ErrorCode.FileOpen, "Dictionary file open error", e);
+            }
+            try
+            {
                 AddTags(tmp.ToArray());
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                throw new DcmException(ErrorCode.InvalidFile, "Dictionary file load error");
+                throw new DcmException(ErrorCode.FileFormat, "Dictionary file format error", e);
             }
         }
         #endregion

@@ -21,6 +21,7 @@ namespace Themisto.Data
 			Loading,
 			Done,
 			Error,
+			Failed = Error,
 		}
 
 		private DcmDataManager manager;
@@ -90,7 +91,7 @@ namespace Themisto.Data
 				Status = State.Loading;
 				try
 				{
-					Uri baseUri = new Uri(Path.GetDirectoryName(path) + @"\");
+					Uri baseUri = new Uri(Path.GetDirectoryName(path) + Path.DirectorySeparatorChar);
 					List<string> files = new List<string>();
 
 					// Load DCMDIR
@@ -111,7 +112,7 @@ namespace Themisto.Data
 								Data.DataElement file = child[4, 0x1500]; // ReferencedFile
 								if (file != null)
 								{
-									Uri uri = new Uri(baseUri, file.GetString());
+									Uri uri = new Uri(baseUri, file.GetString().Replace('\\', Path.DirectorySeparatorChar));
 									if (baseUri.IsBaseOf(uri))
 									{
 										files.Add(uri.LocalPath);

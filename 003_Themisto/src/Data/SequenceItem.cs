@@ -189,7 +189,7 @@ namespace Themisto.Data
         /// </summary>
         public void Write(StreamWriter sw, DcmTransferSyntax transferSyntax, int depth)
         {
-            if (Elements != null)
+            if (stream == null)
             {
                 foreach (DataElement de in Elements)
                 {

@@ -9,7 +9,7 @@ namespace Themisto.Data
     using System.Collections.Generic;
     using System.Text;
 
-    public class DcmDataManager : IEnumerable
+    public class DcmDataManager : IEnumerable<DcmSeries>
     {
         public List<DcmSeries> seriesList = new List<DcmSeries>();
 
@@ -78,7 +78,12 @@ namespace Themisto.Data
             this.seriesList.Clear();
         }
 
-        public IEnumerator GetEnumerator()
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public IEnumerator<DcmSeries> GetEnumerator()
         {
             foreach (DcmSeries iteratorVariable0 in this.seriesList)
             {
@@ -95,7 +100,7 @@ namespace Themisto.Data
         }
     }
 
-    public class DcmSeries : IEnumerable
+    public class DcmSeries : IEnumerable<DcmSeries.DcmSlice>
     {
         public static ThumbnailPos ThumbnailPosition;
         private DcmFile initialFile;
@@ -179,7 +184,12 @@ namespace Themisto.Data
             return element2.GetDouble();
         }
 
-        public IEnumerator GetEnumerator()
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public IEnumerator<DcmSlice> GetEnumerator()
         {
             foreach (DcmSlice iteratorVariable0 in this.Slices)
             {
@@ -614,6 +624,7 @@ namespace Themisto.Data
 
         static DcmEncoding()
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             EncoderMap[ASCII.Name] = ASCII;
             EncoderMap[LATIN_1_EX.Name] = LATIN_1_EX;
             EncoderMap[LATIN_2_EX.Name] = LATIN_2_EX;

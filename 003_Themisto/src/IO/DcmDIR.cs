@@ -150,7 +150,8 @@ namespace Themisto.IO
 
             foreach (var item in Children)
             {
-                uint offset = item[0x0004, 0x1420].GetUInt();
+                var lower = item[0x0004, 0x1420];
+                uint offset = (lower != null) ? lower.GetUInt() : 0;
                 if (offset == 0)
                 {
                     continue;
@@ -158,7 +159,7 @@ namespace Themisto.IO
 
                 if (!itemsDic.ContainsKey(offset))
                 {
-                    return;
+                    continue;
                 }
                 LoadLowerItem(itemsDic[offset], item.Children, itemsDic);
             }
@@ -170,7 +171,7 @@ namespace Themisto.IO
             items.Add(new DcmDIR.DirItem(src));
 
             var ele = src[0x0004, 0x1400];
-            uint ofs = ele.GetUInt();
+            uint ofs = (ele != null) ? ele.GetUInt() : 0;
 
             if (ofs == 0)
             {
@@ -191,7 +192,8 @@ namespace Themisto.IO
 
             foreach (var item in children)
             {
-                uint offset = item[0x0004, 0x1420].GetUInt();
+                var lower = item[0x0004, 0x1420];
+                uint offset = (lower != null) ? lower.GetUInt() : 0;
                 if (offset == 0)
                 {
                     continue;
@@ -199,7 +201,7 @@ namespace Themisto.IO
 
                 if (!ItemsDic.ContainsKey(offset))
                 {
-                    return;
+                    continue;
                 }
                 LoadLowerItem(ItemsDic[offset], item.Children , ItemsDic);
             }
@@ -239,7 +241,7 @@ namespace Themisto.IO
 	        UNKNOWN = 28
         }
 
-        public class DirItem : System.Collections.IEnumerable
+        public class DirItem : IEnumerable<DirItem>
         {
             SequenceItem Sequence;
 
@@ -283,8 +285,13 @@ namespace Themisto.IO
                 return string.Format("DirItem : {0}", rt);
             }
 
+            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+            {
+                return GetEnumerator();
+            }
+
             // For foreach use
-            public System.Collections.IEnumerator GetEnumerator()
+            public IEnumerator<DirItem> GetEnumerator()
             {
                 foreach (var item in Children)
                 {

@@ -223,6 +223,7 @@ namespace Themisto.IO
                 {
                     return cnt;
                 }
+                input.Position = 0;
                 FileMetaInfo info = new FileMetaInfo(input);
                 DcmTransferSyntax ts = info.TransferSyntax;
 
@@ -377,7 +378,7 @@ namespace Themisto.IO
 
         public void Remove(ushort group, ushort element)
         {
-            DataElement e = HaveValue(group, element);
+            DataElement e = this[group, element];
             Remove(e);
             e = null;
         }
@@ -524,7 +525,7 @@ namespace Themisto.IO
             {
                 foreach (DataElement e in this.Elements)
                 {
-                    if (e.Vr.TextEncoding == DcmEncoding.eType.EncodeAsSpecific)
+                    if (e.Vr.TextEncoding == VR.TextEncode.Encoded)
                     {
                         e.Charcterset = specificSet;
                     }
@@ -613,7 +614,7 @@ namespace Themisto.IO
               }
         }
 
-        public string GetStringValue(ushort group, ushort element, string defValue)
+        public string GetStringValue(ushort group, ushort element, string defValue = null)
         {
             try
             {
@@ -626,7 +627,7 @@ namespace Themisto.IO
             }
         }
 
-        public DateTime? GetDateTimeValue(ushort group, ushort element,DateTime? defValue)
+        public DateTime? GetDateTimeValue(ushort group, ushort element,DateTime? defValue = null)
         {
             try 
             {
@@ -681,7 +682,13 @@ namespace Themisto.IO
             None,
             Axial,
             Coronal,
-            Sagittal
+            Sagittal,
+            Unknown = None,
+            null_plane = None,
+            axial = Axial,
+            coronal = Coronal,
+            sagittal = Sagittal,
+            Saggital = Sagittal,
         };
 
         

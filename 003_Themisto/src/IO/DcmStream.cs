@@ -160,63 +160,63 @@ namespace Themisto.IO
 
         public int ToIntValue()
         {
-            return ToIntValue(ReadByte(bNeedSwap));
+            return ToIntValue(ReadByte(bNeedSwap, 4));
         }
 
         public int[] ToIntValues()
         {
-            return ToIntValues(ReadByte(bNeedSwap));
+            return ToIntValues(ReadByte(bNeedSwap, 4));
         }
 
 
         public uint ToUintValue()
         {
-            return ToUIntValue(ReadByte(bNeedSwap));
+            return ToUIntValue(ReadByte(bNeedSwap, 4));
         }
 
         public uint[] ToUintValues()
         {
-            return ToUIntValues(ReadByte(bNeedSwap));
+            return ToUIntValues(ReadByte(bNeedSwap, 4));
         }
 
         public short ToShortValue()
         {
-            return ToShortValue(ReadByte(bNeedSwap));
+            return ToShortValue(ReadByte(bNeedSwap, 2));
         }
 
         public short[] ToShortValues()
         {
-            return ToShortValues(ReadByte(bNeedSwap));
+            return ToShortValues(ReadByte(bNeedSwap, 2));
         }
 
         public ushort ToUShortValue()
         {
-            return ToUShortValue(ReadByte(bNeedSwap));
+            return ToUShortValue(ReadByte(bNeedSwap, 2));
         }
 
         public ushort[] ToUShortValues()
         {
-            return ToUShortValues(ReadByte(bNeedSwap));
+            return ToUShortValues(ReadByte(bNeedSwap, 2));
         }
 
         public float ToFloatValue()
         {
-            return ToFloatValue(ReadByte(bNeedSwap));
+            return ToFloatValue(ReadByte(bNeedSwap, 4));
         }
 
         public float[] ToFloatValues()
         {
-            return ToFloatValues(ReadByte(bNeedSwap));
+            return ToFloatValues(ReadByte(bNeedSwap, 4));
         }
 
         public double ToDoubleValue()
         {
-            return ToDoubleValue(ReadByte(bNeedSwap));
+            return ToDoubleValue(ReadByte(bNeedSwap, 8));
         }
 
         public double[] ToDoubleValues()
         {
-            return ToDoubleValues(ReadByte(bNeedSwap));
+            return ToDoubleValues(ReadByte(bNeedSwap, 8));
         }
 
         public string ToStringValue()
@@ -379,14 +379,17 @@ namespace Themisto.IO
             return retVal;
         }
 
-        private byte[] ReadByte(bool bSwap)
+        private byte[] ReadByte(bool bSwap, int unit)
         {
             byte[] retVal = new byte[Bytes.Length];
             Bytes.CopyTo(retVal, 0);
 
             if (bSwap == true)
             {
-                Array.Reverse(retVal);
+                for (int i = 0; i + unit <= retVal.Length; i += unit)
+                {
+                    Array.Reverse(retVal, i, unit);
+                }
             }
             return retVal;
         }

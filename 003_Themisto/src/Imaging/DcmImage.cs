@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using Themisto.IO;
-using Themisto.Codecs;
 using Themisto.Common;
 using Themisto.Data;
 using Themisto.Imaging.LUT;
@@ -75,7 +74,7 @@ namespace Themisto.Imaging
 
         public bool EnableApplyPalette
         {
-            get { return ImageInfo.SamplesPerPixel == 1; }
+            get { return ImageInfo.IsGrayscale; }
         }
 
         /// <summary>
@@ -240,7 +239,7 @@ namespace Themisto.Imaging
                 {
                     for (int i = 0; i < length; i += 3)
                     {
-                        if (ImageInfo.Overlays.IsOverlayPixel(this.FrameNo, i))
+                        if (ImageInfo.Overlays.IsOverlayPixel(this.FrameNo, i / 3))
                         {
                             dstBuffer[i] = 255;
                             dstBuffer[i + 1] = 0;

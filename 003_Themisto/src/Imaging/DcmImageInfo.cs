@@ -318,7 +318,8 @@ namespace Themisto.Imaging
             {
                 return (TransferSyntax.Uid != DcmUID.ImplicitVRLittleEndian.UID &&
                         TransferSyntax.Uid != DcmUID.ExplicitVRBigEndian.UID &&
-                        TransferSyntax.Uid != DcmUID.ExplicitVRLittleEndian.UID);
+                        TransferSyntax.Uid != DcmUID.ExplicitVRLittleEndian.UID &&
+                        TransferSyntax.Uid != DcmUID.DeflatedExplicitVRLittleEndian.UID);
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Themisto.Data;
-using Themisto.Imaging.Feature;
 using Themisto.Imaging.Pipeline;
 using Themisto.IO;
 
@@ -34,7 +33,7 @@ namespace Themisto.Imaging
         {
             get
             {
-                return (this.Width * ImageInfo.SamplesPerPixel + 3) / 4 * 4;
+                return (this.Width * ImageInfo.DecodedSamplesPerPixel + 3) / 4 * 4;
             }
         }
 
@@ -63,7 +62,7 @@ namespace Themisto.Imaging
                     this.PixelSpacing = PixelSpacingW;
                     this.Width = PixelWidth;
                     this.Height = (int)(_Series.SliceSpacing / _Series.PixelSpacingW * (_Series.ImageCount - 1));
-                    this.SliceCount = series.Width;
+                    this.SliceCount = series.Height;
                 }
                 else if (this.PlaneType == DcmFile.PlaneType.Sagittal)//要做重建的方向为矢状面
                 {
@@ -82,7 +81,7 @@ namespace Themisto.Imaging
                     this.Width = PixelWidth;
                     double h = _Series.SliceSpacing / _Series.PixelSpacingH * (_Series.ImageCount - 1);
                     this.Height = (int)h;
-                    this.SliceCount = series.Height;
+                    this.SliceCount = series.Width;
                 }
                 else if (this.PlaneType == DcmFile.PlaneType.Axial)//要做重建的方向为横断面
                 {
@@ -198,8 +197,9 @@ namespace Themisto.Imaging
             IPipeline pipeline = PipelineFctory.GetInstance(this.mprImageInfo, display);
             byte[] bytes = buffer.GetPixels(pipeline);
             bytes = DcmImage.GetPaddingPixels(bytes, this.mprImageInfo);
-            DcmBitmap maprBitmap = new DcmBitmap(bytes, ImageInfo.SamplesPerPixel, Width, Height, PixelWidth, PixelHeight);
-            plane = new DcmMprPlane(PlaneType, maprBitmap, PixelSpacing * pos, pos);
+            DcmBitmap maprBitmap = new DcmBitmap(bytes, ImageInfo.DecodedSamplesPerPixel, Width, Height, PixelWidth, PixelHeight);
+            double location = PlaneType == Series.Plane ? Series.SliceSpacing * pos : PixelSpacing * pos;
+            plane = new DcmMprPlane(PlaneType, maprBitmap, location, pos);
             return plane;
         }
 

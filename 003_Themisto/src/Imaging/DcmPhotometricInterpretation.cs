@@ -141,7 +141,7 @@ namespace Themisto.Imaging
 
             if (!interpretations.ContainsKey(value))
             {
-                throw new DcmImageException(ErrorCode.UnsupportedTransferSyntax, string.Format("Unsupported PhotometricInterpretation:{0}", value));
+                throw new DcmImageException(ErrorCode.UnsupportedImageFormat, string.Format("Unsupported PhotometricInterpretation:{0}", value));
             }
 
             return interpretations[value];

@@ -31,10 +31,10 @@ namespace Themisto.Network
         public DcmAssociateResult(AAssociateRQ req, AAssociateAC res)
         {
             this.AcceptedPresentationContext = new List<DcmAcceptedPresentationContext>();
-            foreach (var item in res.AcceptedPresentationContexts)
+            foreach (KeyValuePair<byte, IPresentationContext> item in res.AcceptedPresentationContexts)
             {
                 var pci = item.Value as DcmAcceptedPresentationContext;
-                if (pci.Reason == DcmAcceptedPresentationContext.ReasonType.Acceptance)
+                if (pci.Reason == DcmAcceptedPresentationContext.eReason.Acceptance)
                     this.AcceptedPresentationContext.Add(pci);
             }
 

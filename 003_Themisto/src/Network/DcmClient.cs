@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using Themisto.Common;
-using Themisto.Logger;
 using Themisto.Data;
 using Themisto.IO;
 using Themisto.Network.PDU;
@@ -48,7 +47,6 @@ namespace Themisto.Network
         private IDcmSocket socket;
         private System.Threading.Tasks.Task rcvTask;
         private AAssociateRQ Request;
-        private bool bCancel = false;
 
         #endregion
 
@@ -71,7 +69,6 @@ namespace Themisto.Network
         {
             try
             {
-                bCancel = false;
                 NetworkLogger.Logger.Info("Association Start => host:{0}, port:{1}", socket.Host, socket.Port);
 
                 #region Send A-Associate-RQ
@@ -116,7 +113,7 @@ namespace Themisto.Network
 
                 #region Start recieve task
 
-                if (Result.Status == AssociateResult.eResult.Accept)
+                if (Result.Status == DcmAssociateResult.eState.Success)
                 {
 
                     rcvTask = System.Threading.Tasks.Task.Factory.StartNew(() =>
@@ -133,14 +130,17 @@ namespace Themisto.Network
                                
                                 OnReceivePDU(pdu);
                             }
-
-                            Status = DcmStatus.STA_IDLE;
                         }
                         catch (DcmException ex)
                         {
                             NetworkLogger.Logger.Error(ex);
-                            this.Close();
+                            socket.Close();
                         }
+
+                        // the connection ended without A-RELEASE or A-ABORT : A-P-ABORT
+                        if (Status == DcmStatus.STA_ASS_ESTABLISHED && AbortHandle != null)
+                            AbortHandle(AAbort.eSource.Service_Provider, AAbort.eReason.Reason_Not_Specified);
+                        Status = DcmStatus.STA_IDLE;
                     });
                 }
 
@@ -173,6 +173,7 @@ namespace Themisto.Network
         {
             lock (this)
             {
+                bool established = Status == DcmStatus.STA_ASS_ESTABLISHED;
                 Status = DcmStatus.STA_ASS_TERMINATING;
 
                 if (socket == null || !socket.Connected)
@@ -189,21 +190,19 @@ namespace Themisto.Network
                 try
                 {
                     #region Send A-Release-RQ
-                    if (this.Status == DcmStatus.STA_ASS_TERMINATING)
+                    if (established)
                     {
-                        if (!bCancel)
-                        {
-                            IPDU pdu = new AReleaseRQ();
-                            pdu.WriteLog(PduType.Client);
-                            SendPDU(pdu);
-                            this.Status = DcmStatus.STA_AWAITING_RCV_REL_RP;
-                        }
+                        IPDU pdu = new AReleaseRQ();
+                        pdu.WriteLog(PduType.Client);
+                        SendPDU(pdu);
+                        this.Status = DcmStatus.STA_AWAITING_RCV_REL_RP;
 
                         if (this.rcvTask != null && System.Threading.Tasks.Task.CurrentId != this.rcvTask.Id)
                         {
                             this.rcvTask.Wait();                            
                         }
                     }
+                    socket.Close();
 
                     this.DimeseRcvHandle = null;
                     this.Status = DcmStatus.STA_IDLE;
@@ -225,17 +224,13 @@ namespace Themisto.Network
         public bool Cancel(ushort msgID, uint pduLen, byte precID)
         {
             NetworkLogger.Logger.Info("Process Canceled");
-            this.bCancel = true;
-            DcmCommand command = DcmCommand.CreateReqCommnad(DcmTransferSyntax.Default, msgID, DcmCommand.eCommandField.C_CANCEL,
-                                                                        DcmUID.VerificationSOPClass, DcmCommand.ePriority.HIGH, false);
+            DcmCommand command = new DcmCommand(DcmTransferSyntax.Default);
+            command.CommandField = DcmCommand.eCommandField.CCancelRq;
+            command.ResMessageID = msgID;
+            command.DatasetType = DcmCommand.DCM_NULL;
             command.WriteLog("DcmClient Cancel");
             var ret = this.Send(new DcmDimse(DcmTransferSyntax.Default, pduLen, precID, command.Bytes, null));
 
-            if (socket != null && socket.Connected)
-            {
-                socket.Close();
-                this.Status = DcmStatus.STA_IDLE;
-            }
             return ret;
         }
 
@@ -259,7 +254,7 @@ namespace Themisto.Network
                 return false;
             }
 
-            foreach (var frag in dimse)
+            foreach (PdvFragment frag in dimse)
             {
                 PdvItem pdvItem = new PdvItem(dimse.TransferSyntax, dimse.PrecID, frag);
                 PDataTF pdu = new PDataTF(pdvItem);
@@ -292,6 +287,8 @@ namespace Themisto.Network
             if (pdu.ID == AAbort.TypeID)
             {
                 AAbort abort = pdu as AAbort;
+                this.Status = DcmStatus.STA_ASS_TERMINATING;
+                socket.Close();
                 if (AbortHandle != null)
                     AbortHandle(abort.Source, abort.Reason);
 
@@ -352,13 +349,18 @@ namespace Themisto.Network
                 }
 
                 //get pdu type
-                byte pduType = (byte)input.ReadByte();
+                int first = input.ReadByte();
+                if (first < 0)
+                {
+                    return null;
+                }
+                byte pduType = (byte)first;
 
                 if (!PduItem.IsPduItem(pduType))
                 {
                     throw new DcmAssociationException(ErrorCode.UnrecognizedPduType,
-                                                      AAbort.eSource.ServerUser,
-                                                      AAbort.eReason.Reason_Not_Specified_1,
+                                                      AAbort.eSource.Service_Provider,
+                                                      AAbort.eReason.Unrecognized_PDU,
                                                       null);
                 }
 
@@ -371,8 +373,8 @@ namespace Themisto.Network
                 if (length < 0)
                 {
                     throw new DcmAssociationException(ErrorCode.ReasonNotSpecified,
-                                                      AAbort.eSource.ServerUser,
-                                                      AAbort.eReason.Invalid_pdu_parameter_value,
+                                                      AAbort.eSource.Service_Provider,
+                                                      AAbort.eReason.Invalid_PDU_Parameter_Value,
                                                       null);
                 }
 

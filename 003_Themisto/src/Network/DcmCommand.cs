@@ -4,7 +4,7 @@ using System.Text;
 using NLog;
 using Themisto.Common;
 using Themisto.Data;
-using Themisto.Data.VR;
+using static Themisto.Data.VR;
 
 namespace Themisto.Network
 {
@@ -229,7 +229,7 @@ namespace Themisto.Network
                 using (MemoryStream stream = new MemoryStream())
                 {
                     var transferSyntax = DcmTransferSyntax.GetDefaultTransferSyntax();
-                    foreach (var cmd in Elements)
+                    foreach (DataElement cmd in Elements)
                     {
                         cmd.Write(stream, transferSyntax);
                     }

@@ -36,7 +36,8 @@ namespace Themisto.Network
 
         public System.Collections.IEnumerator GetEnumerator()
         {
-            int max = (int)maxPayload - 8;
+            // a maximum length of 0 means unlimited
+            int max = maxPayload == 0 ? int.MaxValue : (int)maxPayload - 8;
             int nSnd = 0;
 
             nSnd = 0;

@@ -7,7 +7,6 @@ using Themisto.Data;
 using Themisto;
 using System.Windows;
 using Themisto.Network.SCU.Criteria;
-using Themisto.File;
 using System.Collections;
 using Themisto.Network.SCP;
 using Sycorax;
@@ -16,7 +15,6 @@ using Sycorax.Threads;
 using Sycorax.Common;
 using Sycorax.DICOM;
 using Sycorax.Model;
-using Sycorax.Model.Pacs;
 
 namespace Sycorax.ViewModel.Pacs
 {

@@ -13,7 +13,7 @@ namespace Themisto.Data.VRValues
         }
 
 
-        private const string PATTERN = "^[0-9]{3}[D|W|M|Y]$";
+        private const string PATTERN = "^[0-9]{3}[DWMY]$";
         private UInt16 _value;
         public byte[] Bytes
         {
@@ -55,6 +55,8 @@ namespace Themisto.Data.VRValues
         {
             if (!CheckValueFormat(value))
                 throw new DcmException(Common.ErrorCode.InvalidData, "Invalid AS formt");
+            Value = UInt16.Parse(value.Substring(0, 3));
+            Type = GetAgeType(value[3]);
         }
         public ASValue(AgeType type, UInt16 value)
         {
@@ -65,6 +67,16 @@ namespace Themisto.Data.VRValues
         private static bool CheckAgeValue(UInt16 value)
         {
             return (value >= 0 && value < 1000);
+        }
+        private static AgeType GetAgeType(char type)
+        {
+            if (type == 'D')
+                return AgeType.Days;
+            else if (type == 'W')
+                return AgeType.Weeks;
+            else if (type == 'M')
+                return AgeType.Months;
+            return AgeType.Years;
         }
         private static string GetAgeTypeString(AgeType type)
         {

@@ -21,7 +21,8 @@ namespace Themisto.Imaging.Codec
                  || uid == DcmUID.JPEGLosslessProcess14SV1.UID
                  || uid == DcmUID.JPEGLSLosslessImageCompression.UID
                  || uid == DcmUID.JPEGLSLossyNearLosslessImageCompression.UID
-                 || uid == DcmUID.JPEGExtendedProcess2_4.UID)
+                 || uid == DcmUID.JPEGExtendedProcess2_4.UID
+                 || uid == DcmUID.JPEGExtendedProcess3_5.UID)
             {
                 return true;
             }

@@ -16,7 +16,7 @@ namespace Themisto.Imaging.Palette
             {
                 get
                 {
-                    return (byte)palette[value + first];
+                    return (byte)palette[System.Math.Max(0, System.Math.Min(value - first, palette.Length - 1))];
                 }
             }
 

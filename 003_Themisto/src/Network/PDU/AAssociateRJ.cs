@@ -75,7 +75,7 @@ namespace Themisto.Network.PDU
 				stream.Add(TypeID);
 				Common.SetReservedByte(stream, 1);
 				stream.Add((uint)4);
-				Common.SetReservedByte(stream, 4);
+				Common.SetReservedByte(stream, 1);
 
 				stream.Add((byte)Result);
 				stream.Add((byte)Source);

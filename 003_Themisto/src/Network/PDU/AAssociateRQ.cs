@@ -165,8 +165,8 @@ namespace Themisto.Network.PDU
                 if (DcmClient.Version != ((uint)protocolVersion))
                 {
                     throw new DcmAssociationException(ErrorCode.ProtocolVersionError,
-                                                      AAssociateRJ.eResult.Rejected_Permanent,
-                                                      AAssociateRJ.eSource.DcmParseError,
+                                                      AAssociateRJ.eResult.Permanent,
+                                                      AAssociateRJ.eSource.Service_Provider_ACSE,
                                                       AAssociateRJ.eReason.Protocol_Version_Not_Supported,
                                                       null);
                 }
@@ -191,8 +191,8 @@ namespace Themisto.Network.PDU
                         if (uid != DcmUID.ApplicationContext.UID)
                         {
                             throw new DcmAssociationException(ErrorCode.ApplicationContextNameNotSupported,
-                                                              AAssociateRJ.eResult.Rejected_Permanent,
-                                                              AAssociateRJ.eSource.DcmParseError,
+                                                              AAssociateRJ.eResult.Permanent,
+                                                              AAssociateRJ.eSource.Service_User,
                                                               AAssociateRJ.eReason.Application_Context_Name_Not_Supported,
                                                               null);
                         }
@@ -229,8 +229,8 @@ namespace Themisto.Network.PDU
                         else
                         {
                             throw new DcmAssociationException(ErrorCode.NoReasonGiven,
-                                                              AAssociateRJ.eResult.Rejected_Permanent,
-                                                              AAssociateRJ.eSource.DcmParseError,
+                                                              AAssociateRJ.eResult.Permanent,
+                                                              AAssociateRJ.eSource.Service_User,
                                                               AAssociateRJ.eReason.No_Reason_Given,
                                                               null);
                         }
@@ -252,8 +252,8 @@ namespace Themisto.Network.PDU
             {
                 NetworkLogger.Logger.Error(ex);
                 throw new DcmAssociationException(ErrorCode.ReasonNotSpecified,
-                                                  AAbort.eSource.ServerUser,
-                                                  AAbort.eReason.Invalid_pdu_parameter_value,
+                                                  AAbort.eSource.Service_Provider,
+                                                  AAbort.eReason.Invalid_PDU_Parameter_Value,
                                                   null);
             }
             #endregion

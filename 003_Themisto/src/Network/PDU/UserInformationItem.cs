@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Themisto.Common;
@@ -15,6 +16,7 @@ namespace Themisto.Network.PDU
         public static readonly byte MAXIMUM_PDU_ID = 0x51;
 
         public static readonly byte NEGOTIATEASYNC_ID = 0x53;
+        public static readonly byte ROLE_SELECTION_ID = 0x54;
         public static uint MAXIMUM_PDU = (32 << 10);
         #region Properties
         public uint MaximumPduLength { get; set; }
@@ -47,6 +49,11 @@ namespace Themisto.Network.PDU
         public string ImplementationClassUID { get; set; }
         public string ImplementationClassName { get; set; }
 
+        /// <summary>
+        /// SOP classes for which the requestor proposes the SCP role (SCP/SCU Role Selection, C-GET)
+        /// </summary>
+        public List<string> ScpRoleSOPClasses { get; private set; } = new List<string>();
+
 
         public byte[] Bytes
         {
@@ -62,6 +69,16 @@ namespace Themisto.Network.PDU
                     sub.Add(this.AsyncOpsInvoked);
                     sub.Add(this.AsyncOpsPerformed);
                     ms.Add(PduFragmentItem.GetItemBytes(sub.Endian, NEGOTIATEASYNC_ID, sub.Bytes));
+                }
+                foreach (string uid in ScpRoleSOPClasses)
+                {
+                    DcmStream sub = Common.GetStream();
+                    byte[] value = Encoding.ASCII.GetBytes(uid);
+                    sub.Add((ushort)value.Length);
+                    sub.Add(value);
+                    sub.Add((byte)0x00); // SCU role : no
+                    sub.Add((byte)0x01); // SCP role : yes
+                    ms.Add(PduFragmentItem.GetItemBytes(sub.Endian, ROLE_SELECTION_ID, sub.Bytes));
                 }
                 return ms.Bytes;
             }

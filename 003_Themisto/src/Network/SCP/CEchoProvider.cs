@@ -12,13 +12,13 @@ namespace Themisto.Network.SCP
                 DcmDimse dimse = CreateDimse(Command, ScuMaxPduLen, precID);
                 Send(dimse);
             }
-            catch (Common.DcmException er)
+            catch (Themisto.Common.DcmException er)
             {
                 throw er;
             }
             catch (System.Exception er)
             {
-                throw new Common.DcmException(Common.ErrorCode.GeneralException, er);
+                throw new Themisto.Common.DcmException(Themisto.Common.ErrorCode.GeneralException, er);
             }
         }
 

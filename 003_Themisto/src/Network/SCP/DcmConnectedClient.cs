@@ -4,9 +4,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 
-using CommonExtensions;
 using Themisto.Network.PDU;
-using Themisto.Network.DIMSE;
 
 using Themisto.Common;
 using Themisto.IO;
@@ -65,7 +63,7 @@ namespace Themisto.Network.SCP
             {
                 try
                 {
-                    SendPDU(new AAbort(AAbort.eSource.ServiceProvider, AAbort.eReason.NotSpecified));
+                    SendPDU(new AAbort(AAbort.eSource.Service_Provider, AAbort.eReason.Reason_Not_Specified));
                     tcp.Close();
                 }
                 catch (Exception)
@@ -74,7 +72,16 @@ namespace Themisto.Network.SCP
             }
 
             if (task != null)
-                task.Wait();
+            {
+                try
+                {
+                    task.Wait();
+                }
+                catch (AggregateException)
+                {
+                    // the task ended with an error already logged
+                }
+            }
         }
 
         #endregion Public Methods
@@ -174,8 +181,14 @@ namespace Themisto.Network.SCP
                 catch (SocketException se)
                 {
                     //NOTE; 切断処理が来たときは無視する。
-                    if (se.ErrorCode != 10004)
+                    if (se.SocketErrorCode != SocketError.Interrupted)
                         NetworkLogger.Logger.Error(se);
+                }
+                finally
+                {
+                    // the association has ended, whatever the way
+                    tcp.Close();
+                    this.Status = DcmStatus.STA_IDLE;
                 }
             });
         }
@@ -239,13 +252,13 @@ namespace Themisto.Network.SCP
                 byte pdu_type = (byte)first;
 
                 if (!PduItem.IsPduItem(pdu_type))
-                    throw new DcmAssociationException(ErrorCode.UnrecognizedPduType, AAbort.eSource.ServiceProvider, AAbort.eReason.PDUUnrecognized, null);
+                    throw new DcmAssociationException(ErrorCode.UnrecognizedPduType, AAbort.eSource.Service_Provider, AAbort.eReason.Unrecognized_PDU, null);
 
                 //2byte目は予備、次の4バイトからPDU長がかかれている。
                 Common.SkipBytes(stream, 1);
                 int buffer_length = DcmStream.GetInteger(stream, PduItem.PDU_ENDIAN, PduItem.BUFFER_LENGTH_SIZE);
                 if (buffer_length < 0)
-                    throw new DcmAssociationException(ErrorCode.ReasonNotSpecified, AAbort.eSource.ServiceProvider, AAbort.eReason.NotSpecified, null);
+                    throw new DcmAssociationException(ErrorCode.ReasonNotSpecified, AAbort.eSource.Service_Provider, AAbort.eReason.Reason_Not_Specified, null);
 
                 byte[] bytes;
 
@@ -292,7 +305,7 @@ namespace Themisto.Network.SCP
 
                 //pdu_typeが不明のとき
                 if (res == null)
-                    throw new DcmAssociationException(ErrorCode.UnrecognizedPduType, AAbort.eSource.ServiceProvider, AAbort.eReason.PDUUnrecognized, null);
+                    throw new DcmAssociationException(ErrorCode.UnrecognizedPduType, AAbort.eSource.Service_Provider, AAbort.eReason.Unrecognized_PDU, null);
 
                 return res;
             }
@@ -308,7 +321,7 @@ namespace Themisto.Network.SCP
             catch (Exception ex)
             {
                 NetworkLogger.Logger.Error(ex);
-                throw new DcmAssociationException(ErrorCode.ReasonNotSpecified, AAbort.eSource.ServiceProvider, AAbort.eReason.NotSpecified, null);
+                throw new DcmAssociationException(ErrorCode.ReasonNotSpecified, AAbort.eSource.Service_Provider, AAbort.eReason.Reason_Not_Specified, null);
             }
         }
     }

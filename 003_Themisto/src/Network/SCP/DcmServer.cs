@@ -14,7 +14,7 @@ namespace Themisto.Network.SCP
         public enum ServerState
         {
             Stop = 0x00,
-            Listening,
+            Running,
             ErrorHappend,
         }
 
@@ -26,13 +26,13 @@ namespace Themisto.Network.SCP
         public ServerStatusChangeHandler ServerStatusChangeHandle;
 
         private Dictionary<int, DcmConnectedClient> _ScpList = new Dictionary<int, DcmConnectedClient>();
-        private ISCPEventReceiver _IEventReceiver;
+        private SCP.ISCPEventReceiver _IEventReceiver;
         private TcpListener _Listener;
         private Task _ListenTask;
         private Task _ClientCheckTask;
         private int _ClientCheckinterval = 5000;
 
-        public DcmServer(ISCPEventReceiver eventReceiver)
+        public DcmServer(SCP.ISCPEventReceiver eventReceiver)
         {
             Status = ServerState.Stop;
             _IEventReceiver = eventReceiver;
@@ -53,7 +53,8 @@ namespace Themisto.Network.SCP
                         while (true)
                         {
                             var client = DcmConnectedClient.GetInstance(_Listener.AcceptTcpClient(), _IEventReceiver);
-                            _ScpList[client.ThreadID] = client;
+                            lock (_ScpList)
+                                _ScpList[client.ThreadID] = client;
                         }
                     }
                     catch (DcmException e)
@@ -63,7 +64,7 @@ namespace Themisto.Network.SCP
                     }
                     catch (SocketException se)
                     {
-                        if (se.ErrorCode != 10004)
+                        if (se.SocketErrorCode != SocketError.Interrupted)
                         {
                             this.SetStatus(ServerState.ErrorHappend);
                             NetworkLogger.Logger.Error(se);
@@ -76,21 +77,16 @@ namespace Themisto.Network.SCP
                         while (_Listener != null || _ScpList.Count != 0)
                         {
                             Thread.Sleep(_ClientCheckinterval);
-                            lock (this)
+                            lock (_ScpList)
                             {
-                                if (_ScpList.Count != 0)
+                                foreach (var key in _ScpList.Where(o => o.Value.Status == DcmStatus.STA_IDLE).Select(o => o.Key).ToList())
                                 {
-                                    var last = _ScpList.Last();
-                                    var client = last.Value;
-                                    if (client.Status == DcmStatus.STA_IDLE)
-                                    {
-                                        _ScpList.Remove(last.Key);
-                                    }
+                                    _ScpList.Remove(key);
                                 }
                             }
                         }
                     });
-                SetStatus(ServerState.Listening);
+                SetStatus(ServerState.Running);
             }
             catch (Exception e)
             {
@@ -114,9 +110,12 @@ namespace Themisto.Network.SCP
                         _ListenTask = null;
                     }
                 }
-                foreach (var item in _ScpList)
+                lock (_ScpList)
                 {
-                    item.Value.Terminate();
+                    foreach (var item in _ScpList)
+                    {
+                        item.Value.Terminate();
+                    }
                 }
             }
 

@@ -61,7 +61,7 @@ namespace Themisto.Network.SCP
                     provider = new CStoreProvider(tcp, eventReceiver, precID, scuMaxPduLen, command, syntax);
                     break;
                 default:
-                    throw new DcmAssociationException(ErrorCode.UnsupportedCommandField, AAbort.eSource.ServiceProvider, AAbort.eReason.UnrecognizedPDUParam, null);
+                    throw new DcmAssociationException(ErrorCode.UnsupportedCommandField, AAbort.eSource.Service_Provider, AAbort.eReason.Unrecognized_PDU_Parameter, null);
             }
 
             return provider;
@@ -81,7 +81,7 @@ namespace Themisto.Network.SCP
         #region Public
         protected bool Send(DcmDimse dimse)
         {
-            foreach(var fragment in dimse)
+            foreach(PdvFragment fragment in dimse)
             {
                 var pdv = new PdvItem(dimse.TransferSyntax, dimse.PrecID, fragment);
                 var pdu = new PDataTF(pdv);

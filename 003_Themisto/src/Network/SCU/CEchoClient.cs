@@ -38,7 +38,13 @@ namespace Themisto.Network.SCU
                             new System.IO.MemoryStream(buffer));
                         rsp.WriteLog("CEchoClient OnReceive");
 
-                        this.Status = SCU.State.Success;                    
+                        if (DcmCommand.GetStatus(rsp) == DcmCommand.eState.Success)
+                            this.Status = SCU.State.Success;
+                        else
+                        {
+                            this.Status = SCU.State.Fail;
+                            this.ErrorString = string.Format("C-ECHO Status:{0}", rsp.Status.ToString("X4"));
+                        }
                         mre.Set();
                     });
 
@@ -51,7 +57,7 @@ namespace Themisto.Network.SCU
                     });
 
                     client.Connect();
-                    if (client.Result.Status == DcmAssociateResult.eResult.Accepted)
+                    if (client.Result.Status == DcmAssociateResult.eState.Success)
                     {
                         var dimse = CreateDimse(this.GetNewMessageID(), client.Result.MaxPduLength, client.Result[DcmUID.VerificationSOPClass.UID]);
                         client.Send(dimse);
@@ -85,8 +91,8 @@ namespace Themisto.Network.SCU
 
         private DcmDimse CreateDimse(UInt16 messageID, UInt32 maxPduLen, DcmAcceptedPresentationContext context)
         {
-            DcmCommand cmdReq = DcmCommand.CreateReqCommnad(context.TransferSyntax, messageID,
-                                                                DcmCommand.eCommandField.C_ECHO_RQ, DcmUID.VerificationSOPClass,
+            DcmCommand cmdReq = DcmCommand.CreateReqCommnad(DcmTransferSyntax.Default, messageID,
+                                                                DcmCommand.eCommandField.CEchoRq, DcmUID.VerificationSOPClass,
                                                                 DcmCommand.ePriority.Medium, false);
             cmdReq.WriteLog("CEchoClient CreateDimse");
             return new DcmDimse(context.TransferSyntax, maxPduLen, context.ID, cmdReq.Bytes, null);

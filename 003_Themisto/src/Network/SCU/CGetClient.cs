@@ -4,9 +4,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 
-using CommonExtensions;
 using Themisto.Common;
-using Themisto.Network.DIMSE;
 using Themisto.Network.PDU;
 using Themisto.Data;
 using Themisto.IO;
@@ -56,11 +54,13 @@ namespace Themisto.Network.SCU
         /// </summary>
         protected override void Run()
         {
+            Status = Themisto.Network.SCU.SCU.State.Running;
             AAssociateRQ rq = GetAssociateRQ();
 
             try
             {
                 ManualResetEvent mre = new ManualResetEvent(false);
+                DcmCommand storeRq = null;
                 using (DcmClient conection = new DcmClient(this.Server, this.Port, rq))
                 {
                     criteria.WriteLog();
@@ -73,14 +73,53 @@ namespace Themisto.Network.SCU
 
                             var cmd = DcmCommand.CreateReqCommnad(ts, new MemoryStream(buffer));
                             cmd.WriteLog("!!!!!");
+
+                            if (cmd.CommandField == DcmCommand.eCommandField.CStoreRq)
+                            {
+                                // C-STORE sub-operation : the data set follows
+                                storeRq = cmd;
+                            }
+                            else if (DcmCommand.GetStatus(cmd) != DcmCommand.eState.Pending)
+                            {
+                                // final C-GET response
+                                var state = DcmCommand.GetStatus(cmd);
+                                if (state == DcmCommand.eState.Success)
+                                    Status = Themisto.Network.SCU.SCU.State.Success;
+                                else if (state == DcmCommand.eState.Warning)
+                                    Status = Themisto.Network.SCU.SCU.State.Warning;
+                                else
+                                {
+                                    Status = Themisto.Network.SCU.SCU.State.Fail;
+                                    this.ErrorString = string.Format("C-GET Status:{0}", cmd.Status.ToString("X4"));
+                                }
+                                mre.Set();
+                            }
                         }
-                        else
+                        else if (storeRq != null)
                         {
                             var res = conection.Result;
                             var ts = res.GeTransferSyntax(precID);
 
-                            using (MemoryStream stream = new MemoryStream(buffer))
-                                Response.Add(new DcmDataset(ts, stream));
+                            // store the instance in storeFolder and answer the sub-operation
+                            ushort status = DcmCommand.GetStatusValue(DcmCommand.eState.Success);
+                            try
+                            {
+                                using (MemoryStream stream = new MemoryStream(buffer))
+                                {
+                                    DcmFile file = new DcmFile(new FileMetaInfo(ts, storeRq.AffectedSOPClassUID, storeRq.AffectedSOPInstanceUID, Implementation.ClassUID, Implementation.Version));
+                                    file.Load(stream);
+                                    Directory.CreateDirectory(storeFolder);
+                                    file.Save(Path.Combine(storeFolder, storeRq.AffectedSOPInstanceUID + ".dcm"));
+                                    Response.Add(file.Elements);
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                NetworkLogger.Logger.Error(ex);
+                                status = DcmCommand.GetStatusValue(DcmCommand.eState.Failure);
+                            }
+                            conection.Send(CreateStoreRsp(storeRq, res.MaxPduLength, precID, status));
+                            storeRq = null;
                         }
                     });
 
@@ -93,7 +132,7 @@ namespace Themisto.Network.SCU
 
                     conection.Connect();
 
-                    if (conection.Result.Status == AAssociateRJ.eResult.Accept)
+                    if (conection.Result.Status == DcmAssociateResult.eState.Success)
                     {
                         var ctx = conection.Result[DcmUID.CGetSOP.UID];
                         if (ctx != null)
@@ -108,7 +147,10 @@ namespace Themisto.Network.SCU
                             Status = Themisto.Network.SCU.SCU.State.Fail;
                     }
                     else
+                    {
+                        this.ErrorString = string.Format("Association Fail:{0}", conection.Result.ErrorString);
                         Status = Themisto.Network.SCU.SCU.State.Fail;
+                    }
                 }
             }
             catch (Exception ex)
@@ -144,15 +186,33 @@ namespace Themisto.Network.SCU
             ctx3.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRLittleEndian.UID));
             rq.Add(ctx3);
 
+            // the storage sub-operations come back on this association : propose the SCP role
+            rq.UserInformation.ScpRoleSOPClasses.Add(DcmUID.MRImageStrage.UID);
+            rq.UserInformation.ScpRoleSOPClasses.Add(DcmUID.CTImageStrage.UID);
+
             return rq;
         }
 
         private DcmDimse CreateDimse(ushort messageID, UInt32 maxPduLen, DcmAcceptedPresentationContext context)
         {
-            DcmCommand cmd = DcmCommand.CreateReqCommnad(context.TransferSyntax, messageID, DcmCommand.eCommandField.CGetReq, DcmUID.CGetSOP, DcmCommand.ePriority.Medium, true);
+            DcmCommand cmd = DcmCommand.CreateReqCommnad(DcmTransferSyntax.Default, messageID, DcmCommand.eCommandField.CGetRq, DcmUID.CGetSOP, DcmCommand.ePriority.Medium, true);
 
             cmd.WriteLog("!!!!");
             return new DcmDimse(context.TransferSyntax, maxPduLen, context.ID, cmd.Bytes, criteria.Bytes);
+        }
+
+        private DcmDimse CreateStoreRsp(DcmCommand rcvCommand, UInt32 maxPduLen, byte precID, ushort status)
+        {
+            DcmCommand cmd = new DcmCommand(DcmTransferSyntax.Default);
+            cmd.AffectedSOPClassUID = rcvCommand.AffectedSOPClassUID;
+            cmd.CommandField = DcmCommand.eCommandField.CStoreRs;
+            cmd.ResMessageID = rcvCommand.ReqMessageID;
+            cmd.DatasetType = DcmCommand.DCM_NULL;
+            cmd.AffectedSOPInstanceUID = rcvCommand.AffectedSOPInstanceUID;
+            cmd.Status = status;
+            cmd.WriteLog("CGetClient C-STORE-RSP");
+
+            return new DcmDimse(DcmTransferSyntax.Default, maxPduLen, precID, cmd.Bytes, null);
         }
 
         #endregion Private Methods

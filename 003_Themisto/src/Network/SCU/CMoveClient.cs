@@ -67,7 +67,7 @@ namespace Themisto.Network.SCU
                             if (conection != null)
                             {
                                 var res     =   conection.Result;
-                                if(res != null && res.Status == AAssociateResult.eResult.Accept)
+                                if(res != null && res.Status == DcmAssociateResult.eState.Success)
                                 {
                                     var context = conection.Result[DcmUID.CMoveSOP.UID];
                                     if (context != null)
@@ -146,7 +146,7 @@ namespace Themisto.Network.SCU
                     };
                     conection.AbortHandle += hander3;
                     conection.Connect();
-                    if (conection.Result.Status == Themisto.Network.PDU.AAssociateResult.eResult.Accept)
+                    if (conection.Result.Status == DcmAssociateResult.eState.Success)
                     {
                         var context = conection.Result[DcmUID.CMoveSOP.UID];
                         if (context == null)
@@ -201,8 +201,7 @@ namespace Themisto.Network.SCU
 
         private DcmDimse CreateDimse(UInt16 messageID,UInt32 maxPduLen,DcmAcceptedPresentationContext context)
         {
-            this.MessageID = GetNewMessageID();
-            var cmd = DcmCommand.CreateReqCommnad( context.TransferSyntax,messageID, DcmCommand.eCommandField.CMoveRq,
+            var cmd = DcmCommand.CreateReqCommnad( DcmTransferSyntax.Default,messageID, DcmCommand.eCommandField.CMoveRq,
                 DcmUID.CMoveSOP, DcmCommand.ePriority.High, true);
             cmd.Add(new DataElement(0x0000, 0x0600, DcmTransferSyntax.Default, this._destinationAE));
             cmd.WriteLog("CMoveClient CreateDimse");
