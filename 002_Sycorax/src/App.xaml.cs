@@ -418,7 +418,7 @@ namespace Sycorax
                 Logger.ErrorException("App LoadDictionary ", er);
 
                 //辞書ファイルのエラーの場合は、元に戻して読み込み
-                if (er.Error == ErrorCode.InvalidFile)
+                if (er.Error == ErrorCode.FileFormat)
                 {
                     
                     DcmDictionary.Load();
@@ -427,7 +427,7 @@ namespace Sycorax
                     return true;
                 }
 
-                if (er.Error == ErrorCode.GeneralException)
+                if (er.Error == ErrorCode.FileOpen)
                 {
                     Util.ErrorMessage(LocalResource.Resource.MSG_LOAD_DICTIONARY_ERROR);
                     return false;

@@ -111,9 +111,6 @@ namespace AvalonDock
         // One tab per content shown, keyed by its layout element.
         private readonly Dictionary<LayoutContent, TabItem> tabs = new Dictionary<LayoutContent, TabItem>();
 
-        private INotifyCollectionChanged observedDocuments;
-        private INotifyCollectionChanged observedAnchorables;
-
         private bool updatingTabs;
 
         public DockingManager()
@@ -224,15 +221,6 @@ namespace AvalonDock
             {
                 newSource.CollectionChanged += documents ? new NotifyCollectionChangedEventHandler(manager.OnDocumentsChanged) : manager.OnAnchorablesChanged;
             }
-            if (documents)
-            {
-                manager.observedDocuments = newSource;
-            }
-            else
-            {
-                manager.observedAnchorables = newSource;
-            }
-
             manager.SyncContents(e.NewValue as IEnumerable, documents);
             manager.UpdateTabs();
         }

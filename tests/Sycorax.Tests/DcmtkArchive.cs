@@ -46,7 +46,7 @@ namespace Sycorax.Tests.Network
                 "AETable BEGIN\n" + AETitle + " " + Path.Combine(Folder, "db") + " RW (100, 64mb) ANY\nAETable END\n");
             Exec("dcmqridx", Quote(Path.Combine(Folder, "db")) + " " + string.Join(" ", Array.ConvertAll(files, Quote)));
 
-            process = Start("dcmqrscp", "-s -dhl -c " + Quote(Path.Combine(Folder, "qr.cfg")) + " " + Port, false);
+            process = Start("sh", "-c \"exec dcmqrscp -v -dhl -c '" + Path.Combine(Folder, "qr.cfg") + "' " + Port + " > '" + Path.Combine(Folder, "qr.log") + "' 2>&1\"");
             WaitForPort(Port);
         }
 
@@ -122,25 +122,32 @@ namespace Sycorax.Tests.Network
         /// <summary>Runs a dcmtk tool to its end (at most 30 s) and fails on a non-zero exit code.</summary>
         public static void Exec(string tool, string arguments)
         {
-            using (Process p = Start(tool, arguments, true))
+            string log = Path.GetTempFileName();
+            try
             {
-                if (!p.WaitForExit(30000))
+                using (Process p = Start("sh", "-c \"exec " + tool + " " + arguments.Replace("\"", "'") + " > '" + log + "' 2>&1\""))
                 {
-                    p.Kill();
-                    throw new TimeoutException(tool + " did not finish");
+                    if (!p.WaitForExit(30000))
+                    {
+                        p.Kill();
+                        throw new TimeoutException(tool + " did not finish");
+                    }
+                    if (p.ExitCode != 0)
+                    {
+                        throw new InvalidOperationException(tool + " failed (" + p.ExitCode + "): " + File.ReadAllText(log));
+                    }
                 }
-                if (p.ExitCode != 0)
-                {
-                    throw new InvalidOperationException(tool + " failed: " + p.StandardError.ReadToEnd());
-                }
+            }
+            finally
+            {
+                File.Delete(log);
             }
         }
 
-        private static Process Start(string tool, string arguments, bool readErrors)
+        private static Process Start(string tool, string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(tool, arguments);
             info.UseShellExecute = false;
-            info.RedirectStandardError = readErrors;
             return Process.Start(info);
         }
 
@@ -159,7 +166,7 @@ namespace Sycorax.Tests.Network
             finally
             {
                 process.Dispose();
-                try { Directory.Delete(Folder, true); } catch (IOException) { }
+                //try { Directory.Delete(Folder, true); } catch (IOException) { }
             }
         }
     }

@@ -79,7 +79,7 @@ namespace Sycorax.Tests.Network
 
             RunToEnd(client);
 
-            Assert.Equal(RunResult.Success, client.Result);
+            Assert.True(client.Result == RunResult.Success, client.Result + ": " + client.ErrorString);
             var study = Assert.Single(client.Studies);
             Assert.Equal(DcmtkArchive.StudyUID(1), Value(study, 0x0020, 0x000D));
             Assert.Equal("Doe^John", Value(study, 0x0010, 0x0010));
@@ -114,7 +114,7 @@ namespace Sycorax.Tests.Network
 
             RunToEnd(client);
 
-            Assert.Equal(RunResult.Success, client.Result);
+            Assert.True(client.Result == RunResult.Success, client.Result + ": " + client.ErrorString);
             Assert.Equal(
                 new[] { DcmtkArchive.SeriesUID(1, 1), DcmtkArchive.SeriesUID(1, 2), DcmtkArchive.SeriesUID(2, 1) },
                 client.Series.Select(ds => Value(ds, 0x0020, 0x000E)).OrderBy(s => s).ToArray());
@@ -137,7 +137,7 @@ namespace Sycorax.Tests.Network
 
                 RunToEnd(client);
 
-                Assert.Equal(RunResult.Success, client.Result);
+                Assert.True(client.Result == RunResult.Success, client.Result + ": " + client.ErrorString);
                 Assert.False(saver.HasError, string.Join("\n", saver.ErrorStrings));
                 foreach (var s in new[] { Tuple.Create(1, 2), Tuple.Create(2, 1) })
                 {
@@ -185,6 +185,9 @@ namespace Sycorax.Tests.Network
         [Fact]
         public void ScpServer_GivesReceivedFilesToItsHandlersElseToTheDefault()
         {
+            var nlogConfig = new NLog.Config.LoggingConfiguration();
+            nlogConfig.AddRuleForAllLevels(new NLog.Targets.FileTarget("f") { FileName = "/tmp/h5nlog.txt" });
+            NLog.LogManager.Configuration = nlogConfig; // DEBUG-H5
             int port = DcmtkArchive.FreePort();
             string file = DcmtkArchive.MakeImage(archive.Folder, "PID003", "Poe^Jim", 3, 1);
             List<DcmFile> toDefault = new List<DcmFile>();
@@ -194,18 +197,18 @@ namespace Sycorax.Tests.Network
             scp.Start(port);
             try
             {
-                DcmtkArchive.Exec("storescu", "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
+                DcmtkArchive.Exec("storescu", "-v -aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
                 WaitFor(() => toDefault.Count == 1);
                 var received = Assert.Single(toDefault);
                 Assert.Equal(DcmtkArchive.SopUID(3, 1), received.GetStringValue(0x0008, 0x0018, null).TrimEnd('\0', ' '));
 
                 scp.AddHandler(handler);
-                DcmtkArchive.Exec("storescu", "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
+                DcmtkArchive.Exec("storescu", "-v -aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
                 WaitFor(() => toHandler.Count == 1);
                 Assert.Single(toDefault);
 
                 scp.RemoveHandler(handler);
-                DcmtkArchive.Exec("storescu", "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
+                DcmtkArchive.Exec("storescu", "-v -aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
                 WaitFor(() => toDefault.Count == 2);
                 Assert.Single(toHandler);
             }

@@ -67,6 +67,7 @@ namespace Themisto.Tests
             text.AddRange(CyrillicName);
             line("]");
             line("(0010,0020) LO [" + patientId + "]");
+            line("(0010,1010) AS [045Y]");
             line("(0018,9306) FD 0.625\\1.25");
             line("(0020,000d) UI [1.2.826.0.1.3680043.2.1143.9]");
             line("(0020,000e) UI [" + seriesUid + "]");
@@ -124,6 +125,8 @@ namespace Themisto.Tests
             Assert.Equal(2, file.Height);
             Assert.Equal(3, file.Width);
             Assert.Equal(7, file.SeriesNumber);
+            var age = new Themisto.Data.VRValues.ASValue(file[0x0010, 0x1010].GetString());
+            Assert.Equal("045Y", age.ValueString);
             Assert.Equal((ushort)16, file[0x0028, 0x0100].GetUShort());
             Assert.Equal(new ushort[] { 4096, 0, 16 }, file[0x0028, 0x1101].GetUShortArray());
             Assert.Equal(new[] { -10.5, 20, 30.25 }, file[0x0020, 0x0032].GetDoubleArray());
@@ -169,7 +172,7 @@ namespace Themisto.Tests
             string path = Path.Combine(dir, "default.dic");
             DcmDictionary.SaveDefaultDictionary(path);
             var lines = File.ReadAllLines(path);
-            Assert.Equal(dic.Count(), lines.Length);
+            Assert.Equal(4987, lines.Length); // PS3.6 entries of the embedded dictionary
             Assert.Contains("60xx,3000,OverlayData,OB/OW,1,", lines);
             DcmDictionary.Load(path);
         }
@@ -198,6 +201,9 @@ namespace Themisto.Tests
                     Assert.Equal(Dump(file), Dump(new DcmFile(stream)));
                 }
             }
+            var search = new[] { new DcmFile.SearchItem(0x0002, 0x0010), new DcmFile.SearchItem(0x0010, 0x0020) };
+            Assert.Equal(2, DcmFile.GetElement(paths[2], search));
+            Assert.Equal("PID001", search[1].Item.GetString());
             Assert.Equal(DcmUID.ExplicitVRBigEndian.UID, new DcmFile(paths[2]).TransferSyntax.Uid);
             Assert.Equal(DcmUID.ImplicitVRLittleEndian.UID, new DcmFile(paths[3]).TransferSyntax.Uid);
         }

@@ -36,7 +36,7 @@ namespace Themisto.Tests
         public void Dispose()
         {
             if (server != null)
-                server.Stop();
+                Assert.True(Task.Run(() => server.Stop()).Wait(DcmtkPeers.Timeout), "DcmServer.Stop did not end");
             Directory.Delete(dir, true);
         }
 
@@ -56,6 +56,14 @@ namespace Themisto.Tests
         private static void Run(Themisto.Network.SCU.SCU scu)
         {
             Assert.True(Task.Run(() => scu.Run(true)).Wait(DcmtkPeers.Timeout), "SCU did not end");
+        }
+
+        /// <summary>Calls f, bounded by the timeout.</summary>
+        private static T Bounded<T>(Func<T> f)
+        {
+            var task = Task.Run(f);
+            Assert.True(task.Wait(DcmtkPeers.Timeout), "call did not end");
+            return task.Result;
         }
 
         private Receiver StartServer(int port)
@@ -81,7 +89,7 @@ namespace Themisto.Tests
         {
             using (var client = new DcmClient("127.0.0.1", peers.QrPort, new AAssociateRQ(DcmtkPeers.OwnAE, DcmtkPeers.QrAE)))
             {
-                var result = client.Connect();
+                var result = Bounded(() => client.Connect());
                 Assert.Equal(DcmAssociateResult.eState.Success, result.Status);
                 Assert.Equal(DcmUID.ImplicitVRLittleEndian.UID, result[DcmUID.VerificationSOPClass.UID].TransferSyntax.Uid);
                 Assert.Equal(16384u, result.MaxPduLength);
@@ -134,7 +142,7 @@ namespace Themisto.Tests
             using (var client = new DcmClient("127.0.0.1", port, new AAssociateRQ("PEER", DcmtkPeers.OwnAE)))
             {
                 client.AbortHandle += (s, r) => { source = s; aborted.Set(); };
-                Assert.Equal(DcmAssociateResult.eState.Success, client.Connect().Status);
+                Assert.Equal(DcmAssociateResult.eState.Success, Bounded(() => client.Connect()).Status);
 
                 Assert.True(Task.Run(() => server.Stop()).Wait(DcmtkPeers.Timeout));
                 Assert.True(aborted.Wait(DcmtkPeers.Timeout));

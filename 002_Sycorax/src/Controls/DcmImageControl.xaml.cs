@@ -725,6 +725,8 @@ namespace Sycorax.Controls
                 (vm.EnbableSync) ?
                 (ContextMenu)FindResource("SyncebleContextMenu") :
                 (ContextMenu)FindResource("ImageContextMenu");
+            // reset first: the sync flags are shared by all views and notify no one
+            ctxMenu.DataContext = null;
             ctxMenu.DataContext = this.DataContext;
             ctxMenu.IsOpen = true;
         }

@@ -465,8 +465,12 @@ namespace Themisto.Data
         /// </summary>
         public int GetElementLength(DcmTransferSyntax ts)
         {
+            if (ts == null)
+            {
+                ts = DcmTransferSyntax.Default;
+            }
             int header = 8;
-            if ((ts == null || ts.Syntax == DcmTransferSyntax.eSyntax.ExplicitVR) && Vr.IsLongLength)
+            if (ts.Syntax == DcmTransferSyntax.eSyntax.ExplicitVR && Vr.IsLongLength)
             {
                 header = 12;
             }
@@ -571,11 +575,6 @@ namespace Themisto.Data
         public ushort[] GetUShortArray()
         {
             return GetDoubleArray(v => (ushort)v, s => ushort.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture)).Select(v => (ushort)v).ToArray();
-        }
-
-        public int[] GetIntArray()
-        {
-            return GetDoubleArray(v => (int)v, s => int.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture)).Select(v => (int)v).ToArray();
         }
 
         /// <summary>

@@ -206,7 +206,6 @@ namespace Themisto.Data
         /// <returns>enumerator</returns>
         public IEnumerator<Tag> GetEnumerator()
         {
-
             foreach (var group in dictionay)
             {
                 foreach (var number in group.Value)
@@ -459,6 +458,7 @@ namespace Themisto.Data
                 if (instance == null)
                 {
                     instance = new DcmDictionary();
+                    instance.LoadDefault(); // usable before Load() is called
                 }
                 return instance;
             }

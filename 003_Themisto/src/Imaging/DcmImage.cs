@@ -263,7 +263,7 @@ namespace Themisto.Imaging
                 int srcStride = (int)(info.Width * info.DecodedSamplesPerPixel);
                 for (int i = 0; i < info.Height; i++)
                 {
-                    Array.Copy(src, i * info.Width * info.SamplesPerPixel, dstBuffer, i * dstStride, srcStride);
+                    Array.Copy(src, i * srcStride, dstBuffer, i * dstStride, srcStride);
                 }
             }
             return dstBuffer;

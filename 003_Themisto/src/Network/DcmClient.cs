@@ -102,6 +102,7 @@ namespace Themisto.Network
                 else if (rcv.ID == AAbort.TypeID)
                 {
                     AAbort abort = rcv as AAbort;
+                    Result = new DcmAssociateResult(new DcmAssociationException(ErrorCode.AssociationError, abort.Source, abort.Reason));
                     if (AbortHandle != null)
                         AbortHandle(abort.Source, abort.Reason);
                     Status = DcmStatus.STA_IDLE;

@@ -9,9 +9,9 @@ namespace Themisto.Network.PDU
     {
         public enum eSource : byte
         {
-            Service_User = 1,
-            Reserved = 2,
-            Service_Provider = 3,
+            Service_User = 0,
+            Reserved = 1,
+            Service_Provider = 2,
         }
 
         public enum eReason : byte

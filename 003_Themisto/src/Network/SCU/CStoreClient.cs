@@ -127,8 +127,8 @@ namespace Themisto.Network.SCU
 
                             rsp = null;
                             are.Reset();
-                            conection.Send(CreateDimse(file, conection.Result.MaxPduLength, context));
-                            are.WaitOne();
+                            if (conection.Send(CreateDimse(file, conection.Result.MaxPduLength, context)))
+                                are.WaitOne();
                             if (rsp == null)
                                 throw new DcmException(ErrorCode.AssociationError, ErrorString);
 
