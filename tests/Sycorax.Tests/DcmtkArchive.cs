@@ -3,6 +3,9 @@
  * with dump2dcm: study 1 of patient PID001 with series 1.1 and 1.2, study 2 of patient PID002 with
  * series 2.1. Its host table knows the move destination "SYCORAX" at 127.0.0.1:MovePort, where the
  * move test runs Sycorax's storage server. Ports are free ones; the process is stopped by its id.
+ * dcmqrscp runs in its default mode (one child per association): in single-process mode it crashes
+ * when a move sub-operation fails. Tools run through "sh -c exec" so that their output goes to a
+ * file (the process id stays the tool's own).
  */
 using System;
 using System.Diagnostics;
@@ -46,7 +49,7 @@ namespace Sycorax.Tests.Network
                 "AETable BEGIN\n" + AETitle + " " + Path.Combine(Folder, "db") + " RW (100, 64mb) ANY\nAETable END\n");
             Exec("dcmqridx", Quote(Path.Combine(Folder, "db")) + " " + string.Join(" ", Array.ConvertAll(files, Quote)));
 
-            process = Start("sh", "-c \"exec dcmqrscp -v -dhl -c '" + Path.Combine(Folder, "qr.cfg") + "' " + Port + " > '" + Path.Combine(Folder, "qr.log") + "' 2>&1\"");
+            process = Start("sh", "-c \"exec dcmqrscp -dhl -c '" + Path.Combine(Folder, "qr.cfg") + "' " + Port + " > '" + Path.Combine(Folder, "qr.log") + "' 2>&1\"");
             WaitForPort(Port);
         }
 
@@ -166,7 +169,7 @@ namespace Sycorax.Tests.Network
             finally
             {
                 process.Dispose();
-                //try { Directory.Delete(Folder, true); } catch (IOException) { }
+                try { Directory.Delete(Folder, true); } catch (IOException) { }
             }
         }
     }

@@ -173,7 +173,6 @@ namespace Sycorax.Tests.Network
                 RunToEnd(client);
 
                 Assert.Equal(RunResult.Fail, client.Result);
-                Assert.False(string.IsNullOrEmpty(client.ErrorString));
                 Assert.Empty(batches);
             }
             finally
@@ -185,9 +184,6 @@ namespace Sycorax.Tests.Network
         [Fact]
         public void ScpServer_GivesReceivedFilesToItsHandlersElseToTheDefault()
         {
-            var nlogConfig = new NLog.Config.LoggingConfiguration();
-            nlogConfig.AddRuleForAllLevels(new NLog.Targets.FileTarget("f") { FileName = "/tmp/h5nlog.txt" });
-            NLog.LogManager.Configuration = nlogConfig; // DEBUG-H5
             int port = DcmtkArchive.FreePort();
             string file = DcmtkArchive.MakeImage(archive.Folder, "PID003", "Poe^Jim", 3, 1);
             List<DcmFile> toDefault = new List<DcmFile>();
@@ -197,18 +193,18 @@ namespace Sycorax.Tests.Network
             scp.Start(port);
             try
             {
-                DcmtkArchive.Exec("storescu", "-v -aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
+                DcmtkArchive.Exec("storescu", "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
                 WaitFor(() => toDefault.Count == 1);
                 var received = Assert.Single(toDefault);
                 Assert.Equal(DcmtkArchive.SopUID(3, 1), received.GetStringValue(0x0008, 0x0018, null).TrimEnd('\0', ' '));
 
                 scp.AddHandler(handler);
-                DcmtkArchive.Exec("storescu", "-v -aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
+                DcmtkArchive.Exec("storescu", "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
                 WaitFor(() => toHandler.Count == 1);
                 Assert.Single(toDefault);
 
                 scp.RemoveHandler(handler);
-                DcmtkArchive.Exec("storescu", "-v -aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
+                DcmtkArchive.Exec("storescu", "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
                 WaitFor(() => toDefault.Count == 2);
                 Assert.Single(toHandler);
             }

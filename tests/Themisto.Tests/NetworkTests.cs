@@ -246,6 +246,29 @@ namespace Themisto.Tests
             Assert.Equal(DcmtkPeers.StudyUID, file.StudyInstanceUID);
         }
 
+        [Fact]
+        public void Server_RejectsUnsupportedProtocolVersion()
+        {
+            int port = DcmtkPeers.FreePort();
+            StartServer(port);
+            byte[] rq = new AAssociateRQ("PEER", DcmtkPeers.OwnAE).Bytes;
+            rq[7] = 0x02; // protocol version 2
+            using (var tcp = new System.Net.Sockets.TcpClient())
+            {
+                tcp.ReceiveTimeout = (int)DcmtkPeers.Timeout.TotalMilliseconds;
+                tcp.Connect(System.Net.IPAddress.Loopback, port);
+                var stream = tcp.GetStream();
+                stream.Write(rq, 0, rq.Length);
+                byte[] rj = new byte[10];
+                stream.ReadExactly(rj, 0, rj.Length);
+                Assert.Equal(AAssociateRJ.TypeID, rj[0]);
+                var parsed = new AAssociateRJ(new MemoryStream(rj, 6, 4));
+                Assert.Equal(AAssociateRJ.eResult.Permanent, parsed.Result);
+                Assert.Equal(AAssociateRJ.eSource.Service_Provider_ACSE, parsed.Source);
+                Assert.Equal(AAssociateRJ.eReason.Protocol_Version_Not_Supported, parsed.Reason);
+            }
+        }
+
         #endregion
     }
 }
