@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -32,18 +31,6 @@ namespace Themisto.Tests
         }
 
         #region helpers
-
-        internal static void Run(string tool, string args)
-        {
-            var psi = new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var p = Process.Start(psi))
-            {
-                string err = p.StandardError.ReadToEnd();
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, tool + " " + args + ": " + err);
-            }
-        }
 
         /// <summary>(0010,0010) in ISO_IR 144 (Cyrillic): "Иван^Петров"</summary>
         private static readonly byte[] CyrillicName = { 0xB8, 0xD2, 0xD0, 0xDD, (byte)'^', 0xBF, 0xD5, 0xE2, 0xE0, 0xDE, 0xD2 };
@@ -107,14 +94,14 @@ namespace Themisto.Tests
             string dump = Path.Combine(dir, name + ".dump");
             File.WriteAllBytes(dump, text.ToArray());
             string path = Path.Combine(dir, name);
-            Run("dump2dcm", "-q \"" + dump + "\" \"" + path + "\"");
+            Dcmtk.Run("dump2dcm", "-q \"" + dump + "\" \"" + path + "\"");
             return path;
         }
 
         private string Convert(string src, string name, string options)
         {
             string path = Path.Combine(dir, name);
-            Run("dcmconv", options + " \"" + src + "\" \"" + path + "\"");
+            Dcmtk.Run("dcmconv", options + " \"" + src + "\" \"" + path + "\"");
             return path;
         }
 
@@ -212,7 +199,7 @@ namespace Themisto.Tests
         public void Open_KeepsEncapsulatedPixelDataAsFragments()
         {
             string path = Convert(MakeImage("native.dcm"), "rle.dcm", "");
-            Run("dcmcrle", "\"" + path + "\" \"" + path + ".rle\"");
+            Dcmtk.Run("dcmcrle", "\"" + path + "\" \"" + path + ".rle\"");
             var file = new DcmFile(path + ".rle");
             var pixel = file[0x7fe0, 0x0010];
             Assert.Equal(DcmUID.RLELossless.UID, file.TransferSyntax.Uid);
@@ -244,7 +231,7 @@ namespace Themisto.Tests
                     saved.Save(stream);
                     Assert.Equal(File.ReadAllBytes(path), stream.ToArray());
                 }
-                Run("dcmdump", "-q \"" + path + "\"");
+                Dcmtk.Run("dcmdump", "-q \"" + path + "\"");
             }
         }
         #endregion
@@ -280,7 +267,7 @@ namespace Themisto.Tests
             File.Move(MakeImage("b", "1.2.826.0.1.3680043.2.1143.9.1.2", series1, "0\\0\\30"), Path.Combine(root, "IMAGES", "IM2"));
             File.Move(MakeImage("c", "1.2.826.0.1.3680043.2.1143.9.1.3", series1, "0\\0\\20"), Path.Combine(root, "IMAGES", "IM3"));
             File.Move(MakeImage("d", "1.2.826.0.1.3680043.2.1143.9.2.1", series2, "0\\0\\0", "PID002"), Path.Combine(root, "IMAGES", "IM4"));
-            Run("dcmmkdir", "-q +id \"" + root + "\" +D \"" + Path.Combine(root, "DICOMDIR") + "\" +r IMAGES");
+            Dcmtk.Run("dcmmkdir", "-q +id \"" + root + "\" +D \"" + Path.Combine(root, "DICOMDIR") + "\" +r IMAGES");
             return root;
         }
 

@@ -45,7 +45,7 @@ namespace Themisto.Tests
                 Make("ct2", "CTImageStorage", SeriesUID + ".2", StudyUID, SeriesUID, "CT", "PID1", 2),
                 Make("mr1", "MRImageStorage", "1.2.826.0.1.3680043.2.1143.2.1.1", "1.2.826.0.1.3680043.2.1143.2", "1.2.826.0.1.3680043.2.1143.2.1", "MR", "PID2", 1),
             };
-            Tool("dcmqridx", Quote(Path.Combine(Dir, "db")) + " " + string.Join(" ", Array.ConvertAll(Files, Quote)));
+            Dcmtk.Run("dcmqridx", Quote(Path.Combine(Dir, "db")) + " " + string.Join(" ", Array.ConvertAll(Files, Quote)));
 
             QrPort = FreePort();
             StorePort = FreePort();
@@ -64,8 +64,8 @@ namespace Themisto.Tests
                 QrAE + " " + Path.Combine(Dir, "db") + " RW (10, 1024mb) ANY",
                 "AETable END", ""));
 
-            peers.Add(Start("dcmqrscp", "-c " + Quote(cfg) + " " + QrPort));
-            peers.Add(Start("storescp", "-aet " + StoreAE + " -od " + Quote(StoreDir) + " " + StorePort));
+            peers.Add(Dcmtk.Start("dcmqrscp", "-c " + Quote(cfg) + " " + QrPort));
+            peers.Add(Dcmtk.Start("storescp", "-aet " + StoreAE + " -od " + Quote(StoreDir) + " " + StorePort));
             WaitListening(QrPort);
             WaitListening(StorePort);
         }
@@ -92,27 +92,6 @@ namespace Themisto.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
-        }
-
-        /// <summary>Starts a dcmtk tool; the caller stops it by its process id.</summary>
-        public static Process Start(string tool, string args)
-        {
-            var psi = new ProcessStartInfo(tool, args) { UseShellExecute = false, RedirectStandardOutput = false, RedirectStandardError = false };
-            return Process.Start(psi);
-        }
-
-        /// <summary>Runs a dcmtk tool to its end, bounded by the timeout; returns its exit code.</summary>
-        public static int Tool(string tool, string args)
-        {
-            using (var p = Start(tool, args))
-            {
-                if (!p.WaitForExit((int)Timeout.TotalMilliseconds))
-                {
-                    p.Kill();
-                    throw new TimeoutException(tool + " " + args);
-                }
-                return p.ExitCode;
-            }
         }
 
         public static void WaitListening(int port)
@@ -168,8 +147,7 @@ namespace Themisto.Tests
                 "(0028,0103) US 0",
                 "(7fe0,0010) OW 0001\\0002\\0003\\0004", ""));
             string path = Path.Combine(Dir, name + ".dcm");
-            if (Tool("dump2dcm", "--write-xfer-little " + Quote(dump) + " " + Quote(path)) != 0)
-                throw new InvalidOperationException("dump2dcm " + name);
+            Dcmtk.Run("dump2dcm", "--write-xfer-little " + Quote(dump) + " " + Quote(path));
             return path;
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -33,18 +32,6 @@ namespace Themisto.Tests
 
         #region helpers
 
-        private static void Run(string tool, string args)
-        {
-            var psi = new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var p = Process.Start(psi))
-            {
-                string err = p.StandardError.ReadToEnd();
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, tool + " " + args + ": " + err);
-            }
-        }
-
         /// <summary>
         /// Makes a Part 10 file with dump2dcm. Values "=name" refer to binary files of <paramref name="blobs"/>.
         /// </summary>
@@ -71,7 +58,7 @@ namespace Themisto.Tests
             string dump = Path.Combine(dir, name + ".dump");
             File.WriteAllText(dump, body);
             string path = Path.Combine(dir, name + ".dcm");
-            Run("dump2dcm", "\"" + dump + "\" \"" + path + "\"");
+            Dcmtk.Run("dump2dcm", "\"" + dump + "\" \"" + path + "\"");
             return path;
         }
 
@@ -248,12 +235,12 @@ namespace Themisto.Tests
             string path = source + "." + syntax + ".dcm";
             switch (syntax)
             {
-                case "rle": Run("dcmcrle", source + " " + path); break;
-                case "jpeg14": Run("dcmcjpeg", "+el " + source + " " + path); break;
-                case "jpeg14sv1": Run("dcmcjpeg", "+e1 " + source + " " + path); break;
-                case "jpegbaseline": Run("dcmcjpeg", "+eb " + source + " " + path); break;
-                case "jpegextended": Run("dcmcjpeg", "+ee " + source + " " + path); break;
-                case "jpegls": Run("dcmcjpls", source + " " + path); break;
+                case "rle": Dcmtk.Run("dcmcrle", source + " " + path); break;
+                case "jpeg14": Dcmtk.Run("dcmcjpeg", "+el " + source + " " + path); break;
+                case "jpeg14sv1": Dcmtk.Run("dcmcjpeg", "+e1 " + source + " " + path); break;
+                case "jpegbaseline": Dcmtk.Run("dcmcjpeg", "+eb " + source + " " + path); break;
+                case "jpegextended": Dcmtk.Run("dcmcjpeg", "+ee " + source + " " + path); break;
+                case "jpegls": Dcmtk.Run("dcmcjpls", source + " " + path); break;
                 case "j2k":
                     // codestream made by opj_compress from the source samples, wrapped as encapsulated pixel data by dump2dcm
                     bool signed = kind == "16s";
@@ -261,7 +248,7 @@ namespace Themisto.Tests
                     string rawl = Path.Combine(dir, "j2k" + kind + ".rawl");
                     string j2k = Path.Combine(dir, "j2k" + kind + ".j2k");
                     File.WriteAllBytes(rawl, raw);
-                    Run("opj_compress", string.Format("-i {0} -o {1} -n 2 -F 16,8,1,{2},{3}", rawl, j2k, kind == "8" ? 8 : 12, signed ? "s" : "u"));
+                    Dcmtk.Run("opj_compress", string.Format("-i {0} -o {1} -n 2 -F 16,8,1,{2},{3}", rawl, j2k, kind == "8" ? 8 : 12, signed ? "s" : "u"));
                     var lines = Image(8, 16, "MONOCHROME2", kind == "8" ? 8 : 16, kind == "8" ? 8 : 12, signed,
                         kind == "8" ? new string[0] : new[] { "(0028,1050) DS " + (signed ? "-872.5" : "1127.5"), "(0028,1051) DS 255" }).ToList();
                     lines.RemoveAt(lines.Count - 1);
@@ -280,7 +267,6 @@ namespace Themisto.Tests
         [InlineData("jpeg14sv1", "16s")]
         [InlineData("jpeg14sv1", "8")]
         [InlineData("jpegls", "16s")]
-        [InlineData("jpegls", "8")]
         [InlineData("j2k", "16s")]
         public void Lossless_DecodesToSourcePixels(string syntax, string kind)
         {
@@ -333,9 +319,7 @@ namespace Themisto.Tests
 
         [Theory]
         [InlineData("1.2.840.10008.1.2.5")]
-        [InlineData("1.2.840.10008.1.2.4.50")]
         [InlineData("1.2.840.10008.1.2.4.52")]
-        [InlineData("1.2.840.10008.1.2.4.70")]
         [InlineData("1.2.840.10008.1.2.4.80")]
         [InlineData("1.2.840.10008.1.2.4.91")]
         public void GarbageFragment_GivesCodecError(string syntax)

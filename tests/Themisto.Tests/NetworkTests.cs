@@ -116,7 +116,7 @@ namespace Themisto.Tests
         {
             // storescp aborts on the C-STORE-RQ: the service-user's A-ABORT ends the store
             int abortPort = DcmtkPeers.FreePort();
-            using (var peer = DcmtkPeers.Start("storescp", "--abort-after -aet " + DcmtkPeers.StoreAE + " -od \"" + dir + "\" " + abortPort))
+            using (var peer = Dcmtk.Start("storescp", "--abort-after -aet " + DcmtkPeers.StoreAE + " -od \"" + dir + "\" " + abortPort))
             {
                 try
                 {
@@ -239,8 +239,8 @@ namespace Themisto.Tests
         {
             int port = DcmtkPeers.FreePort();
             var receiver = StartServer(port);
-            Assert.Equal(0, DcmtkPeers.Tool("echoscu", "-aet PEER -aec " + DcmtkPeers.OwnAE + " 127.0.0.1 " + port));
-            Assert.Equal(0, DcmtkPeers.Tool("storescu", "-R -aet PEER -aec " + DcmtkPeers.OwnAE + " 127.0.0.1 " + port + " \"" + peers.Files[0] + "\""));
+            Dcmtk.Run("echoscu", "-aet PEER -aec " + DcmtkPeers.OwnAE + " 127.0.0.1 " + port);
+            Dcmtk.Run("storescu", "-R -aet PEER -aec " + DcmtkPeers.OwnAE + " 127.0.0.1 " + port + " \"" + peers.Files[0] + "\"");
             var file = Assert.Single(receiver.Files);
             Assert.Equal(DcmtkPeers.SeriesUID + ".1", file.SOPInstanceUID);
             Assert.Equal(DcmtkPeers.StudyUID, file.StudyInstanceUID);

@@ -74,6 +74,8 @@ namespace Sycorax.Dialogs
         /// <summary>シリーズのチェック状態変更</summary>
         private void ItemsSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // 行のチェックボックスのクリックで選択された場合は、そのクリック自身がチェックを切り替える
+            if (System.Windows.Input.Mouse.Captured is CheckBox) return;
             for (int i = 0; i < e.AddedItems.Count; i++ )
             {
                 LocaDBViewModel.SeriesRowViewModel item = e.AddedItems[i] as LocaDBViewModel.SeriesRowViewModel;

@@ -206,6 +206,8 @@ namespace Themisto.Data
         /// <returns>enumerator</returns>
         public IEnumerator<Tag> GetEnumerator()
         {
+            List<Tag> tags = new List<Tag>();
+
             foreach (var group in dictionay)
             {
                 foreach (var number in group.Value)
@@ -413,10 +415,7 @@ namespace Themisto.Data
         /// <exception cref="Themisto.Common.DcmException">Dictionary file load error.</exception>
         public static void Load()
         {
-            lock (instanceLock)
-            {
-                Instance().LoadDefault();
-            }
+            Instance().LoadDefault();
         }
 
         /// <summary>
@@ -428,14 +427,11 @@ namespace Themisto.Data
         {
             try
             {
-                lock (instanceLock)
-                {
-                    Instance().LoadDefault();
+                Instance().LoadDefault();
 
-                    if (!string.IsNullOrEmpty(path))
-                    {
-                        Instance().LoadFromFile(path);
-                    }
+                if (!string.IsNullOrEmpty(path))
+                {
+                    Instance().LoadFromFile(path);
                 }
             }
             catch (DcmException e)

@@ -69,6 +69,7 @@ namespace Themisto.Data
         #region SOP Class / Application Context
         public static readonly DcmUID VerificationSOPClass = Register("1.2.840.10008.1.1", "Verification SOP Class", UIDType.SOPClass);
         public static readonly DcmUID ApplicationContext = Register("1.2.840.10008.3.1.1.1", "DICOM Application Context Name", UIDType.ApplicationContextName);
+        public static readonly DcmUID CFindSOP = Register("1.2.840.10008.5.1.4.1.2.2.1", "Study Root Query/Retrieve Information Model - FIND", UIDType.SOPClass);
         public static readonly DcmUID CMoveSOP = Register("1.2.840.10008.5.1.4.1.2.2.2", "Study Root Query/Retrieve Information Model - MOVE", UIDType.SOPClass);
         public static readonly DcmUID CGetSOP = Register("1.2.840.10008.5.1.4.1.2.2.3", "Study Root Query/Retrieve Information Model - GET", UIDType.SOPClass);
         public static readonly DcmUID CTImageStrage = Register("1.2.840.10008.5.1.4.1.1.2", "CT Image Storage", UIDType.SOPClass);

@@ -150,8 +150,7 @@ namespace Themisto.IO
 
             foreach (var item in Children)
             {
-                var lower = item[0x0004, 0x1420];
-                uint offset = (lower != null) ? lower.GetUInt() : 0;
+                uint offset = item[0x0004, 0x1420].GetUInt();
                 if (offset == 0)
                 {
                     continue;
@@ -171,7 +170,7 @@ namespace Themisto.IO
             items.Add(new DcmDIR.DirItem(src));
 
             var ele = src[0x0004, 0x1400];
-            uint ofs = (ele != null) ? ele.GetUInt() : 0;
+            uint ofs = ele.GetUInt();
 
             if (ofs == 0)
             {
@@ -192,8 +191,7 @@ namespace Themisto.IO
 
             foreach (var item in children)
             {
-                var lower = item[0x0004, 0x1420];
-                uint offset = (lower != null) ? lower.GetUInt() : 0;
+                uint offset = item[0x0004, 0x1420].GetUInt();
                 if (offset == 0)
                 {
                     continue;

@@ -378,7 +378,7 @@ namespace Themisto.IO
 
         public void Remove(ushort group, ushort element)
         {
-            DataElement e = this[group, element];
+            DataElement e = HaveValue(group, element);
             Remove(e);
             e = null;
         }

@@ -27,11 +27,6 @@ namespace Themisto.Network.SCU
 
         #region Private Members
 
-        /// <summary>
-        /// Study Root Query/Retrieve Information Model - FIND
-        /// </summary>
-        private static readonly DcmUID CFindSOP = new DcmUID("1.2.840.10008.5.1.4.1.2.2.1", "Study Root Query/Retrieve Information Model - FIND", DcmUID.UIDType.SOPClass, false);
-
         private ICriteria criteria;
         private DcmClient conection;
         private bool bCancel;
@@ -116,7 +111,7 @@ namespace Themisto.Network.SCU
                     conection.Connect();
                     if (conection.Result.Status == DcmAssociateResult.eState.Success)
                     {
-                        var context = conection.Result[CFindSOP.UID];
+                        var context = conection.Result[DcmUID.CFindSOP.UID];
                         if (context == null)
                             throw new DcmAssociationException(ErrorCode.InvalidAcceptedPresentationContext, "No valid presentation contexts found");
                         criteria.TransferSyntax = context.TransferSyntax;
@@ -125,7 +120,7 @@ namespace Themisto.Network.SCU
                             if (!bCancel)
                             {
                                 DcmCommand cmd = DcmCommand.CreateReqCommnad(DcmTransferSyntax.Default, MessageID, DcmCommand.eCommandField.CFindRq,
-                                    CFindSOP, DcmCommand.ePriority.Medium, true);
+                                    DcmUID.CFindSOP, DcmCommand.ePriority.Medium, true);
                                 cmd.WriteLog("CFindClient CreateDimse");
                                 conection.Send(new DcmDimse(context.TransferSyntax, conection.Result.MaxPduLength, context.ID, cmd.Bytes, criteria.Bytes));
                                 bSent = true;
@@ -165,7 +160,7 @@ namespace Themisto.Network.SCU
                 var res = conection == null ? null : conection.Result;
                 if (bSent && !bCancelSent && res != null && res.Status == DcmAssociateResult.eState.Success)
                 {
-                    var context = res[CFindSOP.UID];
+                    var context = res[DcmUID.CFindSOP.UID];
                     conection.Cancel(MessageID, res.MaxPduLength, context.ID);
                     bCancelSent = true;
                 }
@@ -175,7 +170,7 @@ namespace Themisto.Network.SCU
         private AAssociateRQ GetAssociateRQ()
         {
             var rq = new AAssociateRQ(CallingAE, CalledAE);
-            var context = new DcmPresentationContext(CFindSOP);
+            var context = new DcmPresentationContext(DcmUID.CFindSOP);
             context.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ImplicitVRLittleEndian.UID));
             rq.Add(context);
             return rq;
