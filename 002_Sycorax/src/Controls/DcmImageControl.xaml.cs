@@ -288,7 +288,11 @@ namespace Sycorax.Controls
                 if (IsLoaded && vm != null && e.NewValue is ImageViewModelBase)
                 {
                     UserControl_Unloaded(this, null);
-                    UserControl_Loaded(this, null);
+                    // Loaded sets the canvases' rotation and flip only when the new view has one
+                    DrawingCanvas.RenderTransform = ReflineCanvas.RenderTransform = Transform.Identity;
+                    // the image takes the new view model after this event: set up once it is laid out
+                    Dispatcher.BeginInvoke(new Action(() => { if (IsLoaded && DataContext == e.NewValue) UserControl_Loaded(this, null); }),
+                        System.Windows.Threading.DispatcherPriority.Loaded);
                 }
             };
         }

@@ -409,6 +409,8 @@ namespace Sycorax.ViewModel
 			this.DisplayInfo.WL = windowingSetting.WL;
 			this.DisplayInfo.WW = windowingSetting.WW;
 			this.DisplayInfo.UseDefault = windowingSetting.IsDefault;
+			// the overlay was made before the loaded frame and transformation
+			this._Overlay = new OverlayTextViewModel(this, this.display, this.Transformation);
 		}
 
 		public override void SaveDisplayStatus(XmlWriter writer)

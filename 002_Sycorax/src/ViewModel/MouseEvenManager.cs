@@ -515,7 +515,7 @@ namespace Sycorax.ViewModel
                     {
                         vm.SelectedFrameNo = (vm.SelectedFrameNo + skip) % nFrame;
                     }
-                    else
+                    else if (move.Y < 0)
                     {
                         var frame = vm.SelectedFrameNo - skip;
                         if (frame < 0)
@@ -529,7 +529,7 @@ namespace Sycorax.ViewModel
                     {
                         vm.SelectedFrameNo = (vm.SelectedFrameNo + 1) % nFrame;
                     }
-                    else
+                    else if (move.Y < 0)
                     {
                         var frame = vm.SelectedFrameNo - 1;
                         if (frame < 0)

@@ -361,8 +361,11 @@ namespace Sycorax.ViewModel
                 newDisplayInfo.WL = windowingSetting.WL;
                 newDisplayInfo.WW = windowingSetting.WW;
                 newDisplayInfo.UseDefault = windowingSetting.IsDefault;
+                newDisplayInfo.Invert = XmlUtil.GetBooleanValue(element, ImageViewModelBase.PropInvert, false);
 
                 DisplayInfo = newDisplayInfo;
+                // the overlay was made before the loaded display and transformation
+                _Overlay = new OverlayTextViewModel(this, display, Transformation);
             }
 
             public override void SaveDisplayStatus(XmlWriter writer)
