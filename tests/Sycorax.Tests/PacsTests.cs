@@ -1,7 +1,8 @@
 /*
- * Sycorax's DICOM network jobs against dcmtk peers on 127.0.0.1: study and series queries
- * (FindStudyClient, FindSeriesClient) and series retrieval (CSeriesMoveClient with FileSaver,
- * files arriving through ScpServer) against dcmqrscp, and ScpServer receiving from storescu.
+ * Sycorax's DICOM network jobs against dcmtk peers on 127.0.0.1 (the Themisto tests' DcmtkPeers):
+ * study and series queries (FindStudyClient, FindSeriesClient) and series retrieval
+ * (CSeriesMoveClient with FileSaver, files arriving through ScpServer) against dcmqrscp, and
+ * ScpServer receiving from storescu.
  */
 using System;
 using System.Collections.Generic;
@@ -13,22 +14,26 @@ using Themisto.Network.SCU.Criteria;
 using Sycorax.DICOM;
 using Sycorax.Model;
 using Sycorax.Threads;
+using Themisto.Tests;
 using Xunit;
 
 namespace Sycorax.Tests.Network
 {
-    public class PacsTests : IClassFixture<DcmtkArchive>
+    public class PacsTests : IClassFixture<DcmtkPeers>
     {
-        private readonly DcmtkArchive archive;
+        private const string MRStudyUID = "1.2.826.0.1.3680043.2.1143.2";
+        private const string MRSeriesUID = "1.2.826.0.1.3680043.2.1143.2.1";
 
-        public PacsTests(DcmtkArchive archive)
+        private readonly DcmtkPeers peers;
+
+        public PacsTests(DcmtkPeers peers)
         {
-            this.archive = archive;
+            this.peers = peers;
         }
 
         private NetworkSettingManager.ServerInfo Pacs(int port)
         {
-            return new NetworkSettingManager.ServerInfo("archive", DcmtkArchive.AETitle, "127.0.0.1", port, false);
+            return new NetworkSettingManager.ServerInfo("archive", DcmtkPeers.QrAE, "127.0.0.1", port, false);
         }
 
         /// <summary>Starts a job and waits (at most 60 s) until it has stopped with a result.</summary>
@@ -54,11 +59,11 @@ namespace Sycorax.Tests.Network
             }
         }
 
-        private static SeriesCriteria Series(int study, int series)
+        private static SeriesCriteria Series(string study, string series)
         {
             SeriesCriteria criteria = new SeriesCriteria();
-            criteria.StudyInstanceUID = DcmtkArchive.StudyUID(study);
-            criteria.SeriesInstanceUID = DcmtkArchive.SeriesUID(study, series);
+            criteria.StudyInstanceUID = study;
+            criteria.SeriesInstanceUID = series;
             return criteria;
         }
 
@@ -72,17 +77,17 @@ namespace Sycorax.Tests.Network
         {
             FindStudyClient client = new FindStudyClient();
             client.CallingAE = "SYCORAX";
-            client.CalledAE = DcmtkArchive.AETitle;
+            client.CalledAE = DcmtkPeers.QrAE;
             client.Host = "127.0.0.1";
-            client.Port = archive.Port;
-            client.Criteria = new StudyCriteria() { PatientID = "PID001" };
+            client.Port = peers.QrPort;
+            client.Criteria = new StudyCriteria() { PatientID = "PID1" };
 
             RunToEnd(client);
 
             Assert.True(client.Result == RunResult.Success, client.Result + ": " + client.ErrorString);
             var study = Assert.Single(client.Studies);
-            Assert.Equal(DcmtkArchive.StudyUID(1), Value(study, 0x0020, 0x000D));
-            Assert.Equal("Doe^John", Value(study, 0x0010, 0x0010));
+            Assert.Equal(DcmtkPeers.StudyUID, Value(study, 0x0020, 0x000D));
+            Assert.Equal("PID1", Value(study, 0x0010, 0x0020));
         }
 
         [Fact]
@@ -90,9 +95,9 @@ namespace Sycorax.Tests.Network
         {
             FindStudyClient client = new FindStudyClient();
             client.CallingAE = "SYCORAX";
-            client.CalledAE = DcmtkArchive.AETitle;
+            client.CalledAE = DcmtkPeers.QrAE;
             client.Host = "127.0.0.1";
-            client.Port = DcmtkArchive.FreePort();
+            client.Port = DcmtkPeers.FreePort();
 
             RunToEnd(client);
 
@@ -106,32 +111,32 @@ namespace Sycorax.Tests.Network
         {
             FindSeriesClient client = new FindSeriesClient();
             client.CallingAE = "SYCORAX";
-            client.CalledAE = DcmtkArchive.AETitle;
+            client.CalledAE = DcmtkPeers.QrAE;
             client.Host = "127.0.0.1";
-            client.Port = archive.Port;
-            client.Criterias.Add(new SeriesCriteria() { StudyInstanceUID = DcmtkArchive.StudyUID(1) });
-            client.Criterias.Add(new SeriesCriteria() { StudyInstanceUID = DcmtkArchive.StudyUID(2) });
+            client.Port = peers.QrPort;
+            client.Criterias.Add(new SeriesCriteria() { StudyInstanceUID = DcmtkPeers.StudyUID });
+            client.Criterias.Add(new SeriesCriteria() { StudyInstanceUID = MRStudyUID });
 
             RunToEnd(client);
 
             Assert.True(client.Result == RunResult.Success, client.Result + ": " + client.ErrorString);
             Assert.Equal(
-                new[] { DcmtkArchive.SeriesUID(1, 1), DcmtkArchive.SeriesUID(1, 2), DcmtkArchive.SeriesUID(2, 1) },
+                new[] { DcmtkPeers.SeriesUID, MRSeriesUID },
                 client.Series.Select(ds => Value(ds, 0x0020, 0x000E)).OrderBy(s => s).ToArray());
         }
 
         [Fact]
         public void CSeriesMoveClient_SavesTheMovedSeriesThroughTheStorageServer()
         {
-            string root = Path.Combine(archive.Folder, "moved-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(peers.Dir, "moved-" + Guid.NewGuid().ToString("N"));
             List<DcmFile> toDefault = new List<DcmFile>();
             ScpServer scp = new ScpServer((ae, id, file) => toDefault.Add(file), null);
-            scp.Start(archive.MovePort);
+            scp.Start(peers.OwnPort);
             try
             {
                 FileSaver saver = new FileSaver(root);
                 CSeriesMoveClient client = new CSeriesMoveClient(saver, scp,
-                    new ICriteria[] { Series(1, 2), Series(2, 1) }, Pacs(archive.Port), DcmtkArchive.MoveDestination);
+                    new ICriteria[] { Series(DcmtkPeers.StudyUID, DcmtkPeers.SeriesUID), Series(MRStudyUID, MRSeriesUID) }, Pacs(peers.QrPort), DcmtkPeers.OwnAE);
                 List<CSeriesMoveClient.SeriesDownloadResult> progress = new List<CSeriesMoveClient.SeriesDownloadResult>();
                 client.MoveResponseChangeHandle += r => progress.Add(r);
 
@@ -139,13 +144,12 @@ namespace Sycorax.Tests.Network
 
                 Assert.True(client.Result == RunResult.Success, client.Result + ": " + client.ErrorString);
                 Assert.False(saver.HasError, string.Join("\n", saver.ErrorStrings));
-                foreach (var s in new[] { Tuple.Create(1, 2), Tuple.Create(2, 1) })
+                foreach (var sop in new[] { Tuple.Create(DcmtkPeers.SeriesUID, DcmtkPeers.SeriesUID + ".1"), Tuple.Create(DcmtkPeers.SeriesUID, DcmtkPeers.SeriesUID + ".2"), Tuple.Create(MRSeriesUID, MRSeriesUID + ".1") })
                 {
-                    string path = string.Format("{0}\\{1}\\{2}.dcm", root, DcmtkArchive.SeriesUID(s.Item1, s.Item2), DcmtkArchive.SopUID(s.Item1, s.Item2));
+                    string path = string.Format("{0}\\{1}\\{2}.dcm", root, sop.Item1, sop.Item2);
                     Assert.True(File.Exists(path), path);
-                    Assert.Equal(DcmtkArchive.SopUID(s.Item1, s.Item2), new DcmFile(path).GetStringValue(0x0008, 0x0018, null).TrimEnd('\0', ' '));
+                    Assert.Equal(sop.Item2, new DcmFile(path).GetStringValue(0x0008, 0x0018, null).TrimEnd('\0', ' '));
                 }
-                Assert.False(File.Exists(string.Format("{0}\\{1}\\{2}.dcm", root, DcmtkArchive.SeriesUID(1, 1), DcmtkArchive.SopUID(1, 1))));
                 // the move's own handler takes the files; the server's default handler gets none
                 Assert.Empty(toDefault);
                 Assert.Contains(progress, r => r.TotalSeriesCount == 2 && r.CompleateSeriesCount == 2);
@@ -161,31 +165,23 @@ namespace Sycorax.Tests.Network
         {
             List<List<DcmFile>> batches = new List<List<DcmFile>>();
             RecordingReceiver receiver = new RecordingReceiver(batches);
-            ScpServer scp = new ScpServer(null, null);
-            scp.Start(DcmtkArchive.FreePort());
-            try
-            {
-                // the archive does not know this destination, so it refuses the move
-                CSeriesMoveClient client = new CSeriesMoveClient(receiver, scp,
-                    new ICriteria[] { Series(1, 1) }, Pacs(archive.Port), "NOWHERE");
-                client.MoveResponseChangeHandle += r => { };
+            // the archive does not know this destination, so it refuses the move
+            CSeriesMoveClient client = new CSeriesMoveClient(receiver, new ScpServer(null, null),
+                new ICriteria[] { Series(DcmtkPeers.StudyUID, DcmtkPeers.SeriesUID) }, Pacs(peers.QrPort), "NOWHERE");
+            client.MoveResponseChangeHandle += r => { };
 
-                RunToEnd(client);
+            RunToEnd(client);
 
-                Assert.Equal(RunResult.Fail, client.Result);
-                Assert.Empty(batches);
-            }
-            finally
-            {
-                scp.Stop();
-            }
+            Assert.Equal(RunResult.Fail, client.Result);
+            Assert.Empty(batches);
         }
 
         [Fact]
         public void ScpServer_GivesReceivedFilesToItsHandlersElseToTheDefault()
         {
-            int port = DcmtkArchive.FreePort();
-            string file = DcmtkArchive.MakeImage(archive.Folder, "PID003", "Poe^Jim", 3, 1);
+            int port = DcmtkPeers.FreePort();
+            string file = peers.Files[2];
+            string storescu = "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"";
             List<DcmFile> toDefault = new List<DcmFile>();
             List<DcmFile> toHandler = new List<DcmFile>();
             ScpServer.SCPEventHander.DcmFileReceiveHandle handler = (ae, id, f) => toHandler.Add(f);
@@ -193,18 +189,18 @@ namespace Sycorax.Tests.Network
             scp.Start(port);
             try
             {
-                DcmtkArchive.Exec("storescu", "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
+                Dcmtk.Run("storescu", storescu);
                 WaitFor(() => toDefault.Count == 1);
                 var received = Assert.Single(toDefault);
-                Assert.Equal(DcmtkArchive.SopUID(3, 1), received.GetStringValue(0x0008, 0x0018, null).TrimEnd('\0', ' '));
+                Assert.Equal(MRSeriesUID + ".1", received.GetStringValue(0x0008, 0x0018, null).TrimEnd('\0', ' '));
 
                 scp.AddHandler(handler);
-                DcmtkArchive.Exec("storescu", "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
+                Dcmtk.Run("storescu", storescu);
                 WaitFor(() => toHandler.Count == 1);
                 Assert.Single(toDefault);
 
                 scp.RemoveHandler(handler);
-                DcmtkArchive.Exec("storescu", "-aet STORESCU -aec SYCORAX 127.0.0.1 " + port + " \"" + file + "\"");
+                Dcmtk.Run("storescu", storescu);
                 WaitFor(() => toDefault.Count == 2);
                 Assert.Single(toHandler);
             }

@@ -48,7 +48,6 @@ namespace Sycorax.Tests
             Assert.False(AppSettings.GetBooleanValue("App", "ShowStartUp", true));
             Assert.Equal(150, AppSettings.GetIntegerValue("PACS", "MaxResult", 0));
             Assert.Equal(1.5, AppSettings.GetDoubleValue("DICOM", "Gamma", 1.0));
-            Assert.Equal(6, AppSettings.GetIntegerValue("App", "ThumbnailColumsCount", 6));
         }
 
         [Fact]

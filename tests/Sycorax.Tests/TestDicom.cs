@@ -2,8 +2,8 @@
  * Makes small DICOM files for the tests with dcmtk's dump2dcm.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
+using Themisto.Tests;
 
 namespace Sycorax.Tests
 {
@@ -41,18 +41,7 @@ namespace Sycorax.Tests
                 "(7fe0,0010) OW 0000\\0001\\0002\\0003",
                 ""));
 
-            ProcessStartInfo info = new ProcessStartInfo("dump2dcm", "\"" + dump + "\" \"" + path + "\"");
-            info.UseShellExecute = false;
-            info.RedirectStandardError = true;
-            using (Process process = Process.Start(info))
-            {
-                string error = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                if (process.ExitCode != 0)
-                {
-                    throw new InvalidOperationException("dump2dcm failed: " + error);
-                }
-            }
+            Dcmtk.Run("dump2dcm", "\"" + dump + "\" \"" + path + "\"");
             return path;
         }
 

@@ -317,6 +317,9 @@ namespace Sycorax.Common {
             // OK, another manager built from the edited one replaces the app-wide model, and the
             // views are refreshed.
             Model.OverlaySettingManager mgr = new Sycorax.Model.OverlaySettingManager(App.OverlaySettingModel);
+            // The font size and colour are static and edited in place, so they are restored on cancel.
+            double fontSize = Model.OverlaySettingManager.FontSize;
+            string fontColor = Model.OverlaySettingManager.FontColor;
             Dialogs.OverlaySettingDlg _Dlg = new Sycorax.Dialogs.OverlaySettingDlg(Modality, mgr);
 
             bool? rt = _Dlg.ShowDialog();
@@ -324,6 +327,11 @@ namespace Sycorax.Common {
             {
               App.OverlaySettingModel = new Model.OverlaySettingManager(mgr);
               App.MainVM.UpdateOverlaySetting();
+            }
+            else
+            {
+              Model.OverlaySettingManager.FontSize = fontSize;
+              Model.OverlaySettingManager.FontColor = fontColor;
             }
           }, () => { return true; });
         }

@@ -391,10 +391,8 @@ namespace Sycorax.Dialogs
                     }
                 }
 
-                if (fontBrush == null)
-                {
-                    fontBrush = GetSelectedColorBrush(OverlaySettingManager.FontColor);
-                }
+                // Made anew each time: a cancelled dialog restores FontColor but not this brush.
+                fontBrush = GetSelectedColorBrush(OverlaySettingManager.FontColor);
 
 
                 SaveModifyCommand = new DelegateCommand(() =>
