@@ -209,6 +209,10 @@ namespace Themisto.Tests
             Assert.False(image.EnableApplyPalette);
             Assert.Equal(new byte[] { 128, 255, 0, 128, 254, 1, 128, 65, 190, 0, 0, 0, 128, 253, 2, 128, 252, 3, 128, 10, 245, 0, 0, 0 },
                 image.GetBitmap().Pixel);
+
+            // the same image in Explicit VR Big Endian: the LUT words are swapped once only
+            Dcmtk.Run("dcmconv", "+tb \"" + path + "\" \"" + path + ".big\"");
+            Assert.Equal(image.GetBitmap().Pixel, DcmImage.GetInstance(path + ".big").GetBitmap().Pixel);
         }
 
         #region compressed pixel data

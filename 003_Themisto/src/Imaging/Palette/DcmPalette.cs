@@ -26,7 +26,7 @@ namespace Themisto.Imaging.Palette
                 Data.DataElement dsc = file[group, descElement];
                 ushort[] desc = dsc.GetUShortArray();
                 first = desc[1];
-                palette = GetValues(values, desc[2], file.Endian);
+                palette = GetValues(values, desc[2], DcmStream.LocalMachineEndian());
             }
 
             private int[] GetValues(byte[] bytes, ushort bitsAllocate, DcmStream.eEndian endian)
