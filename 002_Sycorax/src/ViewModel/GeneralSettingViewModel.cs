@@ -83,7 +83,7 @@ namespace Sycorax.ViewModel
             }
 
             /// <summary>
-            /// 選んだ言語（次回起動時に反映）
+            /// 選んだ言語（OK で即時に反映）
             /// </summary>
             public ResourceManager.LocalResourceItem SelectedLanguage
             {
@@ -146,7 +146,7 @@ namespace Sycorax.ViewModel
         /// <summary>
         /// Applies the edited values and stores them in AppSettings. The transfer folder and the
         /// tab title element take effect at once (the title for tabs opened afterwards), the
-        /// dictionary is reloaded when it changed, and the language is used from the next start.
+        /// dictionary is reloaded when it changed, and the language is switched at once.
         /// </summary>
         public void UpdateSetting()
         {
@@ -188,9 +188,9 @@ namespace Sycorax.ViewModel
 
             if (OtherVm.SelectedLanguage != null)
             {
-                // Only remembered here (App.OnExit stores the selected item); the strings change
-                // at the next start.
-                ResourceManager.SelectedLocalResourceItem = OtherVm.SelectedLanguage;
+                // Switches the strings at once: windows, message boxes and tooltips shown afterwards
+                // use the chosen language (App.OnExit stores the selected item).
+                ResourceManager.ChangeCulture(OtherVm.SelectedLanguage.Culture);
                 AppSettings.SetStringValue(AppSettings.SectionApp, AppSettings.KeyLanguage, OtherVm.SelectedLanguage.Culture.ToString());
             }
 
