@@ -217,20 +217,17 @@ namespace AvalonDock.Layout
     }
 
     /// <summary>
-    /// A panel laying its children out side by side.
+    /// A layout element holding children of one type: the base of panels and panes.
     /// </summary>
     [ContentProperty("Children")]
-    public class LayoutPanel : LayoutElement, ILayoutContainer, ILayoutContainerInternal
+    public abstract class LayoutGroup<T> : LayoutElement, ILayoutContainer, ILayoutContainerInternal where T : class, ILayoutElement
     {
-        public LayoutPanel()
+        protected LayoutGroup()
         {
-            Orientation = Orientation.Horizontal;
-            Children = new LayoutElementCollection<ILayoutElement>(this);
+            Children = new LayoutElementCollection<T>(this);
         }
 
-        public Orientation Orientation { get; set; }
-
-        public LayoutElementCollection<ILayoutElement> Children { get; private set; }
+        public LayoutElementCollection<T> Children { get; private set; }
 
         IEnumerable<ILayoutElement> ILayoutContainer.Children
         {
@@ -250,85 +247,44 @@ namespace AvalonDock.Layout
 
         void ILayoutContainerInternal.RemoveChild(ILayoutElement element)
         {
-            Children.Remove(element);
+            Children.Remove(element as T);
         }
+    }
+
+    /// <summary>
+    /// A panel laying its children out side by side.
+    /// </summary>
+    public class LayoutPanel : LayoutGroup<ILayoutElement>
+    {
+        public LayoutPanel()
+        {
+            Orientation = Orientation.Horizontal;
+        }
+
+        public Orientation Orientation { get; set; }
     }
 
     /// <summary>
     /// A pane holding documents.
     /// </summary>
-    [ContentProperty("Children")]
-    public class LayoutDocumentPane : LayoutElement, ILayoutContainer, ILayoutContainerInternal
+    public class LayoutDocumentPane : LayoutGroup<LayoutDocument>
     {
-        public LayoutDocumentPane()
-        {
-            Children = new LayoutElementCollection<LayoutDocument>(this);
-        }
-
         public string Name { get; set; }
-
-        public LayoutElementCollection<LayoutDocument> Children { get; private set; }
-
-        IEnumerable<ILayoutElement> ILayoutContainer.Children
-        {
-            get
-            {
-                return Children;
-            }
-        }
-
-        public int ChildrenCount
-        {
-            get
-            {
-                return Children.Count;
-            }
-        }
-
-        void ILayoutContainerInternal.RemoveChild(ILayoutElement element)
-        {
-            Children.Remove(element as LayoutDocument);
-        }
     }
 
     /// <summary>
     /// A pane holding anchorables (tool panes), docked at the side of the documents.
     /// </summary>
-    [ContentProperty("Children")]
-    public class LayoutAnchorablePane : LayoutElement, ILayoutContainer, ILayoutContainerInternal
+    public class LayoutAnchorablePane : LayoutGroup<LayoutAnchorable>
     {
         public LayoutAnchorablePane()
         {
             DockWidth = new GridLength(250.0);
-            Children = new LayoutElementCollection<LayoutAnchorable>(this);
         }
 
         public string Name { get; set; }
 
         public GridLength DockWidth { get; set; }
-
-        public LayoutElementCollection<LayoutAnchorable> Children { get; private set; }
-
-        IEnumerable<ILayoutElement> ILayoutContainer.Children
-        {
-            get
-            {
-                return Children;
-            }
-        }
-
-        public int ChildrenCount
-        {
-            get
-            {
-                return Children.Count;
-            }
-        }
-
-        void ILayoutContainerInternal.RemoveChild(ILayoutElement element)
-        {
-            Children.Remove(element as LayoutAnchorable);
-        }
     }
 
     /// <summary>
