@@ -3,37 +3,11 @@ namespace Themisto.Imaging.Palette
     /// <summary>
     /// Built-in pseudo-colour palette: black through blue and orange to white.
     /// </summary>
-    public class HotMetalBlue : IPalette
+    public class HotMetalBlue : RampPalette
     {
-        private static readonly byte[][] table = PaletteTable.Ramp(0, 0, 0, 0, 80, 0, 0, 200, 160, 230, 100, 40, 210, 255, 200, 0, 255, 255, 255, 255);
-
-        public string Description
+        public HotMetalBlue()
+            : base("HotMetalBlue", 0, 0, 0, 0, 80, 0, 0, 200, 160, 230, 100, 40, 210, 255, 200, 0, 255, 255, 255, 255)
         {
-            get
-            {
-                return "HotMetalBlue";
-            }
-        }
-
-        public bool IsCustom
-        {
-            get
-            {
-                return false;
-            }
-        }
-
-        public byte[] this[int pos]
-        {
-            get
-            {
-                return (byte[])table[pos].Clone();
-            }
-        }
-
-        public DcmBitmap GetSample(bool bHorizontal)
-        {
-            return PaletteManager.GetBitmap(this, bHorizontal);
         }
     }
 }

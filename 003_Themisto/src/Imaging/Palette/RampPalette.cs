@@ -1,14 +1,53 @@
 namespace Themisto.Imaging.Palette
 {
     /// <summary>
-    /// Builds 256-entry {R,G,B} tables for the built-in palettes.
+    /// Base of the built-in pseudo-colour palettes: a 256-entry {R,G,B} table of linear ramps
+    /// between colour stops.
     /// </summary>
-    internal static class PaletteTable
+    public abstract class RampPalette : IPalette
     {
+        private readonly string description;
+        private readonly byte[][] table;
+
         /// <summary>
-        /// Linear ramps between colour stops given as index, R, G, B (first index 0, last 255).
+        /// Colour stops given as index, R, G, B (first index 0, last 255).
         /// </summary>
-        public static byte[][] Ramp(params int[] stops)
+        protected RampPalette(string description, params int[] stops)
+        {
+            this.description = description;
+            table = Ramp(stops);
+        }
+
+        public string Description
+        {
+            get
+            {
+                return description;
+            }
+        }
+
+        public bool IsCustom
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+        public byte[] this[int pos]
+        {
+            get
+            {
+                return (byte[])table[pos].Clone();
+            }
+        }
+
+        public DcmBitmap GetSample(bool bHorizontal)
+        {
+            return PaletteManager.GetBitmap(this, bHorizontal);
+        }
+
+        private static byte[][] Ramp(int[] stops)
         {
             var table = new byte[256][];
             for (int s = 0; s + 4 < stops.Length; s += 4)
