@@ -234,6 +234,37 @@ namespace Themisto.Tests
                 Dcmtk.Run("dcmdump", "-q \"" + path + "\"");
             }
         }
+
+        [Fact]
+        public void Save_WritesAReplacedFragmentWithItsNewLength()
+        {
+            string path = Convert(MakeImage("native.dcm"), "rle.dcm", "");
+            Dcmtk.Run("dcmcrle", "\"" + path + "\" \"" + path + ".rle\"");
+            var file = new DcmFile(path + ".rle");
+            var fragments = file[0x7fe0, 0x0010].Sequence;
+            fragments[0].Values = new byte[0]; // empty basic offset table
+            file.Save(path + ".saved");
+
+            var saved = new DcmFile(path + ".saved")[0x7fe0, 0x0010].Sequence;
+            Assert.Empty(saved[0].Values);
+            Assert.Equal(fragments[1].Values, saved[1].Values);
+        }
+
+        [Fact]
+        public void Save_MetaInfoTakesAPreambleAfterHavingNone()
+        {
+            var preamble = Enumerable.Repeat((byte)7, FileMetaInfo.PreambleLen).ToArray();
+            var meta = new FileMetaInfo { Preamble = null };
+            meta.Preamble = preamble;
+            using (var stream = new MemoryStream())
+            {
+                meta.Write(stream);
+                stream.Position = 0;
+                var loaded = new FileMetaInfo(new FileMetaInfo { Preamble = null });
+                loaded.Load(stream);
+                Assert.Equal(preamble, loaded.Preamble);
+            }
+        }
         #endregion
 
         #region job 4: export
@@ -301,6 +332,18 @@ namespace Themisto.Tests
             cancelling.LoadingStatusChangeHandle += (done, total) => { if (done == 1) cancelling.Cancel(); };
             cancelling.Load(Path.Combine(root, "IMAGES"), true);
             Assert.Empty(cancelled);
+            Assert.Equal(DcmSeriesLoader.State.None, cancelling.Status);
+            var early = new DcmSeriesLoader(new DcmDataManager());
+            early.Cancel();
+            early.Load(Path.Combine(root, "IMAGES"), true);
+            Assert.Equal(DcmSeriesLoader.State.None, early.Status);
+            early.Load_DICOMDIR(Path.Combine(root, DcmDIR.FILE_NAME), true);
+            Assert.Equal(DcmSeriesLoader.State.None, early.Status);
+
+            var missing = new DcmSeriesLoader(new DcmDataManager());
+            Assert.Throws<AggregateException>(() => missing.Load(Path.Combine(root, "missing"), true));
+            Assert.Equal(DcmSeriesLoader.State.Error, missing.Status);
+            Assert.NotEmpty(missing.ErrorString);
         }
         #endregion
 
@@ -314,6 +357,14 @@ namespace Themisto.Tests
             Assert.Equal(dir + "\\1.2.826.0.1.3680043.2.1143.9.0.1", folder);
             Assert.True(Directory.Exists(folder));
             Assert.Equal(folder + "\\1.2.826.0.1.3680043.2.1143.9.1.jpg", DcmUtil.GetTargetPath(dir, file, "jpg"));
+        }
+
+        [Fact]
+        public void Util_MeasuresMillimetresWithRowAndColumnSpacing()
+        {
+            // pixel spacing 0.5 (between rows) \ 0.75 (between columns): 4 columns = 3 mm, 8 rows = 4 mm
+            var measurement = new DcmMeasurement(new DcmFile(MakeImage("measure.dcm")).Elements);
+            Assert.Equal(5.0, measurement.GetLength(0, 0, 4, 8), 9);
         }
         #endregion
 
@@ -358,6 +409,29 @@ namespace Themisto.Tests
                 Assert.Equal("AB", DataElement.GetElement(stream, DcmDictionary.Instance(), FileMetaInfo.MetaTransferSyntax).GetString());
                 Assert.Null(DataElement.GetElement(stream, DcmDictionary.Instance(), FileMetaInfo.MetaTransferSyntax));
             }
+        }
+
+        /// <summary>A stream that hands out one byte on each Read, as a network stream may.</summary>
+        private class ByteByByteStream : MemoryStream
+        {
+            public ByteByByteStream(byte[] bytes) : base(bytes) { }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 1)); }
+        }
+
+        [Fact]
+        public void Stream_ReadsNumbersWholeAndInOrder()
+        {
+            var little = DcmStream.eEndian.Little;
+            Assert.Equal(0x0201, DcmStream.GetUShort(new ByteByByteStream(new byte[] { 1, 2 }), little));
+            Assert.Equal(0x04030201, DcmStream.GetInteger(new ByteByByteStream(new byte[] { 1, 2, 3, 4 }), little));
+            Assert.Equal(0x04030201u, DcmStream.GetUint(new ByteByByteStream(new byte[] { 1, 2, 3, 4 }), little));
+            var reads = new Func<Stream, object>[] { s => DcmStream.GetUShort(s, little), s => DcmStream.GetInteger(s, little), s => DcmStream.GetUint(s, little) };
+            foreach (var read in reads)
+            {
+                var ex = Assert.ThrowsAny<DcmException>(() => read(new MemoryStream(new byte[] { 1 })));
+                Assert.Equal(ErrorCode.InvalidData, ex.Error);
+            }
+            Assert.Equal(new ushort[] { 1, 2 }, new DcmStream(new byte[] { 0, 1, 0, 2 }, DcmStream.eEndian.Big).ToUShortValues());
         }
 
         [Fact]

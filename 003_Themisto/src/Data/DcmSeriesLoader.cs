@@ -100,6 +100,7 @@ namespace Themisto.Data
 					DcmDIR.DirItem[] series = dir.GetItems(DcmDIR.eDirectroyRecordType.SERIES);
 					if (bCancel)
 					{
+						Status = State.None;
 						return; // canceled
 					}
 
@@ -123,7 +124,7 @@ namespace Themisto.Data
 					}
 
 					Load(files);
-					Status = State.Done;
+					Status = bCancel ? State.None : State.Done;
 				}
 				catch (DcmException dex)
 				{
@@ -136,6 +137,12 @@ namespace Themisto.Data
 					{
 						ErrorString = dex.InnerException.Message;
 					}
+				}
+				catch (Exception ex)
+				{
+					Status = State.Error;
+					ErrorString = ex.Message;
+					throw;
 				}
 			});
 
@@ -161,12 +168,13 @@ namespace Themisto.Data
 					string[] files = Directory.GetFiles(folder);
 					if (bCancel)
 					{
+						Status = State.None;
 						return; // canceled
 					}
 
 					Load(files);
 
-					Status = State.Done;
+					Status = bCancel ? State.None : State.Done;
 				}
 				catch (DcmException dex)
 				{
@@ -179,6 +187,12 @@ namespace Themisto.Data
 					{
 						ErrorString = dex.InnerException.Message;
 					}
+				}
+				catch (Exception ex)
+				{
+					Status = State.Error;
+					ErrorString = ex.Message;
+					throw;
 				}
 			});
 

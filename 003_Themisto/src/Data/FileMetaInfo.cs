@@ -32,7 +32,7 @@ namespace Themisto.Data
                 {
                     if (value.Length != FileMetaInfo.PreambleLen)
                         throw new DcmException(ErrorCode.InvalidData, "Invalid preamble length");
-                    value.CopyTo(_Preamble, 0);
+                    _Preamble = (byte[])value.Clone();
                 }
                 else
                 {

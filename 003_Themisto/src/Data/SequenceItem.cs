@@ -32,6 +32,7 @@ namespace Themisto.Data
             set
             {
                 stream = new DcmStream(value, Endian, VR.SQ.PaddingValue);
+                Size = stream.Length;
             }
         }
 

@@ -438,8 +438,7 @@ namespace Themisto.IO
         {
             try
             {
-                byte[] dst = new byte[2];
-                input.Read(dst, 0, 2);
+                byte[] dst = ReadExact(input, 2);
 
                 if (NeedSwap(endian))
                 {
@@ -447,6 +446,10 @@ namespace Themisto.IO
                 }
 
                 return ToUShortValue(dst);
+            }
+            catch (DcmException)
+            {
+                throw;
             }
             catch (Exception e)
             {
@@ -458,14 +461,17 @@ namespace Themisto.IO
         {
             try
             {
-                byte[] dst = new byte[4];
-                input.Read(dst, 0, 4);
+                byte[] dst = ReadExact(input, 4);
 
                 if (NeedSwap(endian))
                 {
                     Array.Reverse(dst);
                 }
                 return ToIntValue(dst);
+            }
+            catch (DcmException)
+            {
+                throw;
             }
             catch (Exception e)
             {
@@ -519,8 +525,7 @@ namespace Themisto.IO
         {
             try
             {
-                byte[] dst = new byte[4];
-                input.Read(dst, 0, 4);
+                byte[] dst = ReadExact(input, 4);
 
                 if (NeedSwap(endian))
                 {
@@ -528,6 +533,10 @@ namespace Themisto.IO
                 }
 
                 return ToUIntValue(dst);
+            }
+            catch (DcmException)
+            {
+                throw;
             }
             catch (Exception e)
             {

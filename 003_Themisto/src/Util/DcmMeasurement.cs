@@ -59,7 +59,7 @@ namespace Themisto.Util
             double length = Math.Sqrt(((x2 - x1) * (x2 - x1)) + ((y2 - y1) * (y2 - y1)));
             if (unit == MeasurementUnit.mm)
             {
-                return this.pixelSpacing[0] * length;
+                return Math.Sqrt(Math.Pow((x2 - x1) * this.pixelSpacing[1], 2) + Math.Pow((y2 - y1) * this.pixelSpacing[0], 2));
             }
             else
             {
