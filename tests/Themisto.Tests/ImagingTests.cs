@@ -6,6 +6,7 @@ using System.Text;
 using Themisto.Common;
 using Themisto.Data;
 using Themisto.Imaging;
+using Themisto.Imaging.LUT;
 using Themisto.Imaging.Palette;
 using Themisto.IO;
 using Xunit;
@@ -129,6 +130,32 @@ namespace Themisto.Tests
         }
 
         [Fact]
+        public void Grayscale16_DefaultWindowFromSmallestAndLargestIsRescaled()
+        {
+            // no window tags: stored 0..1000 -> HU -1024..-24
+            var files = new List<DcmFile>();
+            foreach (int z in new[] { 0, 5 })
+            {
+                files.Add(new DcmFile(Make("minmax" + z, "1.2.840.10008.1.2.1", Image(1, 3, "MONOCHROME2", 16, 16, false,
+                    "(0020,0013) IS " + (z / 5 + 1), "(0020,0032) DS 0\\0\\" + z, "(0020,0037) DS 1\\0\\0\\0\\1\\0", "(0028,0030) DS 1\\1",
+                    "(0028,0106) US 0", "(0028,0107) US 1000", "(0028,1052) DS -1024", "(0028,1053) DS 1"), Pixel(Words(new[] { 0, 500, 1000 })))));
+            }
+            var expected = new byte[] { 0, 127, 255, 0 };
+            Assert.Equal(expected, DcmImage.GetInstance(files[0]).GetPixels());
+            Assert.Equal(expected, new DcmMPRImage(DcmFile.PlaneType.Axial, new DcmSeries(files)).GetPlane(new DcmDisplayInfo(), 0).Image.Pixel);
+        }
+
+        [Fact]
+        public void Gamma_EachPerceptionLutKeepsItsOwn()
+        {
+            var bright = new PerceptionLUT(2.0);
+            var dark = new PerceptionLUT(0.5);
+            Assert.Equal(180, bright.Convert(127));
+            Assert.Equal(63, dark.Convert(127));
+            Assert.Equal(1.0, DcmImage.Gamma);
+        }
+
+        [Fact]
         public void Monochrome1_IsReversed()
         {
             string path = Make("mono1", "1.2.840.10008.1.2.1", Image(1, 4, "MONOCHROME1", 8, 8, false), Pixel(new byte[] { 0, 100, 200, 255 }));
@@ -213,6 +240,23 @@ namespace Themisto.Tests
             // the same image in Explicit VR Big Endian: the LUT words are swapped once only
             Dcmtk.Run("dcmconv", "+tb \"" + path + "\" \"" + path + ".big\"");
             Assert.Equal(image.GetBitmap().Pixel, DcmImage.GetInstance(path + ".big").GetBitmap().Pixel);
+        }
+
+        [Fact]
+        public void PaletteColor_EightBitEntries()
+        {
+            // 256 entries of 8 bits, two to a word: entry j gives R=j, G=255-j, B=128
+            var blobs = new Dictionary<string, byte[]>
+            {
+                { "pixel", new byte[] { 0, 1, 200, 255 } },
+                { "red", Enumerable.Range(0, 256).Select(j => (byte)j).ToArray() },
+                { "green", Enumerable.Range(0, 256).Select(j => (byte)(255 - j)).ToArray() },
+                { "blue", Enumerable.Repeat((byte)128, 256).ToArray() },
+            };
+            string path = Make("palette8", "1.2.840.10008.1.2.1", Image(1, 4, "PALETTE COLOR", 8, 8, false,
+                "(0028,1101) US 256\\0\\8", "(0028,1102) US 256\\0\\8", "(0028,1103) US 256\\0\\8",
+                "(0028,1201) OW =red", "(0028,1202) OW =green", "(0028,1203) OW =blue"), blobs);
+            Assert.Equal(new byte[] { 128, 255, 0, 128, 254, 1, 128, 55, 200, 128, 0, 255 }, Render(path));
         }
 
         #region compressed pixel data

@@ -115,8 +115,8 @@ namespace Themisto.Imaging
                     if ((file.HaveValue(0x0028, 0x0106) != null) &&
                          (file.HaveValue(0x0028, 0x0107) != null))
                     {
-                        min = file[0x0028, 0x0106].GetInt();
-                        max = file[0x0028, 0x0107].GetInt();
+                        min = file[0x0028, 0x0106].GetInt() * RescaleSlope + RescaleIntercept;
+                        max = file[0x0028, 0x0107].GetInt() * RescaleSlope + RescaleIntercept;
                     }
                     else
                     {
@@ -256,8 +256,8 @@ namespace Themisto.Imaging
                     if ((file.HaveValue(0x0028, 0x0106) != null) &&
                          (file.HaveValue(0x0028, 0x0107) != null))
                     {
-                        min = file[0x0028, 0x0106].GetInt();
-                        max = file[0x0028, 0x0107].GetInt();
+                        min = file[0x0028, 0x0106].GetInt() * RescaleSlope + RescaleIntercept;
+                        max = file[0x0028, 0x0107].GetInt() * RescaleSlope + RescaleIntercept;
                     }
                     else
                     {

@@ -10,7 +10,8 @@ namespace Themisto.Imaging.LUT
         public static double GammaMax = 3.0;
 
         private static double _Gamma = 1.0;
-        private static byte[] tbl = null;
+        private double gamma;
+        private byte[] tbl = null;
 
         public static double Gamma
         {
@@ -21,21 +22,16 @@ namespace Themisto.Imaging.LUT
             set
             {
                 _Gamma = value;
-                tbl = new byte[256];
-                for (int i = 0; i < 256; ++i)
-                {
-                    tbl[i] = (byte)Math.Min(255, (int)(255.0 * Math.Pow(i / 255.0, 1.0 / _Gamma) + 0.5));
-                }
             }
         }
         #endregion
 
         public double Value
         {
-            get { return Gamma; }
+            get { return gamma; }
             set
             {
-                if (Gamma != value || tbl == null)
+                if (gamma != value || tbl == null)
                 {
                     if (value < GammaMin)
                     {
@@ -45,11 +41,11 @@ namespace Themisto.Imaging.LUT
                     {
                         value = GammaMax;
                     }
-                    Gamma = value;
+                    gamma = value;
                     tbl = new byte[256];
                     for (int i = 0; i < 256; ++i)
                     {
-                        tbl[i] = (byte)Math.Min(255, (int)(255.0 * Math.Pow(i / 255.0, 1.0 / Gamma) + 0.5));
+                        tbl[i] = (byte)Math.Min(255, (int)(255.0 * Math.Pow(i / 255.0, 1.0 / gamma) + 0.5));
                     }
                 }
             }

@@ -50,6 +50,10 @@ namespace Themisto.Imaging.Palette
                         list.Add(num4);
                     }
                 }
+                else if (bitsAllocate == 8)
+                {
+                    list.AddRange(bytes.Select(b => (int)b));
+                }
                 return list.ToArray();
             }
         }
