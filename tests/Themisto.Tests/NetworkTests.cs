@@ -87,11 +87,15 @@ namespace Themisto.Tests
         [Fact]
         public void Association_AcceptedAndReleased()
         {
-            using (var client = new DcmClient("127.0.0.1", peers.QrPort, new AAssociateRQ(DcmtkPeers.OwnAE, DcmtkPeers.QrAE)))
+            var rq = new AAssociateRQ(DcmtkPeers.OwnAE, DcmtkPeers.QrAE);
+            // a context made from UID strings, one of them no transfer syntax: it is left out
+            rq.Add(new DcmPresentationContext(DcmUID.CFindSOP.UID, new[] { "1.2.3.4", DcmUID.ExplicitVRLittleEndian.UID }));
+            using (var client = new DcmClient("127.0.0.1", peers.QrPort, rq))
             {
                 var result = Bounded(() => client.Connect());
                 Assert.Equal(DcmAssociateResult.eState.Success, result.Status);
                 Assert.Equal(DcmUID.ImplicitVRLittleEndian.UID, result[DcmUID.VerificationSOPClass.UID].TransferSyntax.Uid);
+                Assert.Equal(DcmUID.ExplicitVRLittleEndian.UID, result[DcmUID.CFindSOP.UID].TransferSyntax.Uid);
                 Assert.Equal(16384u, result.MaxPduLength);
                 Assert.True(Task.Run(() => client.Close()).Wait(DcmtkPeers.Timeout));
                 Assert.Equal(DcmStatus.STA_IDLE, client.Status);

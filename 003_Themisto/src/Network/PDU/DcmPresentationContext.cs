@@ -139,7 +139,8 @@ namespace Themisto.Network.PDU
             foreach (string strTransferSyntax in strTransferSyntaxs)
             {
                 DcmTransferSyntax ts = DcmTransferSyntax.GetInstance(strTransferSyntax);
-                this.transferSyntaxs.Add(ts);
+                if (ts != null)
+                    this.transferSyntaxs.Add(ts);
             }
         }
 
