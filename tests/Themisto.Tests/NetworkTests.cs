@@ -180,6 +180,12 @@ namespace Themisto.Tests
             Run(series);
             Assert.Equal(Themisto.Network.SCU.SCU.State.Success, series.Status);
             Assert.Equal(DcmtkPeers.SeriesUID, Assert.Single(series.Response)[0x0020, 0x000E].GetString());
+
+            // both studies are of 2020-01-01
+            var dated = new CFindClient("127.0.0.1", peers.QrPort, DcmtkPeers.OwnAE, DcmtkPeers.QrAE, new StudyCriteria { StudyDate = new DcmRange<DateTime?>(new DateTime(2021, 1, 1), null) });
+            Run(dated);
+            Assert.Equal(Themisto.Network.SCU.SCU.State.Success, dated.Status);
+            Assert.Empty(dated.Response);
         }
 
         [Fact]

@@ -58,7 +58,7 @@ namespace Themisto.Network.SCU.Criteria
             var defTs = this.TransferSyntax;
             var dcmds = new DcmDataset(defTs);
             dcmds.AddNew(new DataElement(0x0008, 0x0052, defTs, this.Level.ToString().ToUpper()));
-            dcmds.AddNew(new DataElement(0x0008, 0x0020, defTs, new DcmRange<DateTime?>(this.StudyDateFrom, this.StudyDateTo)));
+            dcmds.AddNew(new DataElement(0x0008, 0x0020, defTs, new DcmRange<DateTime?>(this.StudyDateFrom ?? this.StudyDate?.From, this.StudyDateTo ?? this.StudyDate?.To)));
             dcmds.AddNew(new DataElement(0x0008, 0x0050, defTs, this.AccesionNumber));
             dcmds.AddNew(new DataElement(0x0020, 0x0010, defTs, this.StudyID));
 
