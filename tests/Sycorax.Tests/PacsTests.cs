@@ -126,6 +126,24 @@ namespace Sycorax.Tests.Network
         }
 
         [Fact]
+        public void FindSeriesClient_CancelledQueriesNoFurtherCriteria()
+        {
+            FindSeriesClient client = new FindSeriesClient();
+            client.CallingAE = "SYCORAX";
+            client.CalledAE = DcmtkPeers.QrAE;
+            client.Host = "127.0.0.1";
+            client.Port = peers.QrPort;
+            client.Criterias.Add(new SeriesCriteria() { StudyInstanceUID = DcmtkPeers.StudyUID });
+            client.Criterias.Add(new SeriesCriteria() { StudyInstanceUID = MRStudyUID });
+
+            client.Cancel();
+            RunToEnd(client);
+
+            Assert.Equal(RunResult.Canceled, client.Result);
+            Assert.Empty(client.Series);
+        }
+
+        [Fact]
         public void CSeriesMoveClient_SavesTheMovedSeriesThroughTheStorageServer()
         {
             string root = Path.Combine(peers.Dir, "moved-" + Guid.NewGuid().ToString("N"));

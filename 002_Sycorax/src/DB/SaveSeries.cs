@@ -178,12 +178,12 @@ namespace Sycorax.DB
                 if (this.Result == RunResult.Canceled)
                     return;
             }
-            seriesVM.DBSeriesID = seriesID;
 
             //アノテーションを保存
-            var ary = seriesVM.Annotations.GetAnnotationsList(seriesVM.DBSeriesID);
+            var ary = seriesVM.Annotations.GetAnnotationsList(seriesID);
             if (ary.Count != 0)
                 App.LocalDB.UpdateAnnotation(conn, ary);
+            seriesVM.DBSeriesID = seriesID;
 
         }
 

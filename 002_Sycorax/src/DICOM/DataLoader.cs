@@ -69,7 +69,8 @@ namespace Sycorax.DICOM
             try
             {
                 loader.Load(folder, true);
-                Result = RunResult.Success;
+                if (Result != RunResult.Canceled)
+                    Result = RunResult.Success;
             }
             catch (Exception e)
             {
@@ -179,6 +180,9 @@ namespace Sycorax.DICOM
 
             foreach (var path in paths)
             {
+                if (Result == RunResult.Canceled)
+                    break;
+
                 try
                 {
                     //Dicom ディレクトリ読み込み
@@ -212,7 +216,8 @@ namespace Sycorax.DICOM
             {
                 s.Sort();
             }
-            Result = RunResult.Success;
+            if (Result != RunResult.Canceled)
+                Result = RunResult.Success;
             IsRunning = false;
         }
     }

@@ -1,7 +1,8 @@
 /*
  * Runs one or more series-level searches as a cancellable background job. Callers add
  * SeriesCriteria to Criterias before starting. Exec clears earlier results, then queries each
- * criteria in list order through the wrapped FindClient, appending every match to one shared list.
+ * criteria in list order through the wrapped FindClient, appending every match to one shared list,
+ * and stops at the first query that fails or at a cancel.
  * Connection settings are stored in that helper, so the properties here write straight through to
  * it. An empty Criterias list leaves Result unassigned by Exec and Series empty.
  */
@@ -135,8 +136,9 @@ namespace Sycorax.DICOM
         /// </summary>
         public override void Cancel()
         {
-            // Stops only the query currently running in the helper. Exec has no check inside its
-            // loop, so it goes on to start the query for the next criteria.
+            // Stops the query currently running in the helper; Exec checks Result before each
+            // criteria, so no query for a later criteria is started.
+            Result = RunResult.Canceled;
             client.Cancel();
         }
 
@@ -163,10 +165,16 @@ namespace Sycorax.DICOM
 
             foreach (SeriesCriteria criteria in Criterias)
             {
-                // Each pass overwrites Result, so it ends as the outcome of the last criteria. For
-                // example, with three criteria where the second fails and the third succeeds,
-                // Result is Success.
-                Result = FindClient.Search(client, criteria, series);
+                // Result ends as the first outcome that is not Success, or Success when every
+                // criteria succeeds. For example, with three criteria where the second fails, the
+                // third is not queried and Result is Fail. A cancel is kept as Canceled.
+                if (Result == RunResult.Canceled)
+                    break;
+                RunResult ret = FindClient.Search(client, criteria, series);
+                if (Result != RunResult.Canceled)
+                    Result = ret;
+                if (Result != RunResult.Success)
+                    break;
             }
 
             IsRunning = false;

@@ -103,6 +103,9 @@ namespace Sycorax.DICOM
 
                     lock (this)
                     {
+                        // A cancel stops the series not yet started as well.
+                        if (Result == RunResult.Canceled)
+                            break;
                         scu = new Themisto.Network.SCU.CStoreClient(Host, Port, CallingAETitle, CalledAETitle, fileList);
                         scu.ResultStatusChangeHandle += resultHandler;
                         scu.FileStatusChangeHandle += itemHandler;
@@ -131,11 +134,13 @@ namespace Sycorax.DICOM
                 // Any exception stops the remaining series; it is logged and recorded as an error.
                 App.Logger.ErrorException("CStoreClient Exec ", e);
                 errors.Add(e.Message);
+                Result = RunResult.Fail;
             }
             catch (System.Exception e)
             {
                 App.Logger.ErrorException("CStoreClient Exec ", e);
                 errors.Add(e.Message);
+                Result = RunResult.Fail;
             }
             finally
             {

@@ -165,7 +165,8 @@ namespace Sycorax.Dialogs
                             }
                         }
                     }
-                    Result = RunResult.Success;
+                    if (Result != RunResult.Canceled)
+                        Result = RunResult.Success;
                 }
                 catch (Exception err)
                 {
@@ -295,7 +296,8 @@ namespace Sycorax.Dialogs
                             NotifyParentStatusChange(folderComplate, vm.SelectedFolder.Length);
                         }
                     }
-                    Result = RunResult.Success;
+                    if (Result != RunResult.Canceled)
+                        Result = RunResult.Success;
                 }
                 catch (Exception err)
                 {
