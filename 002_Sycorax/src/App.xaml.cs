@@ -357,11 +357,26 @@ namespace Sycorax
 
             NetworkModel.Save();
 
-            WindowingSettignVM.Manager.Save(WindowingSettingPath);
+            // A settings file that cannot be written is reported; the other settings are still saved.
+            try
+            {
+                WindowingSettignVM.Manager.Save(WindowingSettingPath);
+            }
+            catch (Exception er)
+            {
+                Util.ErrorMessage(er.Message);
+            }
 
             MouseStatus.Save();
 
-            OverlaySettingModel.Save( String.Format("{0}\\{1}", GetFolder(), "overlay.xml") );
+            try
+            {
+                OverlaySettingModel.Save( String.Format("{0}\\{1}", GetFolder(), "overlay.xml") );
+            }
+            catch (Exception er)
+            {
+                Util.ErrorMessage(er.Message);
+            }
 
             AppSettings.SetStringValue("App", "TransferFolder", TransferFolder);
             AppSettings.SetIntegerValue("App", "ThumbnailColumsCount", ThumbnailViewModel.ThumbnailViewColumnCount);

@@ -63,6 +63,21 @@ namespace Sycorax.Tests
         }
 
         [Fact]
+        public void PresetSave_ThatCannotWriteTheFileThrows()
+        {
+            // The folder to save in cannot be made: a file has its name.
+            string file = Path.GetTempFileName();
+            try
+            {
+                Assert.ThrowsAny<IOException>(() => AppPresets().Manager.Save(Path.Combine(file, "windowing.xml")));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void PresetForm_RejectsTakenOrBadNamesAndBadValues()
         {
             WindowingSettingVeiwModel app = AppPresets();

@@ -141,7 +141,7 @@ namespace Sycorax.Common
             BitmapPalette bp = null;
             if (format == PixelFormats.Indexed8)
             {
-                bp = palette != null ? GetBitmapPalette(palette) : null;
+                bp = palette != null ? GetBitmapPalette(palette) : GetBitmapPalette(DcmImageInfo.GrayscalePalette);
             }
 
             var src = BitmapSource.Create(
@@ -242,6 +242,7 @@ namespace Sycorax.Common
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                Util.ErrorMessage(ex.Message);
             }
         }
 

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Data.SQLite;
@@ -311,9 +312,9 @@ namespace Sycorax.Dialogs
             #region フィールド
 
             /// <summary>
-            /// エラー数
+            /// エラーのある項目
             /// </summary>
-            int nError = 0;
+            HashSet<string> errorColumns = new HashSet<string>();
 
             /// <summary>
             /// 選択アイテム
@@ -406,9 +407,9 @@ namespace Sycorax.Dialogs
             /// </summary>
             public bool NoError
             {
-                // True while the counter kept by the validation indexer is zero;
+                // True while no column failed its last check in the validation indexer;
                 // SaveSettingCommand uses this as its CanExecute.
-                get { return this.nError == 0; }
+                get { return this.errorColumns.Count == 0; }
             }
 
             /// <summary>
@@ -513,16 +514,15 @@ namespace Sycorax.Dialogs
                             }
                         }
                     }
-                    // Each check that finds a message adds one to nError, and each check without
-                    // one subtracts one while the count is above zero, so NoError turns true only
-                    // after as many clean checks as failed ones.
+                    // Each check records whether its column has a message, so NoError turns true
+                    // only when the last check of every column was clean.
                     if (!string.IsNullOrEmpty(strMsg))
                     {
-                        nError++;
+                        errorColumns.Add(columnName);
                     }
-                    else if (nError != 0)
+                    else
                     {
-                        nError--;
+                        errorColumns.Remove(columnName);
                     }
 
                     // The text boxes validate on every keystroke, so raising these here keeps the

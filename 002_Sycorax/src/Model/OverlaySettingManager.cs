@@ -256,8 +256,9 @@ namespace Sycorax.Model {
             }
 
         /// <summary>
-        /// Writes this manager through WriteXml. The whole target folder chain is created first,
-        /// and FileMode.Create replaces any existing file.
+        /// Writes this manager through WriteXml. The whole target folder chain is created first
+        /// (a bare file name goes to the current folder), and FileMode.Create replaces any existing
+        /// file. A failure is rethrown.
         /// </summary>
         public void Save(string path)
             {
@@ -269,7 +270,7 @@ namespace Sycorax.Model {
                     }
                 // 対象ディレクトリが無い場合は作成する
                 string folder = Path.GetDirectoryName(path);
-                if( !Directory.Exists( folder ) )
+                if( !string.IsNullOrEmpty( folder ) && !Directory.Exists( folder ) )
                     {
                     Directory.CreateDirectory( folder );
                     }
@@ -281,7 +282,8 @@ namespace Sycorax.Model {
                 }
             catch( Exception )
                 {
-
+                // Rethrown, so the caller sees that nothing was written.
+                throw;
                 }
             }
 
@@ -307,8 +309,9 @@ namespace Sycorax.Model {
                 {
                 FontSize = tryFontSize;
                 }
-            // Assigned exactly as read, which also rebuilds FontBrush from that string.
-            FontColor      = reader.GetAttribute( "FontColor" );
+            // Assigned as read, which also rebuilds FontBrush from that string; a file without it
+            // keeps the current colour.
+            FontColor      = reader.GetAttribute( "FontColor" ) ?? FontColor;
 
             while( reader.Read() ) {
                 if( reader.NodeType == XmlNodeType.Element ) {

@@ -282,7 +282,7 @@ namespace Sycorax.Model
 
 				// ディレクトリがない場合作成
 				string dirPath = Path.GetDirectoryName(path);
-				if (!Directory.Exists(dirPath))
+				if (!string.IsNullOrEmpty(dirPath) && !Directory.Exists(dirPath))
 				{
 					Directory.CreateDirectory(dirPath);
 				}
@@ -295,6 +295,8 @@ namespace Sycorax.Model
 			}
 			catch (Exception ex)
 			{
+				// Rethrown, so the caller sees that nothing was written.
+				throw;
 			}
 		}
 

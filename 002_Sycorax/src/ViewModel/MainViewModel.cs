@@ -248,6 +248,9 @@ namespace Sycorax.ViewModel
                         if (series.DBSeriesID == -1)
                         {
                             series.SaveToLocalCommand.Execute();
+                            // A first save that failed leaves no DBSeriesID: the series stays.
+                            if (series.DBSeriesID == -1)
+                                return;
                         }
                         else
                         {
@@ -265,15 +268,18 @@ namespace Sycorax.ViewModel
                                     LocalResource.Resource.MSG_IMAGE_SAVE_ERROR, treatment.ErrorStrings);
                                 ErrorDialog errorDlg = new ErrorDialog(errorVM);
                                 errorDlg.ShowDialog();
+                                return;
                             }
                         }
                     }
                     catch (Exception e)
                     {
-                        // A failure while saving is only written to the console, and the removal
-                        // still goes ahead.
+                        // A failure while saving is shown, and the series stays with its changes.
                         Console.WriteLine(e.Message);
                         Console.WriteLine(e.StackTrace);
+                        ErrorDialog errorDlg = new ErrorDialog(new ErrorDlgViewModel(e));
+                        errorDlg.ShowDialog();
+                        return;
                     }
                 }
             }
