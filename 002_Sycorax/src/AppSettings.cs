@@ -195,7 +195,7 @@ namespace Sycorax
                 throw new SettingException(SettingException.ErrorCode.GeneralException, "Settig file path is empty");
             }
             var directory = System.IO.Path.GetDirectoryName(Path);
-            if (!Directory.Exists(directory))
+            if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
             {
                 Directory.CreateDirectory(directory);
             }
@@ -256,8 +256,9 @@ namespace Sycorax
             {
                 get
                 {
-                    var section = this[sec];
-                    if(!section.ContainsKey(key))
+                    // A read adds no empty section for a missing one.
+                    Dictionary<string, string> section;
+                    if(!dictionary.TryGetValue(sec, out section) || !section.ContainsKey(key))
                     {
                         return null;
                     }
@@ -349,7 +350,7 @@ namespace Sycorax
                 Error = error;
             }
             public SettingException(ErrorCode error, string message, Exception inner)
-                : base(message)
+                : base(message, inner)
             {
                 Error = error;
             }

@@ -8,7 +8,7 @@ namespace Sycorax.Common
         public SycoraxException(string message) : base(message) { }
 
         public SycoraxException(string message, Exception inner)
-            : base(message)
+            : base(message, inner)
         {
             innnerException = inner;
         }
