@@ -94,7 +94,7 @@ namespace LocalResource
             LocalResourceItem selected = null;
             foreach(LocalResourceItem item in items)
             {
-                if (item.Culture == culture)
+                if (item.Culture.Equals(culture))
                 {
                     selected = item;
                     break;
