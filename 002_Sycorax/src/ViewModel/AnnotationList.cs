@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -290,11 +291,11 @@ namespace Sycorax.ViewModel {
             public override string ToString() {
                 return new List<string>() {
                         AnnotationType,
-                        _Start.X.ToString("F3"),
-                        _Start.Y.ToString("F3"),
-                        _End.X.ToString("F3"),
-                        _End.Y.ToString("F3"),
-                        pixelSpacing.ToString("F3")
+                        _Start.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _Start.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        _End.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _End.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        pixelSpacing.ToString("F3", CultureInfo.InvariantCulture)
                     }.Append(",");
             }
 
@@ -305,11 +306,11 @@ namespace Sycorax.ViewModel {
                 if(values[0] != AnnotationType) {
                     throw new Exception("Annotation Line AnnotationType string is invalid!!");
                 }
-                _Start.X = Double.Parse(values[1]);
-                _Start.Y = Double.Parse(values[2]);
-                _End.X = Double.Parse(values[3]);
-                _End.Y = Double.Parse(values[4]);
-                pixelSpacing = Double.Parse(values[5]);
+                _Start.X = Double.Parse(values[1], CultureInfo.InvariantCulture);
+                _Start.Y = Double.Parse(values[2], CultureInfo.InvariantCulture);
+                _End.X = Double.Parse(values[3], CultureInfo.InvariantCulture);
+                _End.Y = Double.Parse(values[4], CultureInfo.InvariantCulture);
+                pixelSpacing = Double.Parse(values[5], CultureInfo.InvariantCulture);
             }
 
             //static Initializer
@@ -327,7 +328,7 @@ namespace Sycorax.ViewModel {
             }
             public static string[] SettingValue {
                 get {
-                    return new string[] { AnnotationType, _Color, FontSize.ToString(), LineWidth.ToString() };
+                    return new string[] { AnnotationType, _Color, FontSize.ToString(CultureInfo.InvariantCulture), LineWidth.ToString(CultureInfo.InvariantCulture) };
                 }
                 set {
                     if (value == null) { return; }
@@ -335,8 +336,8 @@ namespace Sycorax.ViewModel {
                     if (value[0] != AnnotationType) { return; }
                     try {
                         Color = (value[1]);
-                        FontSize = Double.Parse(value[2]);
-                        LineWidth = Double.Parse(value[3]);
+                        FontSize = Double.Parse(value[2], CultureInfo.InvariantCulture);
+                        LineWidth = Double.Parse(value[3], CultureInfo.InvariantCulture);
                     } catch { }
                 }
             }
@@ -544,7 +545,9 @@ namespace Sycorax.ViewModel {
             /// </summary>
             /// <param name="src"></param>
             public Arrow(AnnotationList.Line src) {
-                Value = src.ToString();
+                // Lineの保存用文字列は種別と項目数が違うので始点と終点を取る
+                this._Start = src.Start;
+                this._End = src.End;
             }
 
             /// <summary>
@@ -554,10 +557,10 @@ namespace Sycorax.ViewModel {
             public override string ToString() {
                 return new List<string>() {
                         AnnotationType,
-                        _Start.X.ToString("F3"),
-                        _Start.Y.ToString("F3"),
-                        _End.X.ToString("F3"),
-                        _End.Y.ToString("F3"),
+                        _Start.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _Start.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        _End.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _End.Y.ToString("F3", CultureInfo.InvariantCulture),
                     }.Append(",");
             }
 
@@ -568,10 +571,10 @@ namespace Sycorax.ViewModel {
                 if (values[0] != AnnotationType) {
                     throw new Exception("Annotation Arrow AnnotationType string is invalid!!");
                 }
-                _Start.X = Double.Parse(values[1]);
-                _Start.Y = Double.Parse(values[2]);
-                _End.X = Double.Parse(values[3]);
-                _End.Y = Double.Parse(values[4]);
+                _Start.X = Double.Parse(values[1], CultureInfo.InvariantCulture);
+                _Start.Y = Double.Parse(values[2], CultureInfo.InvariantCulture);
+                _End.X = Double.Parse(values[3], CultureInfo.InvariantCulture);
+                _End.Y = Double.Parse(values[4], CultureInfo.InvariantCulture);
             }
 
             //static Initializer
@@ -588,7 +591,7 @@ namespace Sycorax.ViewModel {
             }
             public static string[] SettingValue {
                 get {
-                    return new string[] { AnnotationType, _Color, LineWidth.ToString() };
+                    return new string[] { AnnotationType, _Color, LineWidth.ToString(CultureInfo.InvariantCulture) };
                 }
                 set {
                     if (value == null) { return; }
@@ -596,7 +599,7 @@ namespace Sycorax.ViewModel {
                     if (value[0] != AnnotationType) { return; }
                     try {
                         Color = (value[1]);
-                        LineWidth = Double.Parse(value[2]);
+                        LineWidth = Double.Parse(value[2], CultureInfo.InvariantCulture);
                     } catch { }
                 }
             }
@@ -751,11 +754,11 @@ namespace Sycorax.ViewModel {
             public override string ToString() {
                 return new List<string>() {
                         AnnotationType,
-                        _Center.X.ToString("F3"),
-                        _Center.Y.ToString("F3"),
-                        _RadiusPosition.X.ToString("F3"),
-                        _RadiusPosition.Y.ToString("F3"),
-                        pixelSpacing.ToString("F3")
+                        _Center.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _Center.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        _RadiusPosition.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _RadiusPosition.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        pixelSpacing.ToString("F3", CultureInfo.InvariantCulture)
                     }.Append(",");
             }
 
@@ -766,9 +769,9 @@ namespace Sycorax.ViewModel {
                 if (values[0] != AnnotationType) {
                     throw new Exception("Annotation Circle AnnotationType string is invalid!!");
                 }
-                pixelSpacing = Double.Parse(values[5]);
-                Center = new Point(Double.Parse(values[1]), Double.Parse(values[2]));
-                RadiusPosition = new Point(Double.Parse(values[3]), Double.Parse(values[4]));
+                pixelSpacing = Double.Parse(values[5], CultureInfo.InvariantCulture);
+                Center = new Point(Double.Parse(values[1], CultureInfo.InvariantCulture), Double.Parse(values[2], CultureInfo.InvariantCulture));
+                RadiusPosition = new Point(Double.Parse(values[3], CultureInfo.InvariantCulture), Double.Parse(values[4], CultureInfo.InvariantCulture));
             }
 
             //static Initializer
@@ -789,7 +792,7 @@ namespace Sycorax.ViewModel {
             public static string[] SettingValue {
                 get {
                     int itemValue = (int)_ShowItem;
-                    return new string[] { AnnotationType, _Color, FontSize.ToString(), LineWidth.ToString(),itemValue.ToString() };
+                    return new string[] { AnnotationType, _Color, FontSize.ToString(CultureInfo.InvariantCulture), LineWidth.ToString(CultureInfo.InvariantCulture),itemValue.ToString() };
                 }
                 set {
                     if (value == null) { return; }
@@ -797,8 +800,8 @@ namespace Sycorax.ViewModel {
                     if (value[0] != AnnotationType) { return; }
                     try {
                         Color = (value[1]);
-                        FontSize = Double.Parse(value[2]);
-                        LineWidth = Double.Parse(value[3]);
+                        FontSize = Double.Parse(value[2], CultureInfo.InvariantCulture);
+                        LineWidth = Double.Parse(value[3], CultureInfo.InvariantCulture);
                         ShowItem = (DisplayItem)Int32.Parse(value[4]);
                     } catch { }
                 }
@@ -886,7 +889,7 @@ namespace Sycorax.ViewModel {
                     string strArea = string.Empty;
                     if (pixelSpacing == 0) {
                         strCenter = string.Format("Center:{0}-{1}", Center.X.ToString("F2"), Center.Y.ToString("F2"));
-                        strDiameter = string.Format("Diameter:{0}px", _Radius.ToString("F2"));
+                        strDiameter = string.Format("Diameter:{0}px", (_Radius * 2).ToString("F2"));
                         strArea = string.Format("Area:{0}px", (Math.PI * _Radius * _Radius).ToString("F2"));
                     } else {
                         double mmlen = 0;
@@ -1078,15 +1081,15 @@ namespace Sycorax.ViewModel {
             public override string ToString() {
                 return new List<string>() {
                         AnnotationType,
-                        _Start1.X.ToString("F3"),
-                        _Start1.Y.ToString("F3"),
-                        _End1.X.ToString("F3"),
-                        _End1.Y.ToString("F3"),
-                        _Start2.X.ToString("F3"),
-                        _Start2.Y.ToString("F3"),
-                        _End2.X.ToString("F3"),
-                        _End2.Y.ToString("F3"),
-                        pixelSpacing.ToString("F3")
+                        _Start1.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _Start1.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        _End1.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _End1.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        _Start2.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _Start2.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        _End2.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _End2.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        pixelSpacing.ToString("F3", CultureInfo.InvariantCulture)
                     }.Append(",");
             }
             private void FromStringArray(string[] values) {
@@ -1096,15 +1099,15 @@ namespace Sycorax.ViewModel {
                 if (values[0] != AnnotationType) {
                     throw new Exception("Annotation Angle AnnotationType string is invalid!!");
                 }
-                _Start1.X = Double.Parse(values[1]);
-                _Start1.Y = Double.Parse(values[2]);
-                _End1.X = Double.Parse(values[3]);
-                _End1.Y = Double.Parse(values[4]);
-                _Start2.X = Double.Parse(values[5]);
-                _Start2.Y = Double.Parse(values[6]);
-                _End2.X = Double.Parse(values[7]);
-                _End2.Y = Double.Parse(values[8]);
-                pixelSpacing = Double.Parse(values[9]);
+                _Start1.X = Double.Parse(values[1], CultureInfo.InvariantCulture);
+                _Start1.Y = Double.Parse(values[2], CultureInfo.InvariantCulture);
+                _End1.X = Double.Parse(values[3], CultureInfo.InvariantCulture);
+                _End1.Y = Double.Parse(values[4], CultureInfo.InvariantCulture);
+                _Start2.X = Double.Parse(values[5], CultureInfo.InvariantCulture);
+                _Start2.Y = Double.Parse(values[6], CultureInfo.InvariantCulture);
+                _End2.X = Double.Parse(values[7], CultureInfo.InvariantCulture);
+                _End2.Y = Double.Parse(values[8], CultureInfo.InvariantCulture);
+                pixelSpacing = Double.Parse(values[9], CultureInfo.InvariantCulture);
                 _SecondLineVisibility = Visibility.Visible;
             }
 
@@ -1123,7 +1126,7 @@ namespace Sycorax.ViewModel {
             }
             public static string[] SettingValue {
                 get {
-                    return new string[] { AnnotationType, _Color, FontSize.ToString(), LineWidth.ToString() };
+                    return new string[] { AnnotationType, _Color, FontSize.ToString(CultureInfo.InvariantCulture), LineWidth.ToString(CultureInfo.InvariantCulture) };
                 }
                 set {
                     if (value == null) { return; }
@@ -1131,8 +1134,8 @@ namespace Sycorax.ViewModel {
                     if (value[0] != AnnotationType) { return; }
                     try {
                         Color = value[1];
-                        FontSize = Double.Parse(value[2]);
-                        LineWidth = Double.Parse(value[3]);
+                        FontSize = Double.Parse(value[2], CultureInfo.InvariantCulture);
+                        LineWidth = Double.Parse(value[3], CultureInfo.InvariantCulture);
                     } catch { }
                 }
             }
@@ -1399,9 +1402,10 @@ namespace Sycorax.ViewModel {
             public override string ToString() {
                 return new List<string>() {
                         AnnotationType,
-                        _Position.X.ToString("F3"),
-                        _Position.Y.ToString("F3"),
-                        _Value
+                        _Position.X.ToString("F3", CultureInfo.InvariantCulture),
+                        _Position.Y.ToString("F3", CultureInfo.InvariantCulture),
+                        // 保存用文字列の区切り文字(',' '|')と'%'はエスケープする
+                        _Value.Replace("%", "%25").Replace(",", "%2C").Replace("|", "%7C")
                     }.Append(",");
             }
 
@@ -1412,9 +1416,9 @@ namespace Sycorax.ViewModel {
                 if (values[0] != AnnotationType) {
                     throw new Exception("Annotation Text AnnotationType string is invalid!!");
                 }
-                _Position.X = Double.Parse(values[1]);
-                _Position.Y = Double.Parse(values[2]);
-                _Value = values[3];
+                _Position.X = Double.Parse(values[1], CultureInfo.InvariantCulture);
+                _Position.Y = Double.Parse(values[2], CultureInfo.InvariantCulture);
+                _Value = values[3].Replace("%7C", "|").Replace("%2C", ",").Replace("%25", "%");
             }
 
             //static Initializer
@@ -1431,7 +1435,7 @@ namespace Sycorax.ViewModel {
             }
             public static string[] SettingValue {
                 get {
-                    return new string[] { AnnotationType, _Color, FontSize.ToString() };
+                    return new string[] { AnnotationType, _Color, FontSize.ToString(CultureInfo.InvariantCulture) };
                 }
                 set {
                     if (value == null) { return; }
@@ -1439,7 +1443,7 @@ namespace Sycorax.ViewModel {
                     if (value[0] != AnnotationType) { return; }
                     try {
                         Color = (value[1]);
-                        FontSize = Double.Parse(value[2]);
+                        FontSize = Double.Parse(value[2], CultureInfo.InvariantCulture);
                     } catch { }
                 }
             }
