@@ -96,7 +96,7 @@ namespace Sycorax.ViewModel
         public override void OnMouseButtonUp(object sender, MouseButtonEventArgs e)
         {
             FrameworkElement elem = sender as FrameworkElement;
-            if ((MouseUpCount++ == 1) || ((Math.Abs((DownPos - e.GetPosition(elem)).Length) / this.Viewer.ContentScale) > 5d))
+            if (bSetting && ((MouseUpCount++ == 1) || ((Math.Abs((DownPos - e.GetPosition(elem)).Length) / this.Viewer.ContentScale) > 5d)))
             {
                 elem.ReleaseMouseCapture();
 

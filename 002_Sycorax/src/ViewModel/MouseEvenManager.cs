@@ -348,6 +348,7 @@ namespace Sycorax.ViewModel
                 MouseUpCount = 0;
                 UnLimitMouseMoveArea();
                 Vm.Annotations.Add(LineVM);
+                LineVM = null;
             }
         }
 
@@ -459,6 +460,7 @@ namespace Sycorax.ViewModel
                 MouseUpCount = 0;
                 UnLimitMouseMoveArea();
                 Vm.Annotations.Add(ArrowVM);
+                ArrowVM = null;
             }
         }
 
