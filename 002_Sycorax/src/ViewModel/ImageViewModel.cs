@@ -399,7 +399,8 @@ namespace Sycorax.ViewModel
 			if (element == null)
 				return;
 
-			this.selectedFrame = XmlUtil.GetIntValue(element, PropSelectedFrameNo, SelectedFrameNo);
+			// the setter keeps the frame within the series and moves the overlay's slice with it
+			this.SelectedFrameNo = XmlUtil.GetIntValue(element, PropSelectedFrameNo, SelectedFrameNo);
 			this.Transformation = new ImageTransformation(element[PropTransformation]);
 			this.windowingSetting = new WindowingSettingManager.WLWWSetting(element["Windowing"]);
 			string paletteName = XmlUtil.GetStringValue(element, "Palette", null);
@@ -411,6 +412,8 @@ namespace Sycorax.ViewModel
 			this.DisplayInfo.UseDefault = windowingSetting.IsDefault;
 			// the overlay was made before the loaded frame and transformation
 			this._Overlay = new OverlayTextViewModel(this, this.display, this.Transformation);
+			// the image was made before the loaded display and transformation
+			UpdateImageSetting();
 		}
 
 		public override void SaveDisplayStatus(XmlWriter writer)

@@ -345,6 +345,7 @@ namespace Sycorax.ViewModel
         {
             set
             {
+                this.display = value;
                 Model.OverlaySettingManager.OverlaySetting target = this.TargetOverlay;
                 int[] items = this.TargetOverlay.DisplayTypeOveryalIndex;
 
@@ -366,6 +367,7 @@ namespace Sycorax.ViewModel
         {
             set
             {
+                this.transformation = value;
                 Model.OverlaySettingManager.OverlaySetting target = this.TargetOverlay;
                 int[] items = this.TargetOverlay.DisplayTypeOveryalIndex;
                 foreach (int index in items)
