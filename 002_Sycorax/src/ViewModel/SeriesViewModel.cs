@@ -225,7 +225,11 @@ namespace Sycorax.ViewModel
 
                         XmlElement iv_root = xdoc.DocumentElement;
                         XmlAttribute attribute = iv_root.GetAttributeNode("Type");
-                        ViewType = (DcmViewType)Enum.Parse(typeof(DcmViewType), attribute.Value);
+                        DcmViewType savedType = (DcmViewType)Enum.Parse(typeof(DcmViewType), attribute.Value);
+                        // A series that does not allow reslicing has no MPR view, so it keeps the
+                        // Image view.
+                        if (savedType != DcmViewType.MPR || this.EnableMPR)
+                            ViewType = savedType;
                         foreach (var nod in iv_root.ChildNodes)
                         {
                             var ele = nod as XmlElement;
@@ -536,9 +540,11 @@ namespace Sycorax.ViewModel
             this.SaveToLocalCommand = new DelegateCommand(() =>
                                                           {
                                                               // The progress dialog is modal, so the save has
-                                                              // finished before errors are checked. Afterwards the
-                                                              // snapshot is retaken from the working annotations,
-                                                              // which makes IsDirty false until the next edit.
+                                                              // finished before errors are checked. A save that
+                                                              // succeeded without errors retakes the snapshot from
+                                                              // the working annotations, which makes IsDirty false
+                                                              // until the next edit; a failed or cancelled save
+                                                              // leaves the series dirty.
                                                               DB.SaveSeries save = new DB.SaveSeries(this);
                                                               var vm = new ProgressViewModel(LocalResource.Resource.Saving, save);
                                                               Dialogs.ProgressDlg progress = new Dialogs.ProgressDlg(vm);
@@ -550,7 +556,8 @@ namespace Sycorax.ViewModel
                                                                   Dialogs.ErrorDialog err = new Dialogs.ErrorDialog(errorVM);
                                                                   err.ShowDialog();
                                                               }
-                                                              this._OrgAnnotations = new AnnotationManager(this._Annotations);
+                                                              if (!save.HasError && save.Result == Threads.RunResult.Success)
+                                                                  this._OrgAnnotations = new AnnotationManager(this._Annotations);
                                                           },
                                                           () => { return true; });
             this.SendToPacsCommand = new DelegateCommand(() =>
