@@ -24,7 +24,7 @@ namespace Sycorax.Controls
         private static void CineModeProperty_PropertyChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             CineControl c = (CineControl)o;
-            c.CineMode = (bool)e.NewValue;
+            c.SetCurrentValue(CineModeProperty, (bool)e.NewValue);
         }
         public bool CineMode
         {
@@ -42,7 +42,7 @@ namespace Sycorax.Controls
         private static void CineSpeedProperty_PropertyChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             CineControl c = (CineControl)o;
-            c.CineSpeed = (double)e.NewValue;
+            c.SetCurrentValue(CineSpeedProperty, (double)e.NewValue);
         }
         public double CineSpeed
         {

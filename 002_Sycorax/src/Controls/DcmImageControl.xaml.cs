@@ -173,7 +173,7 @@ namespace Sycorax.Controls
         {
             DcmImageControl ctrl = (DcmImageControl)o;
             ctrl.lastRender = DateTime.Now;
-            ctrl.CineMode = (bool)e.NewValue;
+            ctrl.SetCurrentValue(CineModeProperty, (bool)e.NewValue);
         }
 
         public bool CineMode
@@ -187,7 +187,7 @@ namespace Sycorax.Controls
         private static void CineSpeedProperty_PropertyChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             DcmImageControl ctrl = (DcmImageControl)o;
-            ctrl.CineSpeed = (double)e.NewValue;
+            ctrl.SetCurrentValue(CineSpeedProperty, (double)e.NewValue);
             ctrl.renderInterval = (int)(CineMinSpeed - ctrl.CineSpeed * (CineMinSpeed - CineMaxSpeed));
         }
 

@@ -94,6 +94,13 @@ namespace Sycorax.Controls
                 App.MouseStatus.PropertyChanged -= handler;
             }
 
+            public void Load()
+            {
+                App.MouseStatus.PropertyChanged -= handler;
+                App.MouseStatus.PropertyChanged += handler;
+                RaisePropertyChanged("MouseStateImage");
+            }
+
             private void status_PropertyChanged(object sender, PropertyChangedEventArgs e)
             {
                 if (e.PropertyName == "LeftButtonStatus" || e.PropertyName == "RightButtonStatus")
@@ -207,6 +214,12 @@ namespace Sycorax.Controls
             InitializeComponent();
 
             DataContext = new MouseStatusButtonVeiwModel();
+        }
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            MouseStatusButtonVeiwModel vm = DataContext as MouseStatusButtonVeiwModel;
+            vm.Load();
         }
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)

@@ -3,7 +3,8 @@
  * the left mouse button, and a right button press assigns the right one. Its nested view model
  * reads and writes that shared status and listens to its change events. As a result, every such
  * button refreshes its indicator image when any button is reassigned. The view model is created in
- * the constructor, receives its Target on Loaded and detaches from the shared status on Unloaded.
+ * the constructor, receives its Target and listens again on Loaded and detaches from the shared
+ * status on Unloaded.
  */
 using System;
 using System.Windows;
@@ -103,6 +104,16 @@ namespace Sycorax.Controls
                 App.MouseStatus.PropertyChanged -= handler;
             }
 
+            /// <summary>
+            /// Listens again after an Unload, once only, and shows the assignment made meanwhile.
+            /// </summary>
+            public void Load()
+            {
+                App.MouseStatus.PropertyChanged -= handler;
+                App.MouseStatus.PropertyChanged += handler;
+                RaisePropertyChanged("MouseStateImage");
+            }
+
             void status_PropertyChanged(object sender, PropertyChangedEventArgs e)
             {
                 // Other property changes on the shared status are ignored.
@@ -157,6 +168,7 @@ namespace Sycorax.Controls
             // TargetState is copied only here, so a value changed after loading does not reach the
             // image logic until the next Loaded.
             vm.Target = this.TargetState;
+            vm.Load();
         }
 
         private void uc_Unloaded(object sender, RoutedEventArgs e)

@@ -64,6 +64,8 @@ namespace Sycorax.Controls
         public SystemIconCtrl()
         {
             this.InitializeComponent();
+            // The default Asterisk raises no change, so its image is set here.
+            this.SetIcon(GetIcon(this.Icon));
         }
 
         #endregion

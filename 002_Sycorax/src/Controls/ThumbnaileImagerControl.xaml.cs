@@ -30,7 +30,13 @@ namespace Sycorax.Controls
         ///     表示するのを終了するかどうかを示す値
         ///     終了する場合は、true
         /// </summary>
-        private bool bTermimate = false;
+        private volatile bool bTermimate = false;
+
+        /// <summary>
+        ///     最後に始めた読み込みの番号
+        ///     先に始めた読み込みの結果は表示しない
+        /// </summary>
+        private int loadNo = 0;
 
         private prop handler;
         private SliceViewModel vm;
@@ -74,6 +80,7 @@ namespace Sycorax.Controls
             lock (this)
             {
                 this.bTermimate = false;
+                int no = ++this.loadNo;
 
                 this.Dcm.Visibility = Visibility.Hidden;
                 this.Animation.Visibility = Visibility.Visible;
@@ -104,19 +111,27 @@ namespace Sycorax.Controls
 
                 Task.Factory.StartNew(() =>
                 {
+                    BitmapSource bmp = null;
                     try
                     {
-                        this.source = this.vm.BitmapSouce;
+                        bmp = this.vm.BitmapSouce;
                     }
                     catch (Exception e)
                     {
                         App.Logger.ErrorException(string.Format("ThumbnailImageControl UpdateImage task "), e);
 
-                        this.source = null;
+                        bmp = null;
                     }
                     finally
                     {
-                        this.bTermimate = true;
+                        lock (this)
+                        {
+                            if (no == this.loadNo)
+                            {
+                                this.source = bmp;
+                                this.bTermimate = true;
+                            }
+                        }
                     }
 
                 });
