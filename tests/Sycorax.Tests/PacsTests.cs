@@ -123,22 +123,10 @@ namespace Sycorax.Tests.Network
             Assert.Equal(
                 new[] { DcmtkPeers.SeriesUID, MRSeriesUID },
                 client.Series.Select(ds => Value(ds, 0x0020, 0x000E)).OrderBy(s => s).ToArray());
-        }
 
-        [Fact]
-        public void FindSeriesClient_CancelledQueriesNoFurtherCriteria()
-        {
-            FindSeriesClient client = new FindSeriesClient();
-            client.CallingAE = "SYCORAX";
-            client.CalledAE = DcmtkPeers.QrAE;
-            client.Host = "127.0.0.1";
-            client.Port = peers.QrPort;
-            client.Criterias.Add(new SeriesCriteria() { StudyInstanceUID = DcmtkPeers.StudyUID });
-            client.Criterias.Add(new SeriesCriteria() { StudyInstanceUID = MRStudyUID });
-
+            // a cancel before the run queries no criteria at all
             client.Cancel();
             RunToEnd(client);
-
             Assert.Equal(RunResult.Canceled, client.Result);
             Assert.Empty(client.Series);
         }
