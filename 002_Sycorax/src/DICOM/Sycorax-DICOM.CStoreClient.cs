@@ -4,8 +4,9 @@
  * the number of series, ChildCount is the number of files in the current series, and
  * ChildCompleted comes from the client's result callback. The increment after each series advances
  * the parent step, and every change is raised through StatusChangeEventHandler. Failures of whole
- * series and of single files are gathered in errors. Cancel and Exec share a lock on this
- * instance, so Cancel never sees a client whose handlers are still being attached.
+ * series and of single files are gathered in errors, and a failed series sets Result to Fail. Cancel
+ * and Exec share a lock on this instance, so Cancel never sees a client whose handlers are still
+ * being attached.
  */
 using System.Threading;
 
@@ -112,10 +113,16 @@ namespace Sycorax.DICOM
                     }
 
                     scu.Run(true);
-                    // A cancelled series is not recorded as an error.
+                    // A cancelled series is not recorded as an error; a failed one also marks the
+                    // send as failed, unless it was cancelled meanwhile.
                     if (scu.Status != SCU.State.Success && scu.Status != SCU.State.Cancel)
                     {
                         errors.Add(scu.ErrorString);
+                        lock (this)
+                        {
+                            if (Result != RunResult.Canceled)
+                                Result = RunResult.Fail;
+                        }
                     }
 
                     // Detaching keeps a finished client from updating status after the next one
