@@ -5,9 +5,9 @@ using System.Windows.Controls;
 
 namespace Sycorax.Controls
 {
-    public partial class RoteteBarControl : UserControl
+    public partial class RotateBarControl : UserControl
     {
-        public RoteteBarControl()
+        public RotateBarControl()
         {
             this.InitializeComponent();
         }
