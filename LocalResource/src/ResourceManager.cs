@@ -44,7 +44,6 @@ namespace LocalResource
                 Culture = culture;
 
                 Resource.Culture = culture;
-                Resource rm = new Resource();
                 flg = Resource.Flag;
 
             }
@@ -117,8 +116,7 @@ namespace LocalResource
             
             if (OnChangeCulture!=null)
             {
-                CultureChangeHandler localDataChanged = OnChangeCulture;
-                localDataChanged(Resource.Culture);
+                OnChangeCulture(Resource.Culture);
             }
         }
 
