@@ -431,8 +431,7 @@ namespace Sycorax.ViewModel {
             public bool Show {
                 get { return _Show == Visibility.Visible; }
                 set {
-                    Visibility ret = value ? Visibility.Visible : Visibility.Hidden;
-                    _Show = ret;
+                    _Show = value ? Visibility.Visible : Visibility.Hidden;
                     _Line.Visibility = _Show;
                     _Text.Visibility = _Show;
                 }
@@ -657,8 +656,7 @@ namespace Sycorax.ViewModel {
             public bool Show {
                 get { return _Show == Visibility.Visible; }
                 set {
-                    Visibility ret = value ? Visibility.Visible : Visibility.Hidden;
-                    _Show = ret;
+                    _Show = value ? Visibility.Visible : Visibility.Hidden;
                     _Arrow.Visibility = _Show;
                 }
             }
@@ -941,8 +939,7 @@ namespace Sycorax.ViewModel {
             public bool Show {
                 get { return _Show == Visibility.Visible; }
                 set {
-                    Visibility ret = value ? Visibility.Visible : Visibility.Hidden;
-                    _Show = ret;
+                    _Show = value ? Visibility.Visible : Visibility.Hidden;
                     _Circle.Visibility = _Show;
                     _Text.Visibility = _Show;
                 }
@@ -1259,8 +1256,7 @@ namespace Sycorax.ViewModel {
             public bool Show {
                 get { return _Show == Visibility.Visible; }
                 set {
-                    Visibility ret = value ? Visibility.Visible : Visibility.Hidden;
-                    _Show = ret;
+                    _Show = value ? Visibility.Visible : Visibility.Hidden;
                     _Line1.Visibility = _Show;
                     _Line2.Visibility = _Show;
                     _Text.Visibility = _Show;
@@ -1501,8 +1497,7 @@ namespace Sycorax.ViewModel {
             public bool Show {
                 get { return _Show == Visibility.Visible; }
                 set {
-                    Visibility ret = value ? Visibility.Visible : Visibility.Hidden;
-                    _Show = ret;
+                    _Show = value ? Visibility.Visible : Visibility.Hidden;
                     _Text.Visibility = _Show;
                 }
             }
