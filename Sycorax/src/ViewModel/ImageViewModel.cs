@@ -56,11 +56,11 @@ namespace Sycorax.ViewModel
 		{
 			get
 			{
-				DataElement imagePosition = this.CurrentSlice[0x0020, 0x1041];
-				if (imagePosition == null || !imagePosition.HasValue)
+				DataElement sliceLocation = this.CurrentSlice[0x0020, 0x1041];
+				if (sliceLocation == null || !sliceLocation.HasValue)
 					return 0;
 				else
-					return imagePosition.GetDouble();
+					return sliceLocation.GetDouble();
 			}
 		}
 
@@ -209,8 +209,7 @@ namespace Sycorax.ViewModel
 			}
 			set
 			{
-				Point position = this.Transformation.Position;
-				if (position.X != value.X || this.Transformation.Position.Y != value.Y)
+				if (this.Transformation.Position.X != value.X || this.Transformation.Position.Y != value.Y)
 				{
 					this.Transformation.Position = value;
 					RaisePropertyChanged(PropTransformation);
@@ -447,11 +446,9 @@ namespace Sycorax.ViewModel
 					dlg.DataContext = vm;
 					bool? result = dlg.ShowDialog();
 					RaisePropertyChanged(ImageViewModel.PropCurrentAnnotation);
-					if(result.HasValue && result.GetValueOrDefault())
+					if(result == true)
 					{
-						int selectedFrameNo = vm.SelectedFrameNo;
-
-						this.SelectedFrameNo = selectedFrameNo;
+						this.SelectedFrameNo = vm.SelectedFrameNo;
 					}
 				});
 			}

@@ -180,8 +180,7 @@ namespace Sycorax.ViewModel
                 }
                 set
                 {
-                    Point pos = Transformation.Position;
-                    if (pos.X != value.X || Transformation.Position.Y != value.Y)
+                    if (Transformation.Position.X != value.X || Transformation.Position.Y != value.Y)
                     {
                         Transformation.Position = value;
                         RaisePropertyChanged(ImageViewModelBase.PropTransformation);
