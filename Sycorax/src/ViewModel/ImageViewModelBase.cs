@@ -482,7 +482,7 @@ namespace Sycorax.ViewModel
             }
             else
             {
-                SeriesSyncManager.SyncItem = (SeriesSyncManager.Sync)((int)SeriesSyncManager.SyncItem & ~(int)item);
+                SeriesSyncManager.SyncItem &= ~item;
             }
         }
 
