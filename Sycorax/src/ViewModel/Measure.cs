@@ -319,10 +319,10 @@ namespace Sycorax.ViewModel {
             HitTestResult result = VisualTreeHelper.HitTest( Canvas, e.GetPosition(Canvas) );
             if( result != null )
             {
-                FrameworkElement parent = result.VisualHit as FrameworkElement;
-                if( parent != null )
+                FrameworkElement hitElement = result.VisualHit as FrameworkElement;
+                if( hitElement != null )
                 {
-                    var annotation = parent.DataContext as IAnnotation;
+                    var annotation = hitElement.DataContext as IAnnotation;
                     if( annotation != null )
                     {
                         annotation.RemoveElement( Canvas );

@@ -745,17 +745,17 @@ namespace Sycorax.ViewModel
                 Vector move = Point.Subtract(PrevPos, CurrentPos);
                 Point imageCurrentPos = e.GetPosition(this.Content);
 
-                double newer = move.Y > 0 ?
+                double newScale = move.Y > 0 ?
                     Viewer.ContentScale + ZoomValue * Viewer.ContentScale :
                     Viewer.ContentScale - ZoomValue * Viewer.ContentScale;
 
                 if (bZoomCenter == false)
                 {
-                    Viewer.ZoomAboutPoint(newer, imageDownPos);
+                    Viewer.ZoomAboutPoint(newScale, imageDownPos);
                 }
                 else
                 {
-                    Viewer.ZoomTo(newer);
+                    Viewer.ZoomTo(newScale);
                 }
 
                 vm.Scale = Viewer.ContentScale;
