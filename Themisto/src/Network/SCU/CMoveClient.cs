@@ -60,7 +60,7 @@ namespace Themisto.Network.SCU
 
                 using (DcmClient conection = new DcmClient(this.Server, this.Port, associateRQ))
                 {
-                    CancelHander hander = delegate()
+                    CancelHander cancelHandler = delegate()
                     {
                         try
                         {
@@ -84,9 +84,9 @@ namespace Themisto.Network.SCU
                             NetworkLogger.Logger.Info(e);
                         }
                     };
-                    base.OnCancelHande += hander;
+                    base.OnCancelHande += cancelHandler;
 
-                    DcmClient.DimeseRcvHandler hander2 = delegate(PdvFragment.HeaderControlTyte type, byte precID, byte[] buffer)
+                    DcmClient.DimeseRcvHandler receiveHandler = delegate(PdvFragment.HeaderControlTyte type, byte precID, byte[] buffer)
                     {
                         if (type == PdvFragment.HeaderControlTyte.Cmd)
                         {
@@ -137,14 +137,14 @@ namespace Themisto.Network.SCU
                             }
                         }
                     };
-                    conection.DimeseRcvHandle += hander2;
-                    DcmClient.AbortHandler hander3 = delegate(AAbort.eSource source, AAbort.eReason reason)
+                    conection.DimeseRcvHandle += receiveHandler;
+                    DcmClient.AbortHandler abortHandler = delegate(AAbort.eSource source, AAbort.eReason reason)
                     {
                         Status = State.Abort;
                         ErrorString = string.Format("Abort Source:{0} Abort Reason:{1}", source.ToString(), reason.ToString());
                         mre.Set();
                     };
-                    conection.AbortHandle += hander3;
+                    conection.AbortHandle += abortHandler;
                     conection.Connect();
                     if (conection.Result.Status == DcmAssociateResult.eState.Success)
                     {
