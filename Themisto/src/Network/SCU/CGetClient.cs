@@ -168,23 +168,23 @@ namespace Themisto.Network.SCU
         {
             AAssociateRQ rq = new AAssociateRQ(this.CallingAE, this.CalledAE);
 
-            DcmPresentationContext ctx1 = new DcmPresentationContext(DcmUID.CGetSOP);
-            ctx1.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ImplicitVRLittleEndian.UID));
-            ctx1.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRBigEndian.UID));
-            ctx1.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRLittleEndian.UID));
-            rq.Add(ctx1);
+            DcmPresentationContext getContext = new DcmPresentationContext(DcmUID.CGetSOP);
+            getContext.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ImplicitVRLittleEndian.UID));
+            getContext.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRBigEndian.UID));
+            getContext.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRLittleEndian.UID));
+            rq.Add(getContext);
 
-            DcmPresentationContext ctx2 = new DcmPresentationContext(DcmUID.MRImageStrage);
-            ctx2.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ImplicitVRLittleEndian.UID));
-            ctx2.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRBigEndian.UID));
-            ctx2.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRLittleEndian.UID));
-            rq.Add(ctx2);
+            DcmPresentationContext mrContext = new DcmPresentationContext(DcmUID.MRImageStrage);
+            mrContext.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ImplicitVRLittleEndian.UID));
+            mrContext.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRBigEndian.UID));
+            mrContext.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRLittleEndian.UID));
+            rq.Add(mrContext);
 
-            DcmPresentationContext ctx3 = new DcmPresentationContext(DcmUID.CTImageStrage);
-            ctx3.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ImplicitVRLittleEndian.UID));
-            ctx3.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRBigEndian.UID));
-            ctx3.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRLittleEndian.UID));
-            rq.Add(ctx3);
+            DcmPresentationContext ctContext = new DcmPresentationContext(DcmUID.CTImageStrage);
+            ctContext.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ImplicitVRLittleEndian.UID));
+            ctContext.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRBigEndian.UID));
+            ctContext.TransferSyntaxs.Add(DcmTransferSyntax.GetInstance(DcmUID.ExplicitVRLittleEndian.UID));
+            rq.Add(ctContext);
 
             // the storage sub-operations come back on this association : propose the SCP role
             rq.UserInformation.ScpRoleSOPClasses.Add(DcmUID.MRImageStrage.UID);
