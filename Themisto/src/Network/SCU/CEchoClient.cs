@@ -8,8 +8,6 @@ namespace Themisto.Network.SCU
 {
     public class CEchoClient : SCU
     {
-        private static CancelHander cv;
-
         public CEchoClient(string server, int port, string callingAE, string calledAE)
             : base(server, port, callingAE, calledAE)
         {
@@ -20,8 +18,6 @@ namespace Themisto.Network.SCU
         {
             Status = SCU.State.Running;
             AAssociateRQ rq = new AAssociateRQ(CallingAE, CalledAE);
-            DcmClient.DimeseRcvHandler evh = null;
-            DcmClient.AbortHandler ahr = null;
             ManualResetEvent mre = new ManualResetEvent(false);
 
             try
@@ -31,7 +27,7 @@ namespace Themisto.Network.SCU
                 {
                     this.OnCancelHande += new CancelHander(() => { });
 
-                    client.DimeseRcvHandle += evh ?? (evh = (PdvFragment.HeaderControlTyte type, byte precID, byte[] buffer) =>
+                    client.DimeseRcvHandle += (PdvFragment.HeaderControlTyte type, byte precID, byte[] buffer) =>
                     {
                         var res = client.Result;
                         var rsp = DcmCommand.CreateReqCommnad(res.GeTransferSyntax(precID), 
@@ -46,15 +42,15 @@ namespace Themisto.Network.SCU
                             this.ErrorString = string.Format("C-ECHO Status:{0}", rsp.Status.ToString("X4"));
                         }
                         mre.Set();
-                    });
+                    };
 
-                    client.AbortHandle += ahr ?? (ahr = (AAbort.eSource source, AAbort.eReason reason) =>
+                    client.AbortHandle += (AAbort.eSource source, AAbort.eReason reason) =>
                     {
                         Status = State.Abort;
                         this.ErrorString = string.Format("Abort Source:{0} Abort Reason:{1}",
                             source.ToString(), reason.ToString());
                         mre.Set();
-                    });
+                    };
 
                     client.Connect();
                     if (client.Result.Status == DcmAssociateResult.eState.Success)
