@@ -91,10 +91,10 @@ namespace Themisto.Network
         public UInt16 Status
         {
             get{
-                var cmd = Elements[0, DcmDictionary.StatusElement];
-                if (cmd == null)
+                var element = Elements[0, DcmDictionary.StatusElement];
+                if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can Not Get DcmCommand Status");
-                return cmd.GetUShort();
+                return element.GetUShort();
             }
             set{
                 DataElement element = new DataElement(DcmDictionary.CmdGroup, DcmDictionary.StatusElement, this.TransferSyntax, value);
@@ -105,10 +105,10 @@ namespace Themisto.Network
         {
             get
             {
-                var cmd = Elements[0, DcmDictionary.MessageIDElement];
-                if (cmd == null)
+                var element = Elements[0, DcmDictionary.MessageIDElement];
+                if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can Not Get DcmCommand MessageID");
-               return cmd.GetUShort();
+               return element.GetUShort();
             }
             set
             {
@@ -120,10 +120,10 @@ namespace Themisto.Network
         {
             get
             {
-                var cmd = Elements[0, DcmDictionary.MessageIDResElement];
-                if (cmd == null)
+                var element = Elements[0, DcmDictionary.MessageIDResElement];
+                if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can Not Get DcmCommand MessageID");
-                return cmd.GetUShort();
+                return element.GetUShort();
             }
             set
             {
@@ -135,10 +135,10 @@ namespace Themisto.Network
         {
             get
             {
-                var cmd = Elements[0, DcmDictionary.CommandFieldElement];
-                if (cmd == null)
+                var element = Elements[0, DcmDictionary.CommandFieldElement];
+                if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can not find Commnad Field Element in DIMSE");
-                return (eCommandField)cmd.GetUShort();
+                return (eCommandField)element.GetUShort();
             }
             set
             {
@@ -229,9 +229,9 @@ namespace Themisto.Network
                 using (MemoryStream stream = new MemoryStream())
                 {
                     var transferSyntax = DcmTransferSyntax.GetDefaultTransferSyntax();
-                    foreach (DataElement cmd in Elements)
+                    foreach (DataElement element in Elements)
                     {
-                        cmd.Write(stream, transferSyntax);
+                        element.Write(stream, transferSyntax);
                     }
                     buffer = new byte[stream.Length];
                     Buffer.BlockCopy(stream.ToArray(), 0, buffer, 0, (int)stream.Length);
@@ -326,9 +326,9 @@ namespace Themisto.Network
             SetGroupLengthElement(0x00000000);
         }
 
-        public void Add(DataElement cmd)
+        public void Add(DataElement element)
         {
-            Elements.Insert(cmd);
+            Elements.Insert(element);
         }
 
         public void WriteLog(string msg)
