@@ -91,7 +91,7 @@ namespace Themisto.Network
         public UInt16 Status
         {
             get{
-                var element = Elements[0, DcmDictionary.StatusElement];
+                var element = Elements[DcmDictionary.CmdGroup, DcmDictionary.StatusElement];
                 if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can Not Get DcmCommand Status");
                 return element.GetUShort();
@@ -105,7 +105,7 @@ namespace Themisto.Network
         {
             get
             {
-                var element = Elements[0, DcmDictionary.MessageIDElement];
+                var element = Elements[DcmDictionary.CmdGroup, DcmDictionary.MessageIDElement];
                 if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can Not Get DcmCommand MessageID");
                return element.GetUShort();
@@ -120,7 +120,7 @@ namespace Themisto.Network
         {
             get
             {
-                var element = Elements[0, DcmDictionary.MessageIDResElement];
+                var element = Elements[DcmDictionary.CmdGroup, DcmDictionary.MessageIDResElement];
                 if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can Not Get DcmCommand MessageID");
                 return element.GetUShort();
@@ -135,7 +135,7 @@ namespace Themisto.Network
         {
             get
             {
-                var element = Elements[0, DcmDictionary.CommandFieldElement];
+                var element = Elements[DcmDictionary.CmdGroup, DcmDictionary.CommandFieldElement];
                 if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can not find Commnad Field Element in DIMSE");
                 return (eCommandField)element.GetUShort();
@@ -150,7 +150,7 @@ namespace Themisto.Network
         {
             get
             {
-                var instanceUID = Elements[0, DcmDictionary.AffectedSOPInstanceUIDElement];
+                var instanceUID = Elements[DcmDictionary.CmdGroup, DcmDictionary.AffectedSOPInstanceUIDElement];
                 if (instanceUID == null)
                     return string.Empty;
                 return instanceUID.GetString();
@@ -167,7 +167,7 @@ namespace Themisto.Network
         {
             get
             {
-                var sopClass = Elements[0, DcmDictionary.AffectedSOPClassUIDElement];
+                var sopClass = Elements[DcmDictionary.CmdGroup, DcmDictionary.AffectedSOPClassUIDElement];
                 if (sopClass == null)
                     return string.Empty;
                 return sopClass.GetString();
@@ -184,7 +184,7 @@ namespace Themisto.Network
         {
             get
             {
-                var element = Elements[0, DcmDictionary.DataTypeElement];
+                var element = Elements[DcmDictionary.CmdGroup, DcmDictionary.DataTypeElement];
                 if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can not find Data Set Tyep Field Element in DIMSE");
                 return element.GetUShort();
@@ -199,7 +199,7 @@ namespace Themisto.Network
         {
             get
             {
-                var element = Elements[0, DcmDictionary.PriorityElement];
+                var element = Elements[DcmDictionary.CmdGroup, DcmDictionary.PriorityElement];
                 if (element == null)
                     throw new DcmException(ErrorCode.InvalidData, "Can not find Priority Element in DIMSE");
                 return (ePriority)element.GetUShort();
@@ -214,7 +214,7 @@ namespace Themisto.Network
         {
             get
             {
-                return Elements[0, DcmDictionary.DataTypeElement].GetUShort() != DCM_NULL;
+                return Elements[DcmDictionary.CmdGroup, DcmDictionary.DataTypeElement].GetUShort() != DCM_NULL;
             }
         }
 
@@ -287,7 +287,7 @@ namespace Themisto.Network
                 DataElement element = DataElement.GetElement(input, dict, TransferSyntax);
                 if (element == null)
                     return;
-                if(element.Group != 0x0000)
+                if(element.Group != DcmDictionary.CmdGroup)
                 {
                     throw new DcmException(ErrorCode.InvalidData, String.Format("Invalid rcv commanad value group:{0} element{1}", element.Group.ToString("X4"), element.Element.ToString("X4")));
                 }
