@@ -69,10 +69,10 @@ namespace Themisto.Network.PDU
         {
             get
             {
-                var b = new byte[Values.Length + 0x01];
-                b[0x00] = Header;
-                Buffer.BlockCopy(Values, 0x00, b, 0x01, Values.Length);
-                return b;
+                var bytes = new byte[Values.Length + 0x01];
+                bytes[0x00] = Header;
+                Buffer.BlockCopy(Values, 0x00, bytes, 0x01, Values.Length);
+                return bytes;
             }
         }
 
@@ -228,15 +228,15 @@ namespace Themisto.Network.PDU
                     return null;
                 }
 
-                var b = new List<byte[]>();
-                foreach (var p in pdvs)
+                var itemBytes = new List<byte[]>();
+                foreach (var pair in pdvs)
                 {
-                    foreach (var f in p.Value)
+                    foreach (var item in pair.Value)
                     {
-                        b.Add(f.Bytes);
+                        itemBytes.Add(item.Bytes);
                     }
                 }
-                var pduItem = new PduItem(TypeID, DcmStream.Merge(b));
+                var pduItem = new PduItem(TypeID, DcmStream.Merge(itemBytes));
                 return pduItem.Bytes;
             }
         }
@@ -289,8 +289,8 @@ namespace Themisto.Network.PDU
             {
                 pdvs.Add(item.PreConID, new List<PdvItem>());
             }
-            var p = pdvs[item.PreConID];
-            p.Add(item);
+            var items = pdvs[item.PreConID];
+            items.Add(item);
         }
 
         public void WriteLog(PduType type)
