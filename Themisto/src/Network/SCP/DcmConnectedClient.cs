@@ -143,19 +143,19 @@ namespace Themisto.Network.SCP
                             {
                                 foreach (PdvItem item in items.Value)
                                 {
-                                    var f = item.Fragment;
-                                    RcvBuffer rb = null;
-                                    if (f.IsCommnad)
-                                        rb = RcvBuffer.SetPdvFragment(this._CmdRcvBuffer, item);
+                                    var fragment = item.Fragment;
+                                    RcvBuffer buffer = null;
+                                    if (fragment.IsCommnad)
+                                        buffer = RcvBuffer.SetPdvFragment(this._CmdRcvBuffer, item);
                                     else
-                                        rb = RcvBuffer.SetPdvFragment(this._DataRcvBuffer, item);
+                                        buffer = RcvBuffer.SetPdvFragment(this._DataRcvBuffer, item);
 
-                                    if (rb.IsLast)
+                                    if (buffer.IsLast)
                                     {
-                                        if (f.IsCommnad)
-                                            scp = SCP.GetInstance(tcp, _IEventReceiver, item.PreConID, _ScuUserInformation.MaximumPduLength, item.TransferSyntax, rb.Bytes);
+                                        if (fragment.IsCommnad)
+                                            scp = SCP.GetInstance(tcp, _IEventReceiver, item.PreConID, _ScuUserInformation.MaximumPduLength, item.TransferSyntax, buffer.Bytes);
                                         else
-                                            scp.OnReceiveDataObject(rb.Bytes);
+                                            scp.OnReceiveDataObject(buffer.Bytes);
                                     }
                                 }
                             }
