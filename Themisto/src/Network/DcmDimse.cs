@@ -72,7 +72,7 @@ namespace Themisto.Network
             if (data.Length == 0)
                 return null;
             byte headerCtroll = (byte)type;
-            byte addedHeaderCtrol = (nSnd + data.Length == buffer.Length ) ? (byte)0x02 : (byte)0x00;
+            byte addedHeaderCtrol = (nSnd + data.Length == buffer.Length ) ? (byte)PdvFragment.HeaderControlSeq.Last : (byte)PdvFragment.HeaderControlSeq.NotLast;
             headerCtroll |= addedHeaderCtrol;
             return new PdvFragment(headerCtroll, data);
         }
