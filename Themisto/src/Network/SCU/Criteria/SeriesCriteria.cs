@@ -28,8 +28,8 @@ namespace Themisto.Network.SCU.Criteria
             DcmDataset dataset = new DcmDataset(transferSyntax);
             dataset.AddNew(new DataElement(8, 0x52, transferSyntax, this.Level.ToString().ToUpper()));
             dataset.AddNew(new DataElement(0x20, 0x10, transferSyntax, this.StudyID));
-            dataset.AddNew(new DataElement(0x20, 13, transferSyntax, this.StudyInstanceUID));
-            dataset.AddNew(new DataElement(0x20, 14, transferSyntax, this.SeriesInstanceUID));
+            dataset.AddNew(new DataElement(0x20, 0x0D, transferSyntax, this.StudyInstanceUID));
+            dataset.AddNew(new DataElement(0x20, 0x0E, transferSyntax, this.SeriesInstanceUID));
             dataset.AddNew(new DataElement(8, 0x60, dataset.TransferSyntax, string.Empty));
             dataset.AddNew(new DataElement(0x20, 0x11, dataset.TransferSyntax, string.Empty));
             dataset.AddNew(new DataElement(8, 0x21, dataset.TransferSyntax, string.Empty));
