@@ -48,8 +48,8 @@ namespace Themisto.Network.SCU.Criteria
             sb.Append("StudyCriteria Parameter:");
             sb.AppendLine();
             var dcmds = this.GetDataset();
-            foreach (DataElement table in dcmds)
-                sb.AppendLine(string.Format("\t{0}", table.ToString()));
+            foreach (DataElement element in dcmds)
+                sb.AppendLine(string.Format("\t{0}", element.ToString()));
             NetworkLogger.Logger.Info(sb.ToString());
         }
 
