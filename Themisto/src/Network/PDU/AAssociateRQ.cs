@@ -162,7 +162,7 @@ namespace Themisto.Network.PDU
                 //Check protocol Version
                 UInt16 protocolVersion = DcmStream.GetUShort(input, PduItem.PDU_ENDIAN);
 
-                if (DcmClient.Version != ((uint)protocolVersion))
+                if (DcmClient.Version != protocolVersion)
                 {
                     throw new DcmAssociationException(ErrorCode.ProtocolVersionError,
                                                       AAssociateRJ.eResult.Permanent,
@@ -316,7 +316,7 @@ namespace Themisto.Network.PDU
 
             lock (this)
             {
-                tmpID = (byte)this.id;
+                tmpID = this.id;
                 this.id += 0x02;
             }
 
