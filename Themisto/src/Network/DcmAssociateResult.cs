@@ -56,18 +56,17 @@ namespace Themisto.Network
 
         public byte GetPresentationContextID(string uid)
         {
-            DcmAcceptedPresentationContext pria = this[uid];
-            byte value = pria.ID;
-            return value;
+            DcmAcceptedPresentationContext context = this[uid];
+            return context.ID;
         }
 
         public DcmTransferSyntax GeTransferSyntax(byte precID)
         {
             DcmTransferSyntax transferSyntax = null;
-            DcmAcceptedPresentationContext pria = AcceptedPresentationContext.Where(o => o.ID == precID).FirstOrDefault();
-            if (pria != null)
+            DcmAcceptedPresentationContext context = AcceptedPresentationContext.Where(o => o.ID == precID).FirstOrDefault();
+            if (context != null)
             {
-                transferSyntax = pria.TransferSyntax;
+                transferSyntax = context.TransferSyntax;
             }
             return transferSyntax;
         }
