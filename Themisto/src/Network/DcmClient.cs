@@ -230,9 +230,7 @@ namespace Themisto.Network
             command.ResMessageID = msgID;
             command.DatasetType = DcmCommand.DCM_NULL;
             command.WriteLog("DcmClient Cancel");
-            var ret = this.Send(new DcmDimse(DcmTransferSyntax.Default, pduLen, precID, command.Bytes, null));
-
-            return ret;
+            return this.Send(new DcmDimse(DcmTransferSyntax.Default, pduLen, precID, command.Bytes, null));
         }
 
         #endregion
