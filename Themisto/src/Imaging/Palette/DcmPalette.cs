@@ -1,4 +1,5 @@
 using Themisto.Common;
+using Themisto.Data;
 using Themisto.IO;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,8 +24,7 @@ namespace Themisto.Imaging.Palette
             public DcmColorPalette(DcmFile file, ushort group, ushort valueElement, ushort descElement)
             {
                 byte[] values = file[group, valueElement].Values;
-                Data.DataElement dsc = file[group, descElement];
-                ushort[] desc = dsc.GetUShortArray();
+                ushort[] desc = file[group, descElement].GetUShortArray();
                 first = desc[1];
                 palette = GetValues(values, desc[2], DcmStream.LocalMachineEndian());
             }
@@ -34,20 +34,20 @@ namespace Themisto.Imaging.Palette
                 List<int> list = new List<int>();
                 if (bitsAllocate == 16)
                 {
-                    int num = (bytes.Length / 2);
-                    for (int j = 0; j < num; j++)
+                    int count = (bytes.Length / 2);
+                    for (int j = 0; j < count; j++)
                     {
-                        int num4 = 0;
+                        int value = 0;
                         if (endian == DcmStream.eEndian.Big)
                         {
-                            num4 = (bytes[2 * j] & 0xff) << 8 | (bytes[(2 * j) + 1] & 0xff);
+                            value = (bytes[2 * j] & 0xff) << 8 | (bytes[(2 * j) + 1] & 0xff);
                         }
                         else
                         {
-                            num4 = (bytes[(2 * j) + 1] & 0xff) << 8 | (bytes[2 * j] & 0xff);
+                            value = (bytes[(2 * j) + 1] & 0xff) << 8 | (bytes[2 * j] & 0xff);
                         }
-                        num4 = num4 >> 8;
-                        list.Add(num4);
+                        value = value >> 8;
+                        list.Add(value);
                     }
                 }
                 else if (bitsAllocate == 8)
@@ -66,9 +66,9 @@ namespace Themisto.Imaging.Palette
         #region Method
         public DcmPalette(DcmFile dcm)
         {
-            _R = new DcmColorPalette(dcm, 0x28, 0x1201, 0x1101);
-            _G = new DcmColorPalette(dcm, 0x28, 0x1202, 0x1102);
-            _B = new DcmColorPalette(dcm, 0x28, 0x1203, 0x1103);
+            _R = new DcmColorPalette(dcm, DcmTags.PaletteRedTag.Group, DcmTags.PaletteRedTag.Element, 0x1101);
+            _G = new DcmColorPalette(dcm, DcmTags.PaletteGreenTag.Group, DcmTags.PaletteGreenTag.Element, 0x1102);
+            _B = new DcmColorPalette(dcm, DcmTags.PaletteBlueTag.Group, DcmTags.PaletteBlueTag.Element, 0x1103);
         }
 
         public byte GetRValue(byte v)
