@@ -50,7 +50,7 @@ namespace Themisto.IO
                     throw new DcmException(ErrorCode.InvalidPropertyCall, "Unloaded DICOM file");
                 }
 
-                DataElement e = HaveValue((ushort)DcmTags.FrameCount.Group, (ushort)DcmTags.FrameCount.Element);
+                DataElement e = HaveValue(DcmTags.FrameCount.Group, DcmTags.FrameCount.Element);
                 if (e != null)
                 {
                     ret = e.GetInt() != 1;
@@ -70,7 +70,7 @@ namespace Themisto.IO
                     throw new DcmException(ErrorCode.InvalidPropertyCall, "Unloaded DICOM file");
                 }
 
-                DataElement e = HaveValue((ushort)DcmTags.FrameCount.Group, (ushort)DcmTags.FrameCount.Element);
+                DataElement e = HaveValue(DcmTags.FrameCount.Group, DcmTags.FrameCount.Element);
                 if (e != null)
                 {
                     ret = e.GetInt();
@@ -103,23 +103,23 @@ namespace Themisto.IO
 
         public string StudyID
         {
-            get { return GetStringValue((ushort)DcmTags.StudyID.Group, (ushort)DcmTags.StudyID.Element, null); }
+            get { return GetStringValue(DcmTags.StudyID.Group, DcmTags.StudyID.Element, null); }
         }
 
         public string StudyInstanceUID
         {
-            get { return GetStringValue((ushort)DcmTags.StudyInstanceUID.Group, (ushort)DcmTags.StudyInstanceUID.Element, null); }
+            get { return GetStringValue(DcmTags.StudyInstanceUID.Group, DcmTags.StudyInstanceUID.Element, null); }
         }
 
         public string SeriesInstanceUID
         {
-            get { return GetStringValue((ushort)DcmTags.SeriesInstanceUID.Group, (ushort)DcmTags.SeriesInstanceUID.Element, null); }
+            get { return GetStringValue(DcmTags.SeriesInstanceUID.Group, DcmTags.SeriesInstanceUID.Element, null); }
         }
         public int? SeriesNumber
         {
             get
             {
-                DataElement e = HaveValue((ushort)DcmTags.SeriesNumber.Group, (ushort)DcmTags.SeriesNumber.Element);
+                DataElement e = HaveValue(DcmTags.SeriesNumber.Group, DcmTags.SeriesNumber.Element);
                 if (e != null)
                 {
                     return e.GetInt();
@@ -129,7 +129,7 @@ namespace Themisto.IO
         }
         public string PatientID
         {
-            get { return GetStringValue((ushort)DcmTags.PatientID.Group, (ushort)DcmTags.PatientID.Element, null); }
+            get { return GetStringValue(DcmTags.PatientID.Group, DcmTags.PatientID.Element, null); }
         }
 
         public int Width
@@ -140,7 +140,7 @@ namespace Themisto.IO
                 {
                     throw new DcmException(ErrorCode.ElementNotContain, "Not Image Data(Width tag)");
                 }
-                return this[(ushort)DcmTags.Columns.Group, (ushort)DcmTags.Columns.Element].GetInt();
+                return this[DcmTags.Columns.Group, DcmTags.Columns.Element].GetInt();
             }
         }
 
@@ -152,7 +152,7 @@ namespace Themisto.IO
                 {
                     throw new DcmException(ErrorCode.ElementNotContain, "Not Image Data(Height tag)");
                 }
-                return this[(ushort)DcmTags.Rows.Group, (ushort)DcmTags.Rows.Element].GetInt();
+                return this[DcmTags.Rows.Group, DcmTags.Rows.Element].GetInt();
             }
         }
 
@@ -182,7 +182,7 @@ namespace Themisto.IO
             {
                 DcmDictionary dic = DcmDictionary.Instance();
                 FileMetaInfo info = new FileMetaInfo(fs);
-                if (group == 2)
+                if (group == FileMetaInfo.Group)
                 {
                     return info[group, element];
                 }
