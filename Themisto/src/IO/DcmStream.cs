@@ -250,7 +250,7 @@ namespace Themisto.IO
 
         public byte[] GetBytes(int len)
         {
-            len = (len < 0) ? (int)Bytes.Length : len;
+            len = (len < 0) ? Bytes.Length : len;
 
             List<byte> res_bytes = new List<byte>(len);
             for (int nIdx = 0; nIdx < len; nIdx++)
@@ -420,9 +420,7 @@ namespace Themisto.IO
         {
             try
             {
-                byte[] dst = ReadExact(input, length);
-
-                return dst;
+                return ReadExact(input, length);
             }
             catch (DcmException e)
             {
@@ -500,11 +498,11 @@ namespace Themisto.IO
 
                 if (len * 8 == 32)
                 {
-                    return (int)BitConverter.ToInt32(dst, 0);
+                    return BitConverter.ToInt32(dst, 0);
                 }
                 else if (len * 8 == 16)
                 {
-                    return (short)BitConverter.ToInt16(dst, 0);
+                    return BitConverter.ToInt16(dst, 0);
                 }
                 else
                 {
