@@ -173,8 +173,7 @@ namespace Themisto.Imaging
         /// <returns>bitmap image</returns>
         public DcmBitmap GetBitmap()
         {
-            DcmDisplayInfo info = new DcmDisplayInfo();
-            return GetBitmap(info);
+            return GetBitmap(new DcmDisplayInfo());
         }
 
         /// <summary>
@@ -192,14 +191,12 @@ namespace Themisto.Imaging
             byte[] pixels = this.GetPixels(display);
 
             int channels = ImageInfo.IsGrayscale ? 1 : 3;
-            DcmBitmap bitmap = new DcmBitmap(pixels, channels, ImageInfo.DisplayWidth, ImageInfo.DisplayHeight, (int)ImageInfo.Width, (int)ImageInfo.Height);
-            return bitmap;
+            return new DcmBitmap(pixels, channels, ImageInfo.DisplayWidth, ImageInfo.DisplayHeight, (int)ImageInfo.Width, (int)ImageInfo.Height);
         }
 
         public byte[] GetPixels()
         {
-            DcmDisplayInfo display = new DcmDisplayInfo();
-            return GetPixels(display);
+            return GetPixels(new DcmDisplayInfo());
         }
 
         public byte[] GetPixels(DcmDisplayInfo display)
@@ -208,9 +205,7 @@ namespace Themisto.Imaging
             {
                 display = new DcmDisplayInfo();
             }
-            byte[] dstBuffer = null;
-
-            dstBuffer = GetPixels(ImageInfo, display, this.RawBuffer);
+            byte[] dstBuffer = GetPixels(ImageInfo, display, this.RawBuffer);
             // None DICOM-Std spec: Show OverlayData
             if (ImageInfo.HaveOverLay && display.ShowOverlay == true)
             {
@@ -260,7 +255,7 @@ namespace Themisto.Imaging
             if (dstStride != info.Width * info.DecodedSamplesPerPixel)
             {
                 dstBuffer = new byte[dstStride * info.Height];
-                int srcStride = (int)(info.Width * info.DecodedSamplesPerPixel);
+                int srcStride = info.Width * info.DecodedSamplesPerPixel;
                 for (int i = 0; i < info.Height; i++)
                 {
                     Array.Copy(src, i * srcStride, dstBuffer, i * dstStride, srcStride);

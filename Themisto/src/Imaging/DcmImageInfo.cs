@@ -84,7 +84,7 @@ namespace Themisto.Imaging
                 else
                     SamplesPerPixel = file[0x0028, 0x0002].GetUShort();
 
-                SwapBytes = (int)Endian != (BitConverter.IsLittleEndian ? 0 : 1);
+                SwapBytes = Endian != DcmStream.LocalMachineEndian();
 
                 if (PhotometricInterpretation.IsPalette && !file.HavePalette)
                     throw new DcmImageException(ErrorCode.InvalidImageData, "No Palette Data for PALETTE COLOR");
@@ -158,8 +158,7 @@ namespace Themisto.Imaging
 
                 if (file.HaveValue(0x0028, 0x0030) != null)
                 {
-                    var da = file[0x0028, 0x0030];
-                    pixelspacing = da.GetDoubleArray();
+                    pixelspacing = file[0x0028, 0x0030].GetDoubleArray();
                 }
 
                 if (PixelSpacing == 0.0)
@@ -225,7 +224,7 @@ namespace Themisto.Imaging
                 else
                     SamplesPerPixel = file[0x0028, 0x0002].GetUShort();
 
-                SwapBytes = (int)Endian != (BitConverter.IsLittleEndian ? 0 : 1);
+                SwapBytes = Endian != DcmStream.LocalMachineEndian();
 
                 if (PhotometricInterpretation.IsPalette && !file.HavePalette)
                     throw new DcmImageException(ErrorCode.InvalidImageData, "No Palette Data for PALETTE COLOR");
