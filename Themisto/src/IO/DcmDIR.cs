@@ -141,9 +141,9 @@ namespace Themisto.IO
             }
 
             var itemsDic = new Dictionary<long, SequenceItem>();
-            foreach (var t in root.Sequence)
+            foreach (var item in root.Sequence)
             {
-                itemsDic[t.TagOffset] = t;
+                itemsDic[item.TagOffset] = item;
             }
 
             LoadNextItem(root.Sequence[0], Children, itemsDic);
@@ -274,13 +274,13 @@ namespace Themisto.IO
 
             public override string ToString()
             {
-                string rt = string.Empty;
+                string recordType = string.Empty;
                 var ele = Sequence[0x0004, 0x1430];
                 if (ele != null)
                 {
-                    rt = ele.GetString();
+                    recordType = ele.GetString();
                 }
-                return string.Format("DirItem : {0}", rt);
+                return string.Format("DirItem : {0}", recordType);
             }
 
             System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
