@@ -14,13 +14,13 @@ namespace Sycorax.Controls
     /// </summary>
     public partial class ColorComboBox : UserControl
     {
-        public static readonly DependencyProperty ColorProperty =
+        public static readonly DependencyProperty SelectedColorProperty =
             DependencyProperty.RegisterAttached("SelectedColor", typeof(string), typeof(ColorComboBox), new FrameworkPropertyMetadata("White", FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
         public string SelectedColor
         {
-            get { return (string)this.GetValue(ColorProperty); }
-            set { this.SetValue(ColorProperty, value); }
+            get { return (string)this.GetValue(SelectedColorProperty); }
+            set { this.SetValue(SelectedColorProperty, value); }
         }
         public ColorComboBox()
         {

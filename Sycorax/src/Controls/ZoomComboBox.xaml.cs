@@ -32,7 +32,7 @@ namespace Sycorax.Controls
             new KeyValuePair<string,double>("800%",8),
         };
 
-        public static readonly DependencyProperty SelectedSettingProperty =
+        public static readonly DependencyProperty SelectedValueProperty =
             DependencyProperty.Register("SelectedValue", typeof(double), typeof(ZoomComboBox), new PropertyMetadata(Value_PropertyChanged));
 
         private static void Value_PropertyChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
@@ -53,10 +53,10 @@ namespace Sycorax.Controls
         /// <summary>倍率</summary>
         public double SelectedValue
         {
-            get { return (double)GetValue(SelectedSettingProperty); }
+            get { return (double)GetValue(SelectedValueProperty); }
             set
             {
-                this.SetValue(SelectedSettingProperty, value);
+                this.SetValue(SelectedValueProperty, value);
             }
         }
 
