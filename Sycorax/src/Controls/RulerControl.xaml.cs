@@ -91,11 +91,11 @@ namespace Sycorax.Controls
             RulerControl c = o as RulerControl;
             if (c == null) { return; }
             c.PixelSpacing = (double?)e.NewValue;
-            double? d = e.NewValue as double?;
-            double? d1 = e.OldValue as double?;
+            double? newSpacing = e.NewValue as double?;
+            double? oldSpacing = e.OldValue as double?;
             // Nullable comparison treats null versus null as equal and null versus a number as
             // different, so clearing the spacing also triggers a rebuild that empties the grid.
-            if (d != d1) { c.UpdatePixelSpacing(); }
+            if (newSpacing != oldSpacing) { c.UpdatePixelSpacing(); }
 
         }
 
