@@ -8,7 +8,6 @@ namespace Sycorax.Layout
     using Sycorax.Model;
     using Sycorax.Threads;
     using Sycorax.ViewModel;
-    using Delim = Sycorax.Model.NetworkSettingManager;
     using MessageBox = System.Windows.MessageBox;
 
     internal class PanesTemplateSelector : DataTemplateSelector
