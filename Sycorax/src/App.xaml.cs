@@ -177,13 +177,13 @@ namespace Sycorax
                 return;
             }
 
-            CultureInfo culture = CultureInfo.GetCultureInfo( AppSettings.GetStringValue("App", "Language", LocalResource.ResourceManager.Default) );
+            CultureInfo culture = CultureInfo.GetCultureInfo( AppSettings.GetStringValue(AppSettings.SectionApp, AppSettings.KeyLanguage, LocalResource.ResourceManager.Default) );
 
 
             ResourceManager.ChangeCulture(culture);
 
 
-            if (AppSettings.GetBooleanValue("App", "ShowStartUp", true))
+            if (AppSettings.GetBooleanValue(AppSettings.SectionApp, AppSettings.KeyShowStartUp, true))
             {
                 StartUpDlg dlg = new StartUpDlg();
 
@@ -195,7 +195,7 @@ namespace Sycorax
                 }
 
 
-                AppSettings.SetBooleanValue("App", "ShowStartUp", dlg.ShowStartUp);
+                AppSettings.SetBooleanValue(AppSettings.SectionApp, AppSettings.KeyShowStartUp, dlg.ShowStartUp);
             }
 
             SplashScreen splash = new SplashScreen("Images/Splash.png");
@@ -212,7 +212,7 @@ namespace Sycorax
                 Directory.CreateDirectory(GetFolder());
             }
 
-            if (!NetworkModel.EnableStartServer && AppSettings.GetBooleanValue("App", "AskNetworkSetting", true))
+            if (!NetworkModel.EnableStartServer && AppSettings.GetBooleanValue(AppSettings.SectionApp, AppSettings.KeyAskNetworkSetting, true))
             {
                 AskDialog ask = new AskDialog();
 
@@ -231,7 +231,7 @@ namespace Sycorax
                     SetUpNetwork();
                 }
 
-                AppSettings.SetBooleanValue("App", "AskNetworkSetting", vm.DisplayAtStartUp);
+                AppSettings.SetBooleanValue(AppSettings.SectionApp, AppSettings.KeyAskNetworkSetting, vm.DisplayAtStartUp);
             }
 
 
@@ -260,7 +260,7 @@ namespace Sycorax
 
             try
             {
-                TransferFolder = AppSettings.GetStringValue("App", "TransferFolder", TransferFolder);
+                TransferFolder = AppSettings.GetStringValue(AppSettings.SectionApp, AppSettings.KeyTransferFolder, TransferFolder);
                 defaultRcvHandler = OnDefaultReceiveDataset;
                 Server = new DICOM.ScpServer(defaultRcvHandler, App.MainVM.LocalServerStatusChangeHandler);
 
@@ -378,16 +378,16 @@ namespace Sycorax
                 Util.ErrorMessage(er.Message);
             }
 
-            AppSettings.SetStringValue("App", "TransferFolder", TransferFolder);
-            AppSettings.SetIntegerValue("App", "ThumbnailColumsCount", ThumbnailViewModel.ThumbnailViewColumnCount);
-            AppSettings.SetIntegerValue("App", "LoupeSize", ImageViewModelBase.LoupeSizeValue);
-            AppSettings.SetDoubleValue("App", "LoupeMag", ImageViewModelBase.LoupeMagnificationValue);
+            AppSettings.SetStringValue(AppSettings.SectionApp, AppSettings.KeyTransferFolder, TransferFolder);
+            AppSettings.SetIntegerValue(AppSettings.SectionApp, AppSettings.KeyThumbnailColumsCount, ThumbnailViewModel.ThumbnailViewColumnCount);
+            AppSettings.SetIntegerValue(AppSettings.SectionApp, AppSettings.KeyLoupeSize, ImageViewModelBase.LoupeSizeValue);
+            AppSettings.SetDoubleValue(AppSettings.SectionApp, AppSettings.KeyLoupeMag, ImageViewModelBase.LoupeMagnificationValue);
    
-            AppSettings.SetDoubleValue("DICOM", "Gamma", Themisto.Imaging.DcmImage.Gamma);
+            AppSettings.SetDoubleValue(AppSettings.SectionDCM, AppSettings.KeyGamma, Themisto.Imaging.DcmImage.Gamma);
 
-            AppSettings.SetStringValue("App", "Language", LocalResource.ResourceManager.SelectedLocalResourceItem.Culture.ToString());
+            AppSettings.SetStringValue(AppSettings.SectionApp, AppSettings.KeyLanguage, LocalResource.ResourceManager.SelectedLocalResourceItem.Culture.ToString());
 
-            AppSettings.SetStringValue("App", "Annotation", AnnotationList.GetAnnotationSetting());
+            AppSettings.SetStringValue(AppSettings.SectionApp, AppSettings.KeyAnnotationSetting, AnnotationList.GetAnnotationSetting());
 
             AppSettings.Save(String.Format("{0}\\{1}", GetFolder(), "setting.xml"));
 
@@ -424,7 +424,7 @@ namespace Sycorax
         {
             try
             {
-                string path = AppSettings.GetStringValue("DICOM", "Dictionary", null);
+                string path = AppSettings.GetStringValue(AppSettings.SectionDCM, AppSettings.KeyDictionary, null);
                 DcmDictionary.Load(path);
                 return true;
             }
@@ -461,7 +461,7 @@ namespace Sycorax
 
                 AppSettings.Load(String.Format("{0}\\{1}", GetFolder(), "setting.xml"));
 
-                if (AppSettings.GetStringValue("App", "Language", null) == null)
+                if (AppSettings.GetStringValue(AppSettings.SectionApp, AppSettings.KeyLanguage, null) == null)
                 {
 
                     string language = System.Globalization.CultureInfo.CurrentUICulture.ToString();
@@ -473,30 +473,30 @@ namespace Sycorax
                         language = LocalResource.ResourceManager.Default;
                     }
 
-                    AppSettings.SetStringValue("App", "Language", language);
+                    AppSettings.SetStringValue(AppSettings.SectionApp, AppSettings.KeyLanguage, language);
 
                 }
 
 
 
-                if (AppSettings.GetIntegerValue("App", "ThumbnailColumsCount", int.MinValue) == int.MinValue)
+                if (AppSettings.GetIntegerValue(AppSettings.SectionApp, AppSettings.KeyThumbnailColumsCount, int.MinValue) == int.MinValue)
                 {
-                    AppSettings.SetIntegerValue("App", "ThumbnailColumsCount", 6);
+                    AppSettings.SetIntegerValue(AppSettings.SectionApp, AppSettings.KeyThumbnailColumsCount, 6);
                 }
 
-                if (AppSettings.GetIntegerValue("PACS", "MaxResult", int.MinValue) == int.MinValue)
+                if (AppSettings.GetIntegerValue(AppSettings.SectionPACS, AppSettings.KeyMaxResult, int.MinValue) == int.MinValue)
                 {
-                    AppSettings.SetIntegerValue("PACS", "MaxResult", Themisto.Network.SCU.Criteria.Environment.MaxResult);
+                    AppSettings.SetIntegerValue(AppSettings.SectionPACS, AppSettings.KeyMaxResult, Themisto.Network.SCU.Criteria.Environment.MaxResult);
                 }
 
-                if (AppSettings.GetIntegerValue("PACS", "MaxPDU", int.MinValue) == int.MinValue)
+                if (AppSettings.GetIntegerValue(AppSettings.SectionPACS, AppSettings.KeyMaxPDU, int.MinValue) == int.MinValue)
                 {
-                    AppSettings.SetIntegerValue("PACS", "MaxPDU", (int)UserInformationItem.MAXIMUM_PDU);
+                    AppSettings.SetIntegerValue(AppSettings.SectionPACS, AppSettings.KeyMaxPDU, (int)UserInformationItem.MAXIMUM_PDU);
                 }
 
-                if (AppSettings.GetDoubleValue("DICOM", "Gamma", double.MinValue) == double.MinValue)
+                if (AppSettings.GetDoubleValue(AppSettings.SectionDCM, AppSettings.KeyGamma, double.MinValue) == double.MinValue)
                 {
-                    AppSettings.SetDoubleValue("DICOM", "Gamma", 1.0);
+                    AppSettings.SetDoubleValue(AppSettings.SectionDCM, AppSettings.KeyGamma, 1.0);
                 }
 
 
@@ -509,19 +509,19 @@ namespace Sycorax
                 manager.Load(WindowingSettingPath);
                 App.WindowingSettignVM.Manager = manager;
 
-                Themisto.Network.SCU.Criteria.Environment.MaxResult = AppSettings.GetIntegerValue("PACS", "MaxResult", Themisto.Network.SCU.Criteria.Environment.MaxResult);
-                UserInformationItem.MAXIMUM_PDU = (uint)AppSettings.GetIntegerValue("PACS", "MaxPDU", (int)UserInformationItem.MAXIMUM_PDU);
+                Themisto.Network.SCU.Criteria.Environment.MaxResult = AppSettings.GetIntegerValue(AppSettings.SectionPACS, AppSettings.KeyMaxResult, Themisto.Network.SCU.Criteria.Environment.MaxResult);
+                UserInformationItem.MAXIMUM_PDU = (uint)AppSettings.GetIntegerValue(AppSettings.SectionPACS, AppSettings.KeyMaxPDU, (int)UserInformationItem.MAXIMUM_PDU);
 
 
 
-                Themisto.Imaging.DcmImage.Gamma = AppSettings.GetDoubleValue("DICOM", "Gamma", 1.0);
+                Themisto.Imaging.DcmImage.Gamma = AppSettings.GetDoubleValue(AppSettings.SectionDCM, AppSettings.KeyGamma, 1.0);
 
-                ThumbnailViewModel.ThumbnailViewColumnCount = AppSettings.GetIntegerValue("App", "ThumbnailColumsCount", 6);
+                ThumbnailViewModel.ThumbnailViewColumnCount = AppSettings.GetIntegerValue(AppSettings.SectionApp, AppSettings.KeyThumbnailColumsCount, 6);
 
-                ImageViewModelBase.LoupeSizeValue = AppSettings.GetIntegerValue("App", "LoupeSize", ImageViewModelBase.LoupeSizeValue);
-                ImageViewModelBase.LoupeMagnificationValue = AppSettings.GetDoubleValue("App", "LoupeMag", 2.0);
+                ImageViewModelBase.LoupeSizeValue = AppSettings.GetIntegerValue(AppSettings.SectionApp, AppSettings.KeyLoupeSize, ImageViewModelBase.LoupeSizeValue);
+                ImageViewModelBase.LoupeMagnificationValue = AppSettings.GetDoubleValue(AppSettings.SectionApp, AppSettings.KeyLoupeMag, 2.0);
 
-                string setting = AppSettings.GetStringValue("App", "SeriesTab", null);
+                string setting = AppSettings.GetStringValue(AppSettings.SectionApp, AppSettings.KeySeriesTabContext, null);
                 if (!String.IsNullOrEmpty(setting))
                 {
 
@@ -538,7 +538,7 @@ namespace Sycorax
                 }
 
 
-                string annotationSetting = AppSettings.GetStringValue("App", "Annotation", null);
+                string annotationSetting = AppSettings.GetStringValue(AppSettings.SectionApp, AppSettings.KeyAnnotationSetting, null);
 
                 if (!String.IsNullOrEmpty(annotationSetting))
                 {
