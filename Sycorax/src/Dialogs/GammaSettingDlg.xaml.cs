@@ -126,14 +126,13 @@ namespace Sycorax.Dialogs
             PointCollection GetPoints(double gamma)
             {
                 //Graph のインデックスと値は上下反対になっている
-                PointCollection p = new PointCollection();
+                PointCollection points = new PointCollection();
                 for (int i = 0; i < 256; i++)
                 {
                     var val = 255 - Math.Min(255, (int)((255.0 * Math.Pow(i / 255.0, 1 / gamma))));
-                    var index = i;
-                    p.Add(new Point(index, val));
+                    points.Add(new Point(i, val));
                 }
-                return p;
+                return points;
             }
             BitmapSource GetImage(double gamma)
             {

@@ -358,11 +358,11 @@ namespace Sycorax.Dialogs
             set
             {
                 List<SeriesRowViewModel> delList = new List<SeriesRowViewModel>();
-                foreach (int ids in value)
+                foreach (int id in value)
                 {
                     foreach (var vm in SeriesList)
                     {
-                        if (vm.SeriesID == ids)
+                        if (vm.SeriesID == id)
                         {
                             delList.Add(vm);
                             break;

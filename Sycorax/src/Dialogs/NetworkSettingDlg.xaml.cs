@@ -88,8 +88,8 @@ namespace Sycorax.Dialogs
             // Passes null where Edit passes the selected server's ServerInfo; the returned server
             // is appended only when the dialog returns true, and the current selection is left as
             // it was.
-            PacsSettingViewModel g = new PacsSettingViewModel(vm.AETitle,null);
-            PacsSettingDlg pacsDlg = new PacsSettingDlg(g);
+            PacsSettingViewModel pacsVm = new PacsSettingViewModel(vm.AETitle,null);
+            PacsSettingDlg pacsDlg = new PacsSettingDlg(pacsVm);
             if( pacsDlg.ShowDialog()==true )
             {
                 vm.Add(pacsDlg.ServerInfo);
@@ -106,8 +106,8 @@ namespace Sycorax.Dialogs
             var selectedViewModel = vm.SelectedViewModelItem;
             // On true the returned ServerInfo replaces the row's one; assigning Setting announces
             // all four grid columns so the row redraws, and Cancel leaves the row unchanged.
-            PacsSettingViewModel g = new PacsSettingViewModel(vm.AETitle, new NetworkSettingManager.ServerInfo(selectedViewModel.Setting));
-            PacsSettingDlg pacsDlg = new PacsSettingDlg(g);
+            PacsSettingViewModel pacsVm = new PacsSettingViewModel(vm.AETitle, new NetworkSettingManager.ServerInfo(selectedViewModel.Setting));
+            PacsSettingDlg pacsDlg = new PacsSettingDlg(pacsVm);
             if (pacsDlg.ShowDialog() == true)
             {
                 selectedViewModel.Setting = pacsDlg.ServerInfo;
@@ -561,12 +561,12 @@ namespace Sycorax.Dialogs
                     () =>
                     {
                         // The item is removed before insertion, so index minus one puts it just
-                        // above its old neighbour: in [A,B,C] with B at 1, id is 0, removal leaves
+                        // above its old neighbour: in [A,B,C] with B at 1, index is 0, removal leaves
                         // [A,C] and insertion gives [B,A,C].
-                        int id = this.Servers.IndexOf(this.SelectedViewModelItem) - 1;
+                        int index = this.Servers.IndexOf(this.SelectedViewModelItem) - 1;
                         ServerViewModel selected = this.SelectedViewModelItem;
                         this.Servers.Remove(this.SelectedViewModelItem);
-                        this.Servers.Insert(id, selected);
+                        this.Servers.Insert(index, selected);
 
                         // Reassigning the moved item keeps it selected after it left and
                         // re-entered the collection, and makes Up and Down re-evaluate for its new
@@ -591,13 +591,13 @@ namespace Sycorax.Dialogs
                 this.DownCommand = new DelegateCommand(
                     () =>
                     {
-                        // With B at 1 in [A,B,C], id is 2, removal leaves [A,C] and inserting at 2
+                        // With B at 1 in [A,B,C], index is 2, removal leaves [A,C] and inserting at 2
                         // gives [A,C,B]; inserting after the removal is what makes plus one move
                         // it by a single place.
-                        int id = this.Servers.IndexOf(this.SelectedViewModelItem) + 1;
+                        int index = this.Servers.IndexOf(this.SelectedViewModelItem) + 1;
                         ServerViewModel selected = this.SelectedViewModelItem;
                         this.Servers.Remove(this.SelectedViewModelItem);
-                        this.Servers.Insert(id, selected);
+                        this.Servers.Insert(index, selected);
 
                         this.SelectedViewModelItem = selected;
                     }
@@ -623,9 +623,9 @@ namespace Sycorax.Dialogs
                          // and Down, together with added, edited and removed entries.
                          this.srcSetting.Servers.Clear();
 
-                         foreach (var e in this.Servers)
+                         foreach (var server in this.Servers)
                          {
-                             this.srcSetting.Servers.Add(e.Setting);
+                             this.srcSetting.Servers.Add(server.Setting);
                          }
                      }
                     , () =>

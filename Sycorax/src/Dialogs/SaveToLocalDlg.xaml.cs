@@ -39,24 +39,24 @@ namespace Sycorax.Dialogs
                 series.Add(item.SeriesVm);
             }
             SaveSeries ss = new SaveSeries(series);
-            Window d = null;
+            Window dlg = null;
             if(series.Count() != 1)
             {
-                var md = new MultiProgressViewModel(LocalResource.Resource.Series, LocalResource.Resource.File, ss);
-                d = new MultiProgressDlg(md);
-                d.ShowDialog();
+                var progressVm = new MultiProgressViewModel(LocalResource.Resource.Series, LocalResource.Resource.File, ss);
+                dlg = new MultiProgressDlg(progressVm);
+                dlg.ShowDialog();
             }
             else
             {
-                var md = new ProgressViewModel(LocalResource.Resource.Saving, ss);
-                d = new ProgressDlg(md);
-                d.ShowDialog();
+                var progressVm = new ProgressViewModel(LocalResource.Resource.Saving, ss);
+                dlg = new ProgressDlg(progressVm);
+                dlg.ShowDialog();
             }
             if (ss.HasError)
             {
-                var e2 = new ErrorDlgViewModel(LocalResource.Resource.MSG_IMAGE_SAVE_ERROR, ss.ErrorStrings);
-                var d2 = new ErrorDialog(e2);
-                d2.ShowDialog();
+                var errorVm = new ErrorDlgViewModel(LocalResource.Resource.MSG_IMAGE_SAVE_ERROR, ss.ErrorStrings);
+                var errorDlg = new ErrorDialog(errorVm);
+                errorDlg.ShowDialog();
             }
         }
     }

@@ -39,13 +39,13 @@ namespace Sycorax.Dialogs
             var items = vm.SelectedSeries;
 
             var series = new System.Collections.Generic.List<Themisto.Data.DcmSeries>();
-            foreach (var a in items)
+            foreach (var item in items)
             {
-                series.Add(a.Series);
+                series.Add(item.Series);
             }
 
             Window dlg = null;
-            CStoreClient js = new CStoreClient(vm.SelectedServer, vm.CallingAE, series);
+            CStoreClient storeClient = new CStoreClient(vm.SelectedServer, vm.CallingAE, series);
 
             ViewModel.MultiProgressViewModel mvm;
             ProgressViewModel pvm;
@@ -54,19 +54,19 @@ namespace Sycorax.Dialogs
             // selection, get the series-by-file dialog.
             if (series.Count == 1)
             {
-                pvm = new ViewModel.ProgressViewModel(LocalResource.Resource.Sending, js);
+                pvm = new ViewModel.ProgressViewModel(LocalResource.Resource.Sending, storeClient);
                 dlg = new ProgressDlg(pvm);
             }
             else
             {
-                mvm = new ViewModel.MultiProgressViewModel(Resource.Series, Resource.File, js);
+                mvm = new ViewModel.MultiProgressViewModel(Resource.Series, Resource.File, storeClient);
                 dlg = new MultiProgressDlg(mvm);
             }
             dlg.ShowDialog();
 
-            if (js.HasError)
+            if (storeClient.HasError)
             {
-                ErrorDlgViewModel dvm = new ErrorDlgViewModel(Resource.MSG_TRANSFER_CMD_ERROR, js.ErrorStrings);
+                ErrorDlgViewModel dvm = new ErrorDlgViewModel(Resource.MSG_TRANSFER_CMD_ERROR, storeClient.ErrorStrings);
                 ErrorDialog errDlg = new ErrorDialog(dvm);
                 errDlg.ShowDialog();
             }

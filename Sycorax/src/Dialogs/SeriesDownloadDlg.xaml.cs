@@ -90,10 +90,10 @@ namespace Sycorax.Dialogs
         public DelegateCommand TerminateCommand { get; set; }
         public DelegateCommand CancelCommand { get; private set; }
 
-        private IRunable targetGetter;
+        private IRunable target;
         public SeriesDownloadViewModel(IRunable target)
         {
-            this.targetGetter = target;
+            this.target = target;
             this.Completed = "-";
             this.Failed = "-";
             this.Warning = "-";
@@ -107,21 +107,21 @@ namespace Sycorax.Dialogs
             this.CancelCommand = new DelegateCommand(() =>
             {
                 this.IsCanceling = true;
-                this.targetGetter.Cancel();
+                this.target.Cancel();
             }, () =>
             {
-                return !this.IsCanceling && this.targetGetter.EnableCancel;
+                return !this.IsCanceling && this.target.EnableCancel;
             });
         }
 
         public void Start(object sender, EventArgs e)
         {
-            if (this.targetGetter == null)
+            if (this.target == null)
             {
                 return;
             }
 
-            this.targetGetter.Run();
+            this.target.Run();
 
             System.Windows.Threading.DispatcherTimer timer = new System.Windows.Threading.DispatcherTimer();
             timer.Interval = TimeSpan.FromMilliseconds(500);
@@ -130,16 +130,16 @@ namespace Sycorax.Dialogs
             {
                 var t = s as System.Windows.Threading.DispatcherTimer;
                 cnt = (cnt + 1) % 5;
-                string c = string.Empty;
+                string dots = string.Empty;
                 for (int i = 0; i < cnt; i++)
                 {
-                    c += ". ";
+                    dots += ". ";
                 }
-                var status = this.IsCanceling ? LocalResource.Resource.MSG_CANCELING : this.targetGetter.StatusString;
-                this.StatuString = string.Format("{0}  {1}", status, c);
+                var status = this.IsCanceling ? LocalResource.Resource.MSG_CANCELING : this.target.StatusString;
+                this.StatuString = string.Format("{0}  {1}", status, dots);
                 this.RaisePropertyChanged("StatuString");
 
-                if (!this.targetGetter.IsRunning)
+                if (!this.target.IsRunning)
                 {
                     t.Stop();
                     this.TerminateCommand.Execute();

@@ -73,13 +73,13 @@ namespace Sycorax.Dialogs
 
             var idx = this.MainGrid.SelectedIndex;
             viewModel.Remove(viewModel.SelectedItem);
-            var l = viewModel.LoadedSettings;
-            if(l.Any())
+            var settings = viewModel.LoadedSettings;
+            if(settings.Any())
             {
                 // Keeps the selection at the removed position, or on the previous row if the last
                 // one went: with three rows, removing index 2 leaves two rows and selects 1, while
                 // removing index 0 selects the new first row.
-                this.MainGrid.SelectedIndex = (idx == l.Count ? idx - 1:idx);
+                this.MainGrid.SelectedIndex = (idx == settings.Count ? idx - 1:idx);
             }
         }
     }
