@@ -194,8 +194,8 @@ namespace Sycorax.Model
 		{
 			foreach (WLWWSetting setting in src)
 			{
-				var setting2 = new WLWWSetting(setting);
-				dic[setting2.Name] = setting2;
+				var copy = new WLWWSetting(setting);
+				dic[copy.Name] = copy;
 			}
 		}
 
