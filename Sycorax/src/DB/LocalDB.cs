@@ -520,7 +520,7 @@ namespace Sycorax.DB
                 {
                     Directory.CreateDirectory(directry);
                 }
-                using (var conn = GetConnection(path) as SQLiteConnection)
+                using (var conn = GetConnection(path))
                 {
                     conn.Open();
                     using (var tran = conn.BeginTransaction())
@@ -613,7 +613,7 @@ namespace Sycorax.DB
         private static int GetDatsetRecordCount(SQLiteConnection con,int seriesID)
         {
             long ret = 0;
-            using (var command = con.CreateCommand() as SQLiteCommand)
+            using (var command = con.CreateCommand())
             {
                 var sql = new StringBuilder();
 
@@ -622,11 +622,11 @@ namespace Sycorax.DB
                 sql.AppendFormat(" WHERE SeriesID={0} ", seriesID);
                 
                 command.CommandText = sql.ToString();
-                var v = command.ExecuteScalar();
-                if (v != null)
+                var count = command.ExecuteScalar();
+                if (count != null)
                 {
-                    Convert.ToDecimal(v);
-                    ret = (long)v;
+                    Convert.ToDecimal(count);
+                    ret = (long)count;
                 }
             }
             return (int)ret;
@@ -634,7 +634,7 @@ namespace Sycorax.DB
         private static int GetSeriesRecordCount(SQLiteConnection con,SeriesCriteria criteria)
         {
             long ret = 0;
-            using (var command = con.CreateCommand() as SQLiteCommand)
+            using (var command = con.CreateCommand())
             {
                 var where = criteria.Where;
                 var parameters = criteria.Parameters;
@@ -651,11 +651,11 @@ namespace Sycorax.DB
                 {
                     command.Parameters.AddRange(parameters.ToArray());
                 }
-                var v = command.ExecuteScalar();
-                if (v != null)
+                var count = command.ExecuteScalar();
+                if (count != null)
                 {
-                    Convert.ToDecimal(v);
-                    ret = (long)v;
+                    Convert.ToDecimal(count);
+                    ret = (long)count;
                 }
             }
             return (int)ret;
@@ -771,7 +771,7 @@ namespace Sycorax.DB
                     {
                         sql.AppendFormat(" WHERE {0} ", where);
                     }
-                    using (var cmd = conn.CreateCommand() as SQLiteCommand)
+                    using (var cmd = conn.CreateCommand())
                     {
                         cmd.CommandText = sql.ToString();
                         if (parameters.Any())
@@ -985,10 +985,10 @@ namespace Sycorax.DB
 
                                 cmd.CommandText = cmd_text;
 
-                                cmd.Parameters.Add(new SQLiteParameter("@SeriesID", (object)info.SeriesID));
-                                cmd.Parameters.Add(new SQLiteParameter("@FrameNo", (object)info.FrameNo));
-                                cmd.Parameters.Add(new SQLiteParameter("@Plane", (object)(int)info.Plane));
-                                cmd.Parameters.Add(new SQLiteParameter("@Annotation", (object)info.Value));
+                                cmd.Parameters.Add(new SQLiteParameter("@SeriesID", info.SeriesID));
+                                cmd.Parameters.Add(new SQLiteParameter("@FrameNo", info.FrameNo));
+                                cmd.Parameters.Add(new SQLiteParameter("@Plane", (int)info.Plane));
+                                cmd.Parameters.Add(new SQLiteParameter("@Annotation", info.Value));
                                 cmd.Prepare();
                                 cmd.ExecuteNonQuery();
                             }
@@ -1097,7 +1097,7 @@ namespace Sycorax.DB
         }
         private static void CleanUp(SQLiteConnection con)
         {
-            using (var cmd = con.CreateCommand() as SQLiteCommand)
+            using (var cmd = con.CreateCommand())
             {
                 cmd.CommandText = "vacuum;";
                 cmd.ExecuteNonQuery();
