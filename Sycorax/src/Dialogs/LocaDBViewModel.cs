@@ -420,8 +420,7 @@ namespace Sycorax.Dialogs
         /// <param name="vm">item view model </param>
         void OnItemStatusChange(SeriesRowViewModel vm)
         {
-            bool bChecked = vm.IsChecked.Value;
-            if (!bChecked)
+            if (!vm.IsChecked.Value)
             {
                 selectAll = false;
                 seriesCheckCount--;
