@@ -358,11 +358,11 @@ namespace Sycorax.Dialogs
             set
             {
                 List<SeriesRowViewModel> delList = new List<SeriesRowViewModel>();
-                foreach (int ids in value)
+                foreach (int id in value)
                 {
                     foreach (var vm in SeriesList)
                     {
-                        if (vm.SeriesID == ids)
+                        if (vm.SeriesID == id)
                         {
                             delList.Add(vm);
                             break;
@@ -420,8 +420,7 @@ namespace Sycorax.Dialogs
         /// <param name="vm">item view model </param>
         void OnItemStatusChange(SeriesRowViewModel vm)
         {
-            bool bChecked = vm.IsChecked.Value;
-            if (!bChecked)
+            if (!vm.IsChecked.Value)
             {
                 selectAll = false;
                 seriesCheckCount--;
