@@ -739,7 +739,7 @@ namespace Sycorax.ViewModel
 
         public override double CurrentSliceLocation
         {
-            get { throw new NotSupportedException("ThumbnailVieMprViewModelwModel not support CurrentSliceLocation property"); }
+            get { throw new NotSupportedException("MprViewModel not support CurrentSliceLocation property"); }
         }
 
         public override double Scale
