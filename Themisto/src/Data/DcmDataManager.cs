@@ -26,16 +26,16 @@ namespace Themisto.Data
 
         public void Add(DcmSeries series)
         {
-            DcmSeries obj3 = null;
-            foreach (DcmSeries series3 in this.seriesList)
+            DcmSeries sameSeries = null;
+            foreach (DcmSeries existing in this.seriesList)
             {
-                if (series3.IsSameSeries(series))
+                if (existing.IsSameSeries(series))
                 {
-                    obj3 = series3;
+                    sameSeries = existing;
                     break;
                 }
             }
-            if (obj3 == null)
+            if (sameSeries == null)
             {
                 this.seriesList.Add(series);
             }
@@ -43,34 +43,34 @@ namespace Themisto.Data
             {
                 foreach (DcmFile file in series.DcmFiles)
                 {
-                    obj3.Add(file);
+                    sameSeries.Add(file);
                 }
             }
         }
 
         public DcmSeries Add(DcmFile file)
         {
-            DcmSeries item = null;
-            DcmSeries series2 = null;
-            foreach (DcmSeries series3 in this.seriesList)
+            DcmSeries newSeries = null;
+            DcmSeries series = null;
+            foreach (DcmSeries existing in this.seriesList)
             {
-                if (series3.IsSameSeries(file))
+                if (existing.IsSameSeries(file))
                 {
-                    series2 = series3;
+                    series = existing;
                     break;
                 }
             }
-            if (series2 == null)
+            if (series == null)
             {
-                series2 = new DcmSeries(file);
-                item = series2;
-                this.seriesList.Add(series2);
+                series = new DcmSeries(file);
+                newSeries = series;
+                this.seriesList.Add(series);
             }
             else
             {
-                series2.Add(file);
+                series.Add(file);
             }
-            return item;
+            return newSeries;
         }
 
         public void Clear()
@@ -85,9 +85,9 @@ namespace Themisto.Data
 
         public IEnumerator<DcmSeries> GetEnumerator()
         {
-            foreach (DcmSeries iteratorVariable0 in this.seriesList)
+            foreach (DcmSeries series in this.seriesList)
             {
-                yield return iteratorVariable0;
+                yield return series;
             }
         }
 
@@ -161,10 +161,10 @@ namespace Themisto.Data
 
         public DataElement GetElement(ushort group, ushort element)
         {
-            DataElement element2 = this.initialFile[group, element];
-            if ((element2 != null) && (element2.Size != 0))
+            DataElement found = this.initialFile[group, element];
+            if ((found != null) && (found.Size != 0))
             {
-                return element2;
+                return found;
             }
             return null;
         }
@@ -172,16 +172,16 @@ namespace Themisto.Data
         private double GetDecimalValue(int pos, ushort group, ushort element)
         {
             DcmSlice slice = this.Slices[pos];
-            DataElement element2 = slice[group, element];
-            if (element2 == null)
+            DataElement found = slice[group, element];
+            if (found == null)
             {
                 throw new DcmException(ErrorCode.ElementNotContain, "No target tag");
             }
-            if (element2.Size == 0)
+            if (found.Size == 0)
             {
                 throw new DcmException(ErrorCode.InvalidDataLength, "tag value is zero");
             }
-            return element2.GetDouble();
+            return found.GetDouble();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -191,18 +191,18 @@ namespace Themisto.Data
 
         public IEnumerator<DcmSlice> GetEnumerator()
         {
-            foreach (DcmSlice iteratorVariable0 in this.Slices)
+            foreach (DcmSlice slice in this.Slices)
             {
-                yield return iteratorVariable0;
+                yield return slice;
             }
         }
 
         public string GetStringValue(ushort group, ushort element)
         {
-            DataElement element2 = this.GetElement(group, element);
-            if ((element2 != null) && (element2.Size != 0))
+            DataElement found = this.GetElement(group, element);
+            if ((found != null) && (found.Size != 0))
             {
-                return element2.GetString();
+                return found.GetString();
             }
             return null;
         }
@@ -255,21 +255,21 @@ namespace Themisto.Data
             this.Slices.Sort((x, y) =>
             {
                 double positionZ = x.PositionZ;
-                double num2 = y.PositionZ;
-                if (positionZ == num2)
+                double otherZ = y.PositionZ;
+                if (positionZ == otherZ)
                 {
                     return 0;
                 }
-                if (positionZ > num2)
+                if (positionZ > otherZ)
                 {
                     return -1;
                 }
                 return 1;
             });
-            uint num = 0;
+            uint frameNo = 0;
             foreach (DcmSlice item in this.Slices)
             {
-                item.FrameNo = num++;
+                item.FrameNo = frameNo++;
             }
         }
 
@@ -357,9 +357,9 @@ namespace Themisto.Data
         {
             get
             {
-                DcmSlice slice = this.Slices[0];
-                DcmSlice slice2 = this.Slices[1];
-                return Math.Abs((double)(slice2.PositionZ - slice.PositionZ));
+                DcmSlice first = this.Slices[0];
+                DcmSlice second = this.Slices[1];
+                return Math.Abs(second.PositionZ - first.PositionZ);
             }
         }
 
@@ -367,7 +367,7 @@ namespace Themisto.Data
         {
             get
             {
-                return Math.Abs((double)(this.LastLocation - this.FirstLocation));
+                return Math.Abs(this.LastLocation - this.FirstLocation);
             }
         }
 
@@ -524,22 +524,22 @@ namespace Themisto.Data
             {
                 get
                 {
-                    double num = 0.0;
+                    double position = 0.0;
                     DataElement element = this[0x20, 50];
                     if ((element != null) && element.HasValue)
                     {
-                        double[] numArray = element.GetDoubleArray();
-                        if (numArray.Length != 3)
+                        double[] imagePosition = element.GetDoubleArray();
+                        if (imagePosition.Length != 3)
                         {
                             throw new Exception("ImagePosition vm is not 3");
                         }
                         if (this.File.Plane == DcmFile.PlaneType.Axial)
                         {
-                            num = numArray[2];
+                            position = imagePosition[2];
                         }
                         else if (this.File.Plane == DcmFile.PlaneType.Coronal)
                         {
-                            num = numArray[1];
+                            position = imagePosition[1];
                         }
                         else
                         {
@@ -547,10 +547,10 @@ namespace Themisto.Data
                             {
                                 throw new Exception("Invalie Plane Type");
                             }
-                            num = numArray[0];
+                            position = imagePosition[0];
                         }
                     }
-                    return num;
+                    return position;
                 }
             }
 
