@@ -699,16 +699,16 @@ namespace Themisto.Data
         {
             specificCharacter = specificCharacter ?? string.Empty;
             List<DcmEncoding> list = new List<DcmEncoding>();
-            string[] strArray = specificCharacter.Split(new char[] { '\\' });
-            if (strArray.Length == 0)
+            string[] names = specificCharacter.Split(new char[] { '\\' });
+            if (names.Length == 0)
             {
                 list.Add(DEFAULT);
             }
             else
             {
-                foreach (string str in strArray)
+                foreach (string name in names)
                 {
-                    list.Add(GetEncoder(str.Trim()));
+                    list.Add(GetEncoder(name.Trim()));
                 }
             }
             return list.ToArray();
@@ -728,39 +728,37 @@ namespace Themisto.Data
             DcmEncoding[] encodings = GetEncoders(specificCharacter);
             if (encodings.Length == 1)
             {
-                DcmEncoding encoding2 = encodings[0];
-                Encoding encoding3 = Encoding.GetEncoding(encoding2.CodePage);
-                return encoding3.GetString(buffer);
+                return Encoding.GetEncoding(encodings[0].CodePage).GetString(buffer);
             }
-            bool flag = false;
-            foreach (DcmEncoding encoding4 in encodings)
+            bool hasKanji = false;
+            foreach (DcmEncoding encoding in encodings)
             {
-                if (encoding4.CodePage == 0xc42e)
+                if (encoding.CodePage == 0xc42e)
                 {
-                    flag = true;
+                    hasKanji = true;
                     break;
                 }
             }
             string s = DEFAULT.Encoding.GetString(buffer);
-            DcmEncoding encoding5 = encodings[0];
-            string str2 = string.Empty;
+            DcmEncoding current = encodings[0];
+            string result = string.Empty;
             int i = 0;
             while (i < s.Length)
             {
                 int index = s.Length;
-                string str = string.Empty;
+                string escape = string.Empty;
                 string name = string.Empty;
-                foreach (DcmEncoding encoding6 in encodings)
+                foreach (DcmEncoding candidate in encodings)
                 {
-                    string escapeSeq = encoding6.EscapeSeq;
+                    string escapeSeq = candidate.EscapeSeq;
                     if (!string.IsNullOrEmpty(escapeSeq))
                     {
                         int startIndex = s.IndexOf(escapeSeq, i);
                         if ((startIndex != -1) && (startIndex < index))
                         {
                             index = startIndex;
-                            str = escapeSeq;
-                            name = encoding6.Name;
+                            escape = escapeSeq;
+                            name = candidate.Name;
                         }
                     }
                 }
@@ -768,35 +766,33 @@ namespace Themisto.Data
                 {
                     int length = index - i;
                     byte[] bytes = new byte[length];
-                    if (flag && ((index == s.Length) && (i == 0)))
+                    if (hasKanji && ((index == s.Length) && (i == 0)))
                     {
-                        Encoding encoding7 = Encoding.GetEncoding("shift-jis");
-                        str2 = encoding7.GetString(buffer);
+                        result = Encoding.GetEncoding("shift-jis").GetString(buffer);
                         break;
                     }
-                    if (encoding5.CodePage == 0xc42e)
+                    if (current.CodePage == 0xc42e)
                     {
-                        byte[] buffer3 = Encoding.ASCII.GetBytes(encoding5.EscapeSeq);
-                        byte[] buffer4 = Encoding.ASCII.GetBytes(DEFAULT.EscapeSeq);
+                        byte[] escapeBytes = Encoding.ASCII.GetBytes(current.EscapeSeq);
+                        byte[] resetBytes = Encoding.ASCII.GetBytes(DEFAULT.EscapeSeq);
                         byte[] dst = new byte[length];
                         Buffer.BlockCopy(buffer, i, dst, 0, length);
-                        bytes = new byte[(length + buffer3.Length) + buffer4.Length];
-                        Buffer.BlockCopy(buffer3, 0, bytes, 0, buffer3.Length);
-                        Buffer.BlockCopy(dst, 0, bytes, buffer3.Length, dst.Length);
-                        Buffer.BlockCopy(buffer4, 0, bytes, dst.Length + buffer3.Length, buffer4.Length);
+                        bytes = new byte[(length + escapeBytes.Length) + resetBytes.Length];
+                        Buffer.BlockCopy(escapeBytes, 0, bytes, 0, escapeBytes.Length);
+                        Buffer.BlockCopy(dst, 0, bytes, escapeBytes.Length, dst.Length);
+                        Buffer.BlockCopy(resetBytes, 0, bytes, dst.Length + escapeBytes.Length, resetBytes.Length);
                     }
                     else
                     {
                         bytes = new byte[length];
                         Buffer.BlockCopy(buffer, i, bytes, 0, length);
                     }
-                    Encoding encoding8 = Encoding.GetEncoding(encoding5.CodePage);
-                    str2 = str2 + encoding8.GetString(bytes);
+                    result = result + Encoding.GetEncoding(current.CodePage).GetString(bytes);
                 }
-                i = index + str.Length;
-                encoding5 = GetEncoder(name);
+                i = index + escape.Length;
+                current = GetEncoder(name);
             }
-            return str2;
+            return result;
         }
 
         public override string ToString()
