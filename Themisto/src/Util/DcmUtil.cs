@@ -15,13 +15,13 @@ namespace Themisto.Util
         {
             List<string> list = new List<string>();
             string[] files = Directory.GetFiles(folder);
-            foreach (string str2 in files)
+            foreach (string path in files)
             {
-                using (FileStream stream = new FileStream(str2, FileMode.Open, FileAccess.Read))
+                using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     if (FileMetaInfo.IsDicomFile(stream))
                     {
-                        list.Add(str2);
+                        list.Add(path);
                     }
                 }
             }
@@ -30,50 +30,50 @@ namespace Themisto.Util
 
         public static string GetTartgetFolder(string rootFolder, DcmFile file)
         {
-            string str = null;
-            DataElement element = file[0x20, 14];
+            string seriesUid = null;
+            DataElement element = file[DcmTags.SeriesInstanceUID.Group, DcmTags.SeriesInstanceUID.Element];
             if (element == null)
             {
                 throw new Exception("Can not create folder.because series instanceUID is null");
             }
-            str = CheckPathName(element.GetString(), "series instanceUID");
-            string str2 = string.Format("{0}\\{1}", rootFolder, str);
+            seriesUid = CheckPathName(element.GetString(), "series instanceUID");
+            string folder = string.Format("{0}\\{1}", rootFolder, seriesUid);
             try
             {
-                if (!Directory.Exists(str2))
+                if (!Directory.Exists(folder))
                 {
-                    Directory.CreateDirectory(str2);
+                    Directory.CreateDirectory(folder);
                 }
             }
             catch (Exception exception)
             {
-                throw new Exception(string.Format("Create trasfer folder  error:{0} path:{1}", exception.Message, str2));
+                throw new Exception(string.Format("Create trasfer folder  error:{0} path:{1}", exception.Message, folder));
             }
-            return str2;
+            return folder;
         }
 
         public static string GetTargetPath(string rootFolder, DcmFile file, string ext)
         {
-            string str = null;
-            DataElement element = file[8, 0x18];
+            string sopInstanceUid = null;
+            DataElement element = file[DcmTags.SOPInstanceUID.Group, DcmTags.SOPInstanceUID.Element];
             if (element == null)
             {
                 throw new Exception("Can not create folder.because SOP instanceUID is null");
             }
-            str = CheckPathName(element.GetString(), "SOP instanceUID");
-            string str2 = GetTartgetFolder(rootFolder, file);
+            sopInstanceUid = CheckPathName(element.GetString(), "SOP instanceUID");
+            string folder = GetTartgetFolder(rootFolder, file);
             try
             {
-                if (!Directory.Exists(str2))
+                if (!Directory.Exists(folder))
                 {
-                    Directory.CreateDirectory(str2);
+                    Directory.CreateDirectory(folder);
                 }
             }
             catch (Exception exception)
             {
-                throw new Exception(string.Format("Create trasfer folder  error:{0} path:{1}", exception.Message, str2));
+                throw new Exception(string.Format("Create trasfer folder  error:{0} path:{1}", exception.Message, folder));
             }
-            return string.Format("{0}\\{1}.{2}", str2, str, ext);
+            return string.Format("{0}\\{1}.{2}", folder, sopInstanceUid, ext);
         }
 
         private static string CheckPathName(string name, string tagName)
@@ -92,14 +92,14 @@ namespace Themisto.Util
 
         public static T[] Merge<T>(IEnumerable<T[]> bytes)
         {
-            T[] localArray = new T[bytes.Sum(arr => arr.Length)];
+            T[] merged = new T[bytes.Sum(arr => arr.Length)];
             int index = 0;
-            foreach (T[] localArray2 in bytes)
+            foreach (T[] array in bytes)
             {
-                Array.Copy(localArray2, 0, localArray, index, localArray2.Length);
-                index += localArray2.Length;
+                Array.Copy(array, 0, merged, index, array.Length);
+                index += array.Length;
             }
-            return localArray;
+            return merged;
         }
     }
 }
