@@ -133,21 +133,21 @@ namespace Themisto.Data
 
             if (!this.tags.ContainsKey(element.Group))
             {
-                SortedDictionary<ushort, DataElement> _element = new SortedDictionary<ushort, DataElement>();
-                _element.Add(element.Element, element);
-                this.tags.Add(element.Group, _element);
+                SortedDictionary<ushort, DataElement> groupElements = new SortedDictionary<ushort, DataElement>();
+                groupElements.Add(element.Element, element);
+                this.tags.Add(element.Group, groupElements);
             }
             else
             {
-                SortedDictionary<ushort, DataElement> number = this.tags[element.Group];
-                if (!number.ContainsKey(element.Element))
+                SortedDictionary<ushort, DataElement> groupElements = this.tags[element.Group];
+                if (!groupElements.ContainsKey(element.Element))
                 {
-                    number.Add(element.Element, element);
+                    groupElements.Add(element.Element, element);
                 }
             }
 
             //设置编码
-            if (element.Group == 0x08 && element.Element == 0x05)
+            if (element.Group == DcmEncoding.TagGroup && element.Element == DcmEncoding.TagElement)
             {
                 Charcterset = element.GetString();
                 var list = this.tags.Values.SelectMany(o => o.Values).Where(o => o.Vr.TextEncoding == VR.TextEncode.Encoded);
@@ -246,14 +246,14 @@ namespace Themisto.Data
         {
             DataElement groupLength = this.Find(group, DcmDictionary.GroupLengthElement);
             if (groupLength == null) return;
-            DataElement[] ArrayElements = GetElements(group);
+            DataElement[] elements = GetElements(group);
             int size = 0;
-            foreach (var element in ArrayElements)
+            foreach (var element in elements)
             {
                 if (element.Element == DcmDictionary.GroupLengthElement) continue;
                 size += element.GetElementLength(this.TransferSyntax);
             }
-            if ((uint)groupLength.GetUInt() != size)
+            if (groupLength.GetUInt() != size)
                 groupLength.SetUInt((uint)size);
         }
 

@@ -71,8 +71,7 @@ namespace Themisto.Data
 
             Group = DcmStream.GetUShort(input, endian);
             Element = DcmStream.GetUShort(input, endian);
-            int val = DcmStream.GetInteger(input, endian);
-            Size = val;
+            Size = DcmStream.GetInteger(input, endian);
             TagOffset = tagOffset;
             Endian = endian;
         }
