@@ -58,7 +58,7 @@ namespace Themisto.Data
             }
             set
             {
-                Insert(new DataElement((0x0002), 0x10, value, value.UidValue));
+                Insert(new DataElement(Group, 0x10, value, value.UidValue));
             }
 
         }
