@@ -26,16 +26,16 @@ namespace Themisto.Data
 
         public void Add(DcmSeries series)
         {
-            DcmSeries obj3 = null;
-            foreach (DcmSeries series3 in this.seriesList)
+            DcmSeries sameSeries = null;
+            foreach (DcmSeries existing in this.seriesList)
             {
-                if (series3.IsSameSeries(series))
+                if (existing.IsSameSeries(series))
                 {
-                    obj3 = series3;
+                    sameSeries = existing;
                     break;
                 }
             }
-            if (obj3 == null)
+            if (sameSeries == null)
             {
                 this.seriesList.Add(series);
             }
@@ -43,34 +43,34 @@ namespace Themisto.Data
             {
                 foreach (DcmFile file in series.DcmFiles)
                 {
-                    obj3.Add(file);
+                    sameSeries.Add(file);
                 }
             }
         }
 
         public DcmSeries Add(DcmFile file)
         {
-            DcmSeries item = null;
-            DcmSeries series2 = null;
-            foreach (DcmSeries series3 in this.seriesList)
+            DcmSeries newSeries = null;
+            DcmSeries series = null;
+            foreach (DcmSeries existing in this.seriesList)
             {
-                if (series3.IsSameSeries(file))
+                if (existing.IsSameSeries(file))
                 {
-                    series2 = series3;
+                    series = existing;
                     break;
                 }
             }
-            if (series2 == null)
+            if (series == null)
             {
-                series2 = new DcmSeries(file);
-                item = series2;
-                this.seriesList.Add(series2);
+                series = new DcmSeries(file);
+                newSeries = series;
+                this.seriesList.Add(series);
             }
             else
             {
-                series2.Add(file);
+                series.Add(file);
             }
-            return item;
+            return newSeries;
         }
 
         public void Clear()
@@ -85,9 +85,9 @@ namespace Themisto.Data
 
         public IEnumerator<DcmSeries> GetEnumerator()
         {
-            foreach (DcmSeries iteratorVariable0 in this.seriesList)
+            foreach (DcmSeries series in this.seriesList)
             {
-                yield return iteratorVariable0;
+                yield return series;
             }
         }
 
@@ -161,10 +161,10 @@ namespace Themisto.Data
 
         public DataElement GetElement(ushort group, ushort element)
         {
-            DataElement element2 = this.initialFile[group, element];
-            if ((element2 != null) && (element2.Size != 0))
+            DataElement found = this.initialFile[group, element];
+            if ((found != null) && (found.Size != 0))
             {
-                return element2;
+                return found;
             }
             return null;
         }
@@ -172,16 +172,16 @@ namespace Themisto.Data
         private double GetDecimalValue(int pos, ushort group, ushort element)
         {
             DcmSlice slice = this.Slices[pos];
-            DataElement element2 = slice[group, element];
-            if (element2 == null)
+            DataElement found = slice[group, element];
+            if (found == null)
             {
                 throw new DcmException(ErrorCode.ElementNotContain, "No target tag");
             }
-            if (element2.Size == 0)
+            if (found.Size == 0)
             {
                 throw new DcmException(ErrorCode.InvalidDataLength, "tag value is zero");
             }
-            return element2.GetDouble();
+            return found.GetDouble();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -191,18 +191,18 @@ namespace Themisto.Data
 
         public IEnumerator<DcmSlice> GetEnumerator()
         {
-            foreach (DcmSlice iteratorVariable0 in this.Slices)
+            foreach (DcmSlice slice in this.Slices)
             {
-                yield return iteratorVariable0;
+                yield return slice;
             }
         }
 
         public string GetStringValue(ushort group, ushort element)
         {
-            DataElement element2 = this.GetElement(group, element);
-            if ((element2 != null) && (element2.Size != 0))
+            DataElement found = this.GetElement(group, element);
+            if ((found != null) && (found.Size != 0))
             {
-                return element2.GetString();
+                return found.GetString();
             }
             return null;
         }
@@ -255,21 +255,21 @@ namespace Themisto.Data
             this.Slices.Sort((x, y) =>
             {
                 double positionZ = x.PositionZ;
-                double num2 = y.PositionZ;
-                if (positionZ == num2)
+                double otherZ = y.PositionZ;
+                if (positionZ == otherZ)
                 {
                     return 0;
                 }
-                if (positionZ > num2)
+                if (positionZ > otherZ)
                 {
                     return -1;
                 }
                 return 1;
             });
-            uint num = 0;
+            uint frameNo = 0;
             foreach (DcmSlice item in this.Slices)
             {
-                item.FrameNo = num++;
+                item.FrameNo = frameNo++;
             }
         }
 
@@ -357,9 +357,9 @@ namespace Themisto.Data
         {
             get
             {
-                DcmSlice slice = this.Slices[0];
-                DcmSlice slice2 = this.Slices[1];
-                return Math.Abs((double)(slice2.PositionZ - slice.PositionZ));
+                DcmSlice first = this.Slices[0];
+                DcmSlice second = this.Slices[1];
+                return Math.Abs(second.PositionZ - first.PositionZ);
             }
         }
 
@@ -367,7 +367,7 @@ namespace Themisto.Data
         {
             get
             {
-                return Math.Abs((double)(this.LastLocation - this.FirstLocation));
+                return Math.Abs(this.LastLocation - this.FirstLocation);
             }
         }
 
@@ -524,22 +524,22 @@ namespace Themisto.Data
             {
                 get
                 {
-                    double num = 0.0;
+                    double position = 0.0;
                     DataElement element = this[0x20, 50];
                     if ((element != null) && element.HasValue)
                     {
-                        double[] numArray = element.GetDoubleArray();
-                        if (numArray.Length != 3)
+                        double[] imagePosition = element.GetDoubleArray();
+                        if (imagePosition.Length != 3)
                         {
                             throw new Exception("ImagePosition vm is not 3");
                         }
                         if (this.File.Plane == DcmFile.PlaneType.Axial)
                         {
-                            num = numArray[2];
+                            position = imagePosition[2];
                         }
                         else if (this.File.Plane == DcmFile.PlaneType.Coronal)
                         {
-                            num = numArray[1];
+                            position = imagePosition[1];
                         }
                         else
                         {
@@ -547,10 +547,10 @@ namespace Themisto.Data
                             {
                                 throw new Exception("Invalie Plane Type");
                             }
-                            num = numArray[0];
+                            position = imagePosition[0];
                         }
                     }
-                    return num;
+                    return position;
                 }
             }
 
@@ -699,16 +699,16 @@ namespace Themisto.Data
         {
             specificCharacter = specificCharacter ?? string.Empty;
             List<DcmEncoding> list = new List<DcmEncoding>();
-            string[] strArray = specificCharacter.Split(new char[] { '\\' });
-            if (strArray.Length == 0)
+            string[] names = specificCharacter.Split(new char[] { '\\' });
+            if (names.Length == 0)
             {
                 list.Add(DEFAULT);
             }
             else
             {
-                foreach (string str in strArray)
+                foreach (string name in names)
                 {
-                    list.Add(GetEncoder(str.Trim()));
+                    list.Add(GetEncoder(name.Trim()));
                 }
             }
             return list.ToArray();
@@ -728,39 +728,37 @@ namespace Themisto.Data
             DcmEncoding[] encodings = GetEncoders(specificCharacter);
             if (encodings.Length == 1)
             {
-                DcmEncoding encoding2 = encodings[0];
-                Encoding encoding3 = Encoding.GetEncoding(encoding2.CodePage);
-                return encoding3.GetString(buffer);
+                return Encoding.GetEncoding(encodings[0].CodePage).GetString(buffer);
             }
-            bool flag = false;
-            foreach (DcmEncoding encoding4 in encodings)
+            bool hasKanji = false;
+            foreach (DcmEncoding encoding in encodings)
             {
-                if (encoding4.CodePage == 0xc42e)
+                if (encoding.CodePage == 0xc42e)
                 {
-                    flag = true;
+                    hasKanji = true;
                     break;
                 }
             }
             string s = DEFAULT.Encoding.GetString(buffer);
-            DcmEncoding encoding5 = encodings[0];
-            string str2 = string.Empty;
+            DcmEncoding current = encodings[0];
+            string result = string.Empty;
             int i = 0;
             while (i < s.Length)
             {
                 int index = s.Length;
-                string str = string.Empty;
+                string escape = string.Empty;
                 string name = string.Empty;
-                foreach (DcmEncoding encoding6 in encodings)
+                foreach (DcmEncoding candidate in encodings)
                 {
-                    string escapeSeq = encoding6.EscapeSeq;
+                    string escapeSeq = candidate.EscapeSeq;
                     if (!string.IsNullOrEmpty(escapeSeq))
                     {
                         int startIndex = s.IndexOf(escapeSeq, i);
                         if ((startIndex != -1) && (startIndex < index))
                         {
                             index = startIndex;
-                            str = escapeSeq;
-                            name = encoding6.Name;
+                            escape = escapeSeq;
+                            name = candidate.Name;
                         }
                     }
                 }
@@ -768,35 +766,33 @@ namespace Themisto.Data
                 {
                     int length = index - i;
                     byte[] bytes = new byte[length];
-                    if (flag && ((index == s.Length) && (i == 0)))
+                    if (hasKanji && ((index == s.Length) && (i == 0)))
                     {
-                        Encoding encoding7 = Encoding.GetEncoding("shift-jis");
-                        str2 = encoding7.GetString(buffer);
+                        result = Encoding.GetEncoding("shift-jis").GetString(buffer);
                         break;
                     }
-                    if (encoding5.CodePage == 0xc42e)
+                    if (current.CodePage == 0xc42e)
                     {
-                        byte[] buffer3 = Encoding.ASCII.GetBytes(encoding5.EscapeSeq);
-                        byte[] buffer4 = Encoding.ASCII.GetBytes(DEFAULT.EscapeSeq);
+                        byte[] escapeBytes = Encoding.ASCII.GetBytes(current.EscapeSeq);
+                        byte[] resetBytes = Encoding.ASCII.GetBytes(DEFAULT.EscapeSeq);
                         byte[] dst = new byte[length];
                         Buffer.BlockCopy(buffer, i, dst, 0, length);
-                        bytes = new byte[(length + buffer3.Length) + buffer4.Length];
-                        Buffer.BlockCopy(buffer3, 0, bytes, 0, buffer3.Length);
-                        Buffer.BlockCopy(dst, 0, bytes, buffer3.Length, dst.Length);
-                        Buffer.BlockCopy(buffer4, 0, bytes, dst.Length + buffer3.Length, buffer4.Length);
+                        bytes = new byte[(length + escapeBytes.Length) + resetBytes.Length];
+                        Buffer.BlockCopy(escapeBytes, 0, bytes, 0, escapeBytes.Length);
+                        Buffer.BlockCopy(dst, 0, bytes, escapeBytes.Length, dst.Length);
+                        Buffer.BlockCopy(resetBytes, 0, bytes, dst.Length + escapeBytes.Length, resetBytes.Length);
                     }
                     else
                     {
                         bytes = new byte[length];
                         Buffer.BlockCopy(buffer, i, bytes, 0, length);
                     }
-                    Encoding encoding8 = Encoding.GetEncoding(encoding5.CodePage);
-                    str2 = str2 + encoding8.GetString(bytes);
+                    result = result + Encoding.GetEncoding(current.CodePage).GetString(bytes);
                 }
-                i = index + str.Length;
-                encoding5 = GetEncoder(name);
+                i = index + escape.Length;
+                current = GetEncoder(name);
             }
-            return str2;
+            return result;
         }
 
         public override string ToString()
