@@ -165,12 +165,12 @@ namespace Sycorax.Common {
             // The last search filter is stored under section "App", key "LocalCriteria". It is
             // passed into the dialog and written back after it closes, whatever the result, so the
             // next search opens with the same filter.
-            string criteria = AppSettings.GetStringValue("App", "LocalCriteria", string.Empty);
+            string criteria = AppSettings.GetStringValue(AppSettings.SectionApp, AppSettings.KeyLocalCriteria, string.Empty);
             Dialogs.LocaDBViewModel LocaDBVM = new Dialogs.LocaDBViewModel(criteria);
             var _dlg = new Sycorax.Dialogs.LocalDBDlg(LocaDBVM);
             _dlg.ShowDialog();
             _dlg = null;
-            AppSettings.SetStringValue("App", "LocalCriteria", LocaDBVM.CurrentFilter);
+            AppSettings.SetStringValue(AppSettings.SectionApp, AppSettings.KeyLocalCriteria, LocaDBVM.CurrentFilter);
             // Every series the dialog loaded is added to the main view, whatever the dialog
             // returned.
             if (LocaDBVM.LoadedSeries.Any()) {
@@ -194,11 +194,11 @@ namespace Sycorax.Common {
           _PacsCommand = new DelegateCommand(() => {
             // Works like the local database command, but keeps its filter under key
             // "PacsCriteria".
-            string criteria = AppSettings.GetStringValue("App", "PacsCriteria", string.Empty);
+            string criteria = AppSettings.GetStringValue(AppSettings.SectionApp, AppSettings.KeyPacsCriteria, string.Empty);
             ViewModel.Pacs.SearchViewModel vm = new ViewModel.Pacs.SearchViewModel(criteria);
             Sycorax.Dialogs.PacsClientDlg dlg = new Dialogs.PacsClientDlg(vm);
             dlg.ShowDialog();
-            AppSettings.SetStringValue("App", "PacsCriteria", vm.CurrentFilter);
+            AppSettings.SetStringValue(AppSettings.SectionApp, AppSettings.KeyPacsCriteria, vm.CurrentFilter);
             if (vm.LoadedSeries.Any()) {
               foreach (var series in vm.LoadedSeries) {
                 App.MainVM.Add(series);
@@ -269,10 +269,9 @@ namespace Sycorax.Common {
             ViewModel.WindowingSettingVeiwModel _VM = new Sycorax.ViewModel.WindowingSettingVeiwModel();
             _VM.Manager = App.WindowingSettignVM.Manager;
             _Dlg.DataContext = _VM;
-            bool? rt = _Dlg.ShowDialog();
             // True only when ShowDialog returned true; on cancel or close the app-wide Manager is
             // not reassigned.
-            if (rt.HasValue && rt.GetValueOrDefault()) {
+            if (_Dlg.ShowDialog() == true) {
               App.WindowingSettignVM.Manager = _VM.Manager;
             }
           });
@@ -322,8 +321,7 @@ namespace Sycorax.Common {
             string fontColor = Model.OverlaySettingManager.FontColor;
             Dialogs.OverlaySettingDlg _Dlg = new Sycorax.Dialogs.OverlaySettingDlg(Modality, mgr);
 
-            bool? rt = _Dlg.ShowDialog();
-            if (rt.HasValue && rt.GetValueOrDefault())
+            if (_Dlg.ShowDialog() == true)
             {
               App.OverlaySettingModel = new Model.OverlaySettingManager(mgr);
               App.MainVM.UpdateOverlaySetting();
@@ -348,8 +346,7 @@ namespace Sycorax.Common {
           {
             ViewModel.GeneralSettingViewModel _VM = new Sycorax.ViewModel.GeneralSettingViewModel();
             Sycorax.Dialogs.GeneralSettingDlg _Dlg = new Sycorax.Dialogs.GeneralSettingDlg(_VM);
-            bool? rt = _Dlg.ShowDialog();
-            if (rt.HasValue && rt.GetValueOrDefault())
+            if (_Dlg.ShowDialog() == true)
             {
               // Edits are applied only when the dialog returns true.
               _VM.UpdateSetting();
@@ -370,8 +367,7 @@ namespace Sycorax.Common {
             ViewModel.AnnotationSettingViewModel _VM = new Sycorax.ViewModel.AnnotationSettingViewModel();
             Dialogs.AnnotationSettingDlg _Dlg = new Sycorax.Dialogs.AnnotationSettingDlg();
             _Dlg.DataContext = _VM;
-            bool? rt = _Dlg.ShowDialog();
-            if (rt.HasValue && rt.GetValueOrDefault())
+            if (_Dlg.ShowDialog() == true)
             {
               // The setting is stored first, then the main view redraws its annotations from it.
               _VM.UpdateSetting();
@@ -393,8 +389,7 @@ namespace Sycorax.Common {
             // equals gamma before opening. On accept, nothing more is done here.
             double gamma = Themisto.Imaging.DcmImage.Gamma;
             Dialogs.GammaSettingDlg _Dlg = new Dialogs.GammaSettingDlg();
-            bool? rt = _Dlg.ShowDialog();
-            if (!rt.HasValue || !rt.GetValueOrDefault()) {
+            if (_Dlg.ShowDialog() != true) {
               Themisto.Imaging.DcmImage.Gamma = gamma;
               App.MainVM.UpdateImageSetting();
             }
