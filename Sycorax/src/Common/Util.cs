@@ -67,11 +67,8 @@ namespace Sycorax.Common
 			try
 			{
 				string path = string.Format("Sycorax.Cursors.{0}.cur", name);
-				Cursor cur = null;
-
 				Assembly asm = Assembly.GetExecutingAssembly();
-				cur = new Cursor(asm.GetManifestResourceStream(path));
-				return cur;
+				return new Cursor(asm.GetManifestResourceStream(path));
 			}
 			catch (Exception ex)
 			{

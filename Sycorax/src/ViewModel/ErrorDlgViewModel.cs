@@ -25,12 +25,10 @@ namespace Sycorax.ViewModel
             get
             {
                 var icon = System.Drawing.SystemIcons.Error;
-                var c = Imaging.CreateBitmapSourceFromHIcon(
+                return Imaging.CreateBitmapSourceFromHIcon(
                                         icon.Handle,
                                         Int32Rect.Empty,
                                         BitmapSizeOptions.FromEmptyOptions());
-
-                return c;
             }
         }
 

@@ -118,8 +118,7 @@ namespace Sycorax.ViewModel
 
         void OnItemStatusChange(TransferedItem vm)
         {
-            var value = vm.IsChecked.Value;
-            if (!value)
+            if (!vm.IsChecked.Value)
             {
                 itemCheckCount--;
             }
@@ -152,8 +151,7 @@ namespace Sycorax.ViewModel
                 get { return isChecked; }
                 set
                 {
-                    bool? chk = isChecked;
-                    if (chk != value)
+                    if (isChecked != value)
                     {
                         isChecked = value;
                         RaisePropertyChanged("IsChecked");

@@ -587,8 +587,7 @@ namespace Sycorax.ViewModel.Pacs
 
         private DateTime? GetDateTime(string v)
         {
-            DateTime? ret;
-            ret = null;
+            DateTime? ret = null;
 
             DateTime dt;
             if (DateTime.TryParse(v, out dt))
