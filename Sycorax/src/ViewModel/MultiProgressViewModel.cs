@@ -113,25 +113,25 @@ namespace Sycorax.ViewModel
         {
             if (iprogress == null) return;
 
-            ProgressState.StatusChangeEvent h = new ProgressState.StatusChangeEvent(OnStatusChange);
-            iprogress.StatusChangeEventHandler += h;
+            ProgressState.StatusChangeEvent statusHandler = new ProgressState.StatusChangeEvent(OnStatusChange);
+            iprogress.StatusChangeEventHandler += statusHandler;
             iprogress.Run();
 
-            DispatcherTimer t = new DispatcherTimer();
-            t.Interval = TimeSpan.FromMilliseconds(500);
+            DispatcherTimer updateTimer = new DispatcherTimer();
+            updateTimer.Interval = TimeSpan.FromMilliseconds(500);
             int cnt = 0;
-            t.Tick += delegate(object s, EventArgs a)
+            updateTimer.Tick += delegate(object s, EventArgs a)
             {
-                DispatcherTimer tr = s as DispatcherTimer;
+                DispatcherTimer timer = s as DispatcherTimer;
 
                 // Cycles 1, 2, 3, 4, 0 across ticks and gives that many ". " pairs, e.g. 3 gives
                 // ". . . ", so the text pulses over 2.5 seconds.
                 cnt = (cnt+1)%5;
-                string p = string.Empty;
+                string dots = string.Empty;
 
                 for( int i = 0; i < cnt; i++)
                 {
-                    p = p + ". ";
+                    dots = dots + ". ";
                 }
 
                 string msg = string.Empty;
@@ -145,14 +145,14 @@ namespace Sycorax.ViewModel
                     msg = iprogress.StatusString;
                 }
 
-                StatuString = string.Format("{0}  {1}", msg, p);
+                StatuString = string.Format("{0}  {1}", msg, dots);
                 // StatuString is a plain auto-property, so the view sees the new text only through
                 // this explicit notification.
                 RaisePropertyChanged("StatuString");
                 if ( iprogress.IsRunning == false )
                 {
-                    tr.Stop();
-                    iprogress.StatusChangeEventHandler -= h;
+                    timer.Stop();
+                    iprogress.StatusChangeEventHandler -= statusHandler;
                     iprogress = null;
 
                     // Completion is found by polling, not by an event. True means the job finished
@@ -160,7 +160,7 @@ namespace Sycorax.ViewModel
                     DialogResult = !IsCanceled;
                 }
             };
-            t.Start();
+            updateTimer.Start();
         }
 
         private void OnStatusChange(ProgressState status)

@@ -99,39 +99,39 @@ namespace Sycorax.ViewModel
         {
             if (iprogress == null) return;
 
-            ProgressState.StatusChangeEvent h = new ProgressState.StatusChangeEvent(OnStatusChange);
-            iprogress.StatusChangeEventHandler += h;
+            ProgressState.StatusChangeEvent statusHandler = new ProgressState.StatusChangeEvent(OnStatusChange);
+            iprogress.StatusChangeEventHandler += statusHandler;
             iprogress.Run();
 
-            DispatcherTimer t = new DispatcherTimer();
-            t.Interval = TimeSpan.FromMilliseconds(500);
+            DispatcherTimer updateTimer = new DispatcherTimer();
+            updateTimer.Interval = TimeSpan.FromMilliseconds(500);
             int cnt = 0;
-            t.Tick += delegate(object s, EventArgs a)
+            updateTimer.Tick += delegate(object s, EventArgs a)
             {
-                DispatcherTimer tr = s as DispatcherTimer;
+                DispatcherTimer timer = s as DispatcherTimer;
 
                 cnt = (cnt + 1) % 5;
-                string p = string.Empty;
+                string dots = string.Empty;
                 for (int i = 0; i < cnt; i++)
                 {
-                    p = p + ". ";
+                    dots = dots + ". ";
                 }
 
                 string msg = IsCanceled ? LocalResource.Resource.MSG_CANCELING : iprogress.StatusString;
 
-                StatuString = string.Format("{0}  {1}", msg, p);
+                StatuString = string.Format("{0}  {1}", msg, dots);
                 RaisePropertyChanged("StatuString");
 
                 if (iprogress.IsRunning == false)
                 {
-                    tr.Stop();
-                    iprogress.StatusChangeEventHandler -= h;
+                    timer.Stop();
+                    iprogress.StatusChangeEventHandler -= statusHandler;
                     iprogress = null;
 
                     DialogResult = !IsCanceled;
                 }
             };
-            t.Start();
+            updateTimer.Start();
         }
 
         private void OnStatusChange(ProgressState status)
