@@ -124,9 +124,9 @@ namespace Sycorax.Common
                 scale.ScaleX = (double)bmp.Width / bmp.PixelWidth;
                 scale.ScaleY = (double)bmp.Height / bmp.PixelHeight;
                 trans.Children.Add(scale);
-                var t = new TransformedBitmap(src, trans);
-                t.Freeze();
-                output = t;
+                var scaled = new TransformedBitmap(src, trans);
+                scaled.Freeze();
+                output = scaled;
             }
 
             return output;
@@ -158,9 +158,9 @@ namespace Sycorax.Common
                 scale.ScaleX = (double)width / bmp.PixelWidth;
                 scale.ScaleY = (double)height / bmp.PixelHeight;
                 trans.Children.Add(scale);
-                var t = new TransformedBitmap(src, trans);
-                t.Freeze();
-                return t;
+                var scaled = new TransformedBitmap(src, trans);
+                scaled.Freeze();
+                return scaled;
             }
             else
             {

@@ -105,8 +105,8 @@ namespace Sycorax.Common
 		/// <returns></returns>
 		public static Brush CreateSolidColorBrush(string str)
 		{
-			Color c = (Color)ColorConverter.ConvertFromString(str);
-			Brush ret = new SolidColorBrush(c);
+			Color color = (Color)ColorConverter.ConvertFromString(str);
+			Brush ret = new SolidColorBrush(color);
 			ret.Freeze();
 			return ret;
 		}

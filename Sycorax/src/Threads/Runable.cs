@@ -57,13 +57,13 @@ namespace Sycorax.Threads
         {
             this.IsRunning = true;
 
-            CancellationTokenSource token = this.GetCancellationToken();
+            CancellationTokenSource cancelSource = this.GetCancellationToken();
 
             Thread worker = new Thread(() =>
             {
                 try
                 {
-                    if (token != null && token.IsCancellationRequested)
+                    if (cancelSource != null && cancelSource.IsCancellationRequested)
                     {
                         this.Result = RunResult.Canceled;
                         return;

@@ -571,8 +571,8 @@ namespace Sycorax.ViewModel
                         // whose Loaded handler starts the view model. ShowDialog blocks until the
                         // dialog closes, so HasError is read only after the export has ended.
                         var exporter = new JpegExporter(selectedFolder, targets, null);
-                        var p = new ProgressViewModel(LocalResource.Resource.SaveToJpeg, exporter);
-                        ProgressDlg pdlg = new ProgressDlg(p);
+                        var progressVm = new ProgressViewModel(LocalResource.Resource.SaveToJpeg, exporter);
+                        ProgressDlg pdlg = new ProgressDlg(progressVm);
                         pdlg.ShowDialog();
                         // Errors are collected during the run and shown afterwards, together, in
                         // one error dialog built from the exporter's error strings.
@@ -594,7 +594,7 @@ namespace Sycorax.ViewModel
                 () =>
                 {
                     // ヘッダの表示／設定可能にする
-                    DcmFile f = null;
+                    DcmFile file = null;
                     // Takes the file of the first selected slice in list order; other selected
                     // slices are ignored. Through a bound control this runs only when the
                     // predicate below allows it, so at least one slice is selected.
@@ -602,12 +602,12 @@ namespace Sycorax.ViewModel
                     {
                         if (vm.IsSelected)
                         {
-                            f = vm.Slice.File;
+                            file = vm.Slice.File;
                             break;
                         }
                     }
-                    DcmHeaderDlg d = new DcmHeaderDlg(f);
-                    d.ShowDialog();
+                    DcmHeaderDlg headerDlg = new DcmHeaderDlg(file);
+                    headerDlg.ShowDialog();
                 },
                 () =>
                 {
