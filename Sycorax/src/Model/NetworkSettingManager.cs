@@ -47,8 +47,8 @@ namespace Sycorax.Model
         public void Load()
         {
             // Set receive SCP info
-            this.AETitle = AppSettings.GetStringValue("PACS", "AETitle", null);
-            this.Port = AppSettings.GetIntegerValue("PACS", "LocalPort", InvalidPortNumber);
+            this.AETitle = AppSettings.GetStringValue(AppSettings.SectionPACS, AppSettings.KeyAETitle, null);
+            this.Port = AppSettings.GetIntegerValue(AppSettings.SectionPACS, AppSettings.KeyLocalPort, InvalidPortNumber);
 
             // Set query-able SCP info
             for (int i = 0; i < MaxServer; i++)
@@ -56,7 +56,7 @@ namespace Sycorax.Model
                 try
                 {
                     string key = string.Format("PACS{0:D2}", i);
-                    string value = AppSettings.GetStringValue("PACS", key, null);
+                    string value = AppSettings.GetStringValue(AppSettings.SectionPACS, key, null);
                     if (value != null)
                     {
                         this.Servers.Add(new ServerInfo(value));
@@ -74,11 +74,11 @@ namespace Sycorax.Model
             #region  Save receive SCP info
             if (!string.IsNullOrEmpty(this.AETitle))
             {
-                AppSettings.SetStringValue("PACS", "AETitle", this.AETitle);
+                AppSettings.SetStringValue(AppSettings.SectionPACS, AppSettings.KeyAETitle, this.AETitle);
             }
             if (this.Port != InvalidPortNumber)
             {
-                AppSettings.SetIntegerValue("PACS", "LocalPort", this.Port);
+                AppSettings.SetIntegerValue(AppSettings.SectionPACS, AppSettings.KeyLocalPort, this.Port);
             }
             #endregion
 
@@ -87,13 +87,13 @@ namespace Sycorax.Model
             for (int i = 0; i < MaxServer; i++)
             {
                 string key = string.Format("PACS{0:D2}", i);
-                AppSettings.Remove("PACS", key);
+                AppSettings.Remove(AppSettings.SectionPACS, key);
             }
             int count = 0;
             foreach (var item in this.Servers)
             {
                 string key = string.Format("PACS{0:D2}", count++);
-                AppSettings.SetStringValue("PACS", key, item.SettingValue);
+                AppSettings.SetStringValue(AppSettings.SectionPACS, key, item.SettingValue);
             }
             #endregion
         }

@@ -94,21 +94,21 @@ namespace Sycorax.ViewModel
 
 		public void Load()
 		{
-			this.LeftButtonStatus = this.GetMouseStatusValue("MouseLeftButton");
-			this.RightButtonStatus = this.GetMouseStatusValue("MouseRightButton");
+			this.LeftButtonStatus = this.GetMouseStatusValue(AppSettings.KeyMouseLeftButton);
+			this.RightButtonStatus = this.GetMouseStatusValue(AppSettings.KeyMouseRightButton);
 			this.MeasurementStatus = this.GetMeasurementTypeValue();
 		}
 
 		public void Save()
 		{
-			AppSettings.SetStringValue("App",
-														  "MouseLeftButton",
+			AppSettings.SetStringValue(AppSettings.SectionApp,
+														  AppSettings.KeyMouseLeftButton,
 														  this.LeftButtonStatus.ToString());
-			AppSettings.SetStringValue("App",
-														  "MouseRightButton",
+			AppSettings.SetStringValue(AppSettings.SectionApp,
+														  AppSettings.KeyMouseRightButton,
 														  this.RightButtonStatus.ToString());
-			AppSettings.SetStringValue("App",
-													      "Measurement",
+			AppSettings.SetStringValue(AppSettings.SectionApp,
+													      AppSettings.KeyMeasurementType,
 														  this.MeasurementStatus.ToString());
 		}
 
@@ -117,8 +117,8 @@ namespace Sycorax.ViewModel
 		{
 			try
 			{
-				string value = AppSettings.GetStringValue("App",
-															  "Measurement",
+				string value = AppSettings.GetStringValue(AppSettings.SectionApp,
+															  AppSettings.KeyMeasurementType,
 															  MeasurementType.Length.ToString());
 				return (MeasurementType)Enum.Parse(typeof(MeasurementType), value, true);
 			}
@@ -132,7 +132,7 @@ namespace Sycorax.ViewModel
 		{
 			try
 			{
-				string value = AppSettings.GetStringValue("App",
+				string value = AppSettings.GetStringValue(AppSettings.SectionApp,
 															  key,
 															  MouseState.None.ToString());
 				return (MouseState)Enum.Parse(typeof(MouseState), value, true);
